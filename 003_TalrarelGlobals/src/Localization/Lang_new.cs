@@ -1,0 +1,1434 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Text;
+using Microsoft.ExceptionMessageBox;
+
+namespace Talrarel.Globals.Localization
+{
+    public static partial class Lang
+    {
+        #region Internal
+
+        #region Fields
+
+        /// <summary>
+        /// Maps a field name to that field's text as it was before any translation was applied.
+        /// Keys ignore case, but C# field names are only unique when case counts. Two text fields
+        /// whose names differ only in letter case would make Add throw inside the static
+        /// constructor. Only the static constructor fills this, so it keeps the English text even
+        /// after the fields are overwritten.
+        /// </summary>
+        private static readonly Dictionary<string, string> SavedOriginalValues
+            = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        #endregion
+
+
+        /// <summary>
+        /// Runs once, before any member of Lang is first read, so every caller sees the fields
+        /// already translated. The order is fixed: save the English text, choose a translation
+        /// (test mode, file, or the result of parsing null), then write each non-null translated
+        /// value over its field. If any exception other than IOException leaves this constructor,
+        /// the runtime throws TypeInitializationException on every later access to Lang for the
+        /// rest of the process.
+        /// </summary>
+        static Lang()
+        {
+            // Ensure all static fields are initialised before this is called,
+            // otherwise access to 'TranslationFields' might not result in full collection
+       
+            // Take a copy of the original values of all translation fields here, then re-assign if required
+            foreach (FieldInfo field in TranslationFields) SavedOriginalValues.Add(field.Name, (string)field.GetValue(null));
+            // The code below accepts null from this call and treats it as having no file to read.
+            CurrentTranslationLanguageFilePath = LangOperations.GetBestLanguageFile();
+            // Only IOException is caught. That includes FileNotFoundException and
+            // DirectoryNotFoundException, so a file that disappears between selection and reading
+            // falls back instead of failing. Exceptions of other types, including any that
+            // ParseTranslationData raises for bad content, are not caught here.
+            try {
+                // The name is compared after ToUpperInvariant so the check does not depend on the
+                // PC's culture. Under a Turkish culture, ToUpper would turn the "i" of "file" into
+                // a dotted capital, and the comparison would never match. Only the extension is
+                // dropped. For example, "lang_test_file.txt" becomes "LANG_TEST_FILE" and matches,
+                // but "Lang_Test_File.v2.xml" becomes "LANG_TEST_FILE.V2" and does not.
+                if (!String.IsNullOrEmpty(CurrentTranslationLanguageFilePath)
+                    && Path.GetFileNameWithoutExtension(CurrentTranslationLanguageFilePath).ToUpperInvariant() == "LANG_TEST_FILE"){
+                    // In test mode the file's content is never read, because only its name selects
+                    // this branch. One entry is built per text field, pairing the field name and
+                    // its saved English text with the marker "???". Every name is present in
+                    // SavedOriginalValues because the loop above added one entry per field of this
+                    // same collection, so the indexer cannot throw KeyNotFoundException. The path
+                    // stays in CurrentTranslationLanguageFilePath as usual.
+                    CurrentTranslation = new Translation ("en", TranslationFields.Select (f => new TranslatedField (f.Name, SavedOriginalValues[f.Name], "???")).ToList ());
+                } else {
+                    // A null path means no language file, and it is passed on as null content. It
+                    // is not read. File.ReadAllText still honours a byte order mark for UTF-16 or
+                    // UTF-32 if the file has one; the UTF-8 argument applies only when there is
+                    // none.
+                    CurrentTranslation = ParseTranslationData( CurrentTranslationLanguageFilePath == null ? null : File.ReadAllText( CurrentTranslationLanguageFilePath, Encoding.UTF8 ));
+                }
+            } catch (IOException) {
+                // A read failure gives the same result as finding no language file, so start-up
+                // goes on with whatever ParseTranslationData returns for null.
+                CurrentTranslation = ParseTranslationData( null );
+            }
+
+            // Apply translation to all fields
+            foreach ( var field in TranslationFields ) {
+                // Ids are matched to field names with ordinal, case-sensitive equality, unlike the
+                // case-insensitive SavedOriginalValues. An entry whose Id differs only in case is
+                // never applied. If several entries share an Id, the first one wins. Each field
+                // scans the whole translation, so with about 1,275 fields and a similar number of
+                // entries, a file with no matching ids costs about 1.6 million comparisons at
+                // start-up. CurrentTranslation must not be null here, because FirstOrDefault
+                // throws ArgumentNullException on a null source.
+                var translatedField = CurrentTranslation.FirstOrDefault( f => f.Id == field.Name );
+                // An entry with a null TranslatedValue leaves the English text in place. An empty
+                // string is not null, so it replaces the field's text with an empty one. Entries
+                // whose Id names no field are skipped without notice, since only field names are
+                // looked up.
+                if ( translatedField != null && translatedField.TranslatedValue != null )
+                    ((FieldInfo)field).SetValue( null, translatedField.TranslatedValue );
+            }
+        }
+
+        #endregion
+
+
+        #region Public
+
+        /// <summary>
+        /// From here on, each field's name is the id matched against translation entries, and its
+        /// initial value is the English text saved before translation. Renaming a field detaches it
+        /// from every existing translation, so it shows English until the language files use the
+        /// new name. The static constructor writes translations into these fields by reflection, so
+        /// a field that SetValue cannot write would fail during type initialisation.
+        /// </summary>
+        public static String HelpPopup_SoftwareSettings_GraphicalAndTabularDisplaySettings = "Graphical and Tabular Display Settings\n\nPressing this button returns all graphical and tabular display settings to their default values.  This includes the number of graphs and which variables are shown, plus which values are shown in the tabular data display.";
+        public static String HelpPopup_SoftwareSettings_MaximumBaudRate = "Maximum Baud Rate\n\nThis setting determines the maximum baud rate at which the software will communicate and download data from the instrument.  When connecting to the system, the software runs tests to determine the maximum effective baud rate that can be achieved.  In most cases, the maximum baud rate can be left at the default value of 460800, and the software will automatically determine the best baud rate to use.\n\nIf you are experiencing communication problems, particularly when using a long cable (30 m/100 ft or more), you can try to set a lower maximum baud rate to see if this helps. In general, settings of 57600 / 38400 / 19200 may be good values to try.  Note that a lower maximum baud rate will significantly increase the time required to download data files.";
+        public static String HelpPopup_SoftwareSettings_IQDataFolder = "Data Folder\n\nThe software stores and accesses all downloaded data from a common data folder.  This setting specifies that data folder location and name.\n\nWithin this folder, the software follows a specific structure for how files from different systems and sites are stored.  We recommend that you do not manually move any files into or within this folder, but instead allow the software to automatically control the data file organization.";
+        public static String HelpPopup_SoftwareSettings_ProfileDataExport = "Profile Export Data\n\nThis option determines how much data is included when exporting profile data.\n\nGood Cells Only exports only data for those cells determined to be valid.  This is determined by the measured depth and the shape of the channel.\n\nAll Cells exports all profile data that was recorded.  Many of these cells may be past the surface or the walls of the channel and may not represent valid data.";
+        public static String HelpPopup_SoftwareSettings_VerifySystemClock = "Verify System Clock\n\nIf this option is selected, the software will automatically compare the system clock to the PC clock each time you connect to the system.  If the time difference between the two clocks is greater than the value specified by Maximum Time Difference, the software will notify the user of the difference in time and will allow them to reset the clock if desired.";
+        public static String HelpPopup_SoftwareSettings_MaximumTimeDifference = "Maximum Time Difference\n\nIf Verify System Clock is set to Yes, the system clock is compared to the PC clock each time you connect to the system.  If the time difference between the two clocks is greater than the value specified by Maximum Time Difference, the software will notify the user of the difference in time and will allow them to reset the clock if desired.";
+        public static String HelpPopup_SoftwareSettings_VerifySiteMemory = "Verify Site Memory\n\nThe instrument maintains a record of the flow conditions for the current measurement site.  This record  includes the total volume of water delivered and details about the vertical and horizontal distribution of velocity within the canal.  These parameters help the system perform the most accurate flow calculations possible.  When an instrument is first installed at a new site, it takes the system a short period of time (~5-30 minutes) to “learn” the conditions at the new site.\n\nIf the system is moved to a new site, or if the conditions at a given site change (perhaps due to cleaning of the channel, or a long time span when the canal is not used), the site memory should be reset to allow the system to quickly adapt to the new conditions.\n\nThis parameter enables/disables several features that attempt to automatically determine if the site memory should be reset.  If this parameter is enabled, the software will ask if you wish to reset the site memory if anything occurs that would suggest site memory might need to be reset.";
+        public static String HelpPopup_SoftwareSettings_MaximumIdleTime = "Maximum Idle Time\n\nOne thing that may indicate the site memory needs to be reset is if the system has been idle for an extended period of time.  This parameter specifies what that period of time is; the default value is 30 days.\n\nIf the system has not collected data for a period of time greater than this value, the software will ask the user if they wish to reset the site memory.  If channel conditions have changed during that period, the user should reset the site memory.  If channel conditions have not changed significantly, the user should not reset the site memory.";
+        public static String HelpPopup_SoftwareSettings_CheckPressureCalibration = "Check Pressure Calibration\n\nIf this option is selected, the software will automatically check the pressure sensor to be sure it has been reliably calibrated for changing atmospheric conditions.  If the pressure sensor has not been calibrated for more than 1 day, you will be prompted to perform the pressure sensor calibration.";
+        public static String HelpPopup_StandardSettings_FileName = "File Name\n\nThis determines the file name under which data is stored to the internal recorder. The user can select up to 10 letters or numbers; spaces or symbols are not allowed. The system automatically adds a date and time stamp to the file name, which avoids duplicate file names.\n\nFor example, if the user sets file name TEST, the data file names will look like TEST_YYYYMMDD_HHMMSS (for year, month, day, hour, minute, second).\n\nIf file name is left blank, the serial number of the system will be appended to the beginning of the file name.";
+        public static String HelpPopup_StandardSettings_SiteName = "Site Name\n\nThis is normally a short description of installation site.  Up to 32 characters are allowed.\n\nIf a site name is provided, data files can be organized and viewed based upon the site name.";
+        public static String HelpPopup_StandardSettings_OperatorName = "Operator Name\n\nThis is usually the name of the person configuring the instrument and setting up the site.  Up to 32 characters are allowed.\n\nIf an operator name is provided, data files can be organized and viewed based upon the operator name.";
+        public static String HelpPopup_StandardSettings_Comments = "Comments\n\nUp to 120 characters are allowed. This is typically a short description of the details of the deployment.";
+        public static String HelpPopup_StandardSettings_SampleDuration = "Sample Duration (seconds)\n\nThis determines the period of time (in seconds) that the system averages data for each sample. Settings as short as 10 seconds are allowed; however, we do not recommend settings less than 30 seconds. We suggest using the largest value possible based on the required data output rate and power limiations.\n\nSettings of 60 to 900 seconds (1 to 15 minutes) are common.  Longer averaging times will reduce the amount of variability (noise) in flow data.";
+        public static String HelpPopup_StandardSettings_SampleInterval = "Sample Interval (seconds)\n\nThis determines the period of time (in seconds) from the start of one sample to the start of the next; it must be greater than or equal to the sample duration. Setting this value greater than the sample duration will reduce total power consumption, as the system enters a low power state between samples.\n\nWhen interfacing with an external data logger using SDI-12, the data logger will control the exact timing between samples, and the setting of this sample interval is ignored. For proper recorder life calculations, sample interval should match the time between samples as programmed into the data logger.";
+        public static String HelpPopup_StandardSettings_AlignSampleToHour = "Align Sample To Hour\n\nThis setting determines how the timing of data is related to the start of each hour.\n\nDo Not Align:\nThe data collection is started immediately upon the user request, and is not specifically aligned to the start of each hour.\n\nSample Starts at the Top of the Hour:\nThe timing of samples is set so that a sample will start at the top of the next hour  (i.e. 9:00:00). Based on the sample interval and duration, it starts the first sample at the first time that ensures that a sample will start at the top of the next hour.\n\nSample Ends at the Top of the Hour:\nThe timing of samples is set so that a sample will end at the top of the next hour (i.e. 9:00:00).  Based on the sample interval and duration, it starts the first sample at the first time that ensures that a sample will end at the top of the next hour.\n\nDeployment starts at specific date/time\nThis setting can be used to start sampling at a specific time.  The start time is defined by the 24-hour clock. For example a 3:00 PM start time should be entered as 15:00:00.";
+        public static String HelpPopup_StandardSettings_WaterSalinity = "Water salinity\n\nUser input salinity is used to calculate sound speed, which is required for system operation. Salinity should be input with the best possible accuracy (ideally within 1 ppt) to ensure accurate sound speed data.\n\nMost freshwater can be considered 0 ppt. Typical values for sea water are 30-35 ppt.";
+        public static String HelpPopup_StandardSettings_MaxFileSize = "Maximum file size (MB)\n\nThis setting determines the maximum size of a recorded file in megabytes (MB).  When the current data file size reaches the specified limit, the instrument will close the current file and begin recording to a new file while maintaining the continuity of the sample numbers.  This setting is useful at remote sites to avoid recording large data files or if connection speeds are slow. Smaller files will download more quickly. The maximum file size in megabytes can be an integer value from 1 to 1000.  Download times are approximately 10 seconds per MB at the maximum baud rate and about 10 minutes per MB at the lowest baud rate.";
+        public static String HelpPopup_StandardSettings_RecorderDaysRemaining = "Recorder Days Remaining\n\nBased on current instrument settings and the amount of free space on the recorder, this displays how long the system can run before the recorder runs out of free space.\n\nWhen the recorder is full, data collection will continue and real time data (i.e. via an external data logger) will still be available, but data will no longer be stored to the instrument recorder. The system will give a warning if you restart data collection when the recorder is full.";
+        public static String HelpPopup_StandardSettings_RecordMultiCellData = "Record Multi Cell Data\n\nThis setting determines the interval at which detailed velocity and SNR Multi Cell Data is recorded. A value of 1 indicates Multi Cell Data is recorded with each sample. A value of N indicates Multi Cell Data is recorded with every N samples (i.e. every 100 samples). A value of 0 indicates Multi Cell Data is not recorded.\n\nIn order to recalculate flow for recorded data, the software needs to have Multi Cell Data for every sample. To have the option to recalculate flow, this parameter must be set to a value of 1.\n\nThe recording of Multi Cell Data has a significant impact on file size and recorder life. This impact should be considered when setting this parameter";
+        public static String HelpPopup_StandardSettings_RecordBeamCheckProfiles = "Record Beam Check Profile Data\n\nThis setting determines the interval at which diagnostic beam check profile data is recorded. A value of 2 indicates profile data is recorded every other sample. A value of N indicates profile data is recorded with every N samples. A setting of 100 or approximately once per day is recommended. The recording of beam check profile data has a significant impact on file size and recorder life. This impact should be considered when setting this parameter lower than 100.";
+        public static String HelpPopup_StandardSettings_RecordAdpFile = "Record Extended Diagnostics Data\n\nThis setting will create a separate file on the recorder with a file extension '.YDFF'.  The size of this file will grow very rapidly.  Recording one to two minutes of data with this option enabled is usually sufficient for troubleshooting.  This diagnostic data file is not viewable using this software.  Only technical support has the tools to view this file.";
+        public static String HelpPopup_StandardSettings_HeadingOffset = "Heading Offset (degrees)\n\nThis setting will rotate the velocity vector direction.  Positive values rotate the velocity vector counter clockwise and negative values rotate the vector clockwise.";
+        public static String HelpPopup_ChannelShape_ChannelType = "Channel Type\n\nSeveral channel types are supported for flow calculations.\n\nIrregular Open Channel can be an open channel of any shape defined by up to 100 user supplied survey points.\n\nTrapezoidal Open Channel is a regularly shaped open channel defined by three paramters:  width at the bottom of the channel, width at the top of the channel, and channel depth.\n\nTrapezoidal Culvert is the same as Trapezoidal Open Channel, except that the channel is closed with a solid top.  The most common example of this is a rectangular culvert that might pass under a road or bridge.\n\nStage/Area Equation is a set of 1 or more user supplied equations that relates the measured stage to the cross sectional area.";
+        public static String HelpPopup_ChannelShape_SurveyOrigin = "Survey Origin\n\nWhen providing channel survey data for an irregular open channel, this specifies the origin of the horizontal (Y) survey data.\n\nLeft Bank indicates that smaller Y values are towards the left side of the channel when looking downstream.\n\nRight Bank indicates that smaller Y values are towards the right side of the channel when looking downstream.";
+        public static String HelpPopup_ChannelShape_InstrumentY = "Instrument Y/Z\n\nThis specifies the location of the instrument within the channel. Y is the horizontal location across the width of the channel and Z is the vertical location.\n\nThe instrument location is always specified as the top of the instrument's vertical beam.\n\nFor an irregular open channel, instrument location is given relative to the same Y/Z origin as all other survey data.";
+        /// <summary>
+        /// This is the same text as HelpPopup_ChannelShape_InstrumentY, but the two are separate
+        /// ids. Each is translated and edited on its own, so changing one leaves the other
+        /// unchanged.
+        /// </summary>
+        public static String HelpPopup_ChannelShape_InstrumentZ = "Instrument Y/Z\n\nThis specifies the location of the instrument within the channel. Y is the horizontal location across the width of the channel and Z is the vertical location.\n\nThe instrument location is always specified as the top of the instrument's vertical beam.\n\nFor an irregular open channel, instrument location is given relative to the same Y/Z origin as all other survey data.";
+        public static String HelpPopup_ChannelShape_InstrumentZStageAreaEquation = "Instrument Z\n\nThis specifies the height of the instrument within the channel.  Instrument height is always specified as the top of the instrument's vertical beam.\n\nThe instrument measures water depth above the vertical beam; Stage is computed as this water depth plus Instrument Z.  This computed Stage value is used in the Stage/Area equation(s). ";
+        public static String HelpPopup_ChannelShape_ChannelWidthStageAreaEquation = "Channel Width Estimate\n\nThis is the distance from a side-looking instrument to the channel boundary.  This setting is used to determine if velocity measurement cells are located inside the channel.  For the Stage/Area equation, a precise channel survey is not necessary to compute flow. This setting only affects velocity measurements.";
+        public static String HelpPopup_ChannelShape_ChannelDepthStageAreaEquation = "Channel Depth Estimate\n\nThis is the average depth of the channel.  This setting is used to determine if velocity measurement cells are located within the channel. For the Stage/Area equation, a precise channel survey is not necessary to compute flow. This setting only affects velocity measurements.";
+        public static String HelpPopup_ChannelShape_SurveyData = "Survey Data\n\nAn irregular open channel must be defined by user supplied survey points. A minimum of 3 and a maximum of 100 survey points are allowed.\n\nY is the horizontal location across the width of the channel and Z is the vertical location.\n\nThe setting of survey origin determines whether lower Y values are near the left or right bank of the channel (when looking downstream).";
+        public static String HelpPopup_ChannelShape_SurveyDataPipe = "Survey Data\n\nAn irregular pipe must be defined by user supplied survey points. A minimum of 3 and a maximum of 100 survey locations are allowed.  Each survey location has 3 values:  Y, Z bottom, and Z top.\n\nY is the horizontal location across the width of the pipe, Z bottom is the vertical height at the bottom of the pipe, and Z top is the vertical height at the top of the pipe.\n\nThe setting of survey origin determines whether lower Y values are near the left or right side of the pipe (when looking downstream).";
+        public static String HelpPopup_ChannelShape_ChannelDepth = "Channel Depth\n\nThis defines the vertical depth of a trapezoidal channel (in units of m, ft, etc) from the bottom to the top of the channel bank.";
+        public static String HelpPopup_ChannelShape_BottomWidth = "Bottom Width\n\nThis defines the width of a trapezoidal channel (in units of m, ft, etc) at the channel bottom."; 
+        public static String HelpPopup_ChannelShape_TopWidth = "Top Width\n\nThis defines the width of a trapezoidal channel (in units of m, ft, etc) at the top of the channel bank."; 
+        public static String HelpPopup_ChannelShape_PipeDiameter = "Pipe Diameter\n\nThe inside diameter of a round pipe (in units of m, ft, etc).";
+        public static String HelpPopup_ChannelShape_PipeHeight = "Pipe Height\n\nThe inside height of an elliptical pipe, as measured in the middle of the pipe.";
+        public static String HelpPopup_ChannelShape_PipeWidth = "Pipe Width\n\nThe inside width of an elliptical pipe, as measured in the middle of the pipe.";
+        public static String HelpPopup_ChannelShape_StageAreaEquation = "Stage/Area Equation\n\nA set of 1 or more equations defining the mathematical relationship between stage and area. Two equation formats, Quadratic and Power, are supported. Min and max stage values must be defined for each equation.";
+        public static String HelpPopup_ChannelShape_IqOrientation = "Orientation\n\nIn a closed conduit, a side-looking instrument can be installed looking left or right.  This settings tells the system how it is installed, and is critical to accurate data collection and analysis. The location/orientation of the instrument will be shown accordingly, so check carefully to be sure you have the correct setting.";
+        public static String HelpPopup_ChannelShape_SideLookingCellBegin = "Integrated Velocity Cell Begin\n\nFor a side-looking instrument, an integrated velocity cell can be defined by the user.  This value is the start location of the cell or the distance between the cell and the instrument.  Velocity will be integrated over the width of the cell.  The integrated velocity from this cell will be available in the data view table and charts.";
+        public static String HelpPopup_ChannelShape_SideLookingCellEnd = "Integrated Velocity Cell End\n\nFor a side-looking instrument, an integrated velocity cell can be defined by the user.  This value is the end location of the cell or the distance between the end of the cell and the instrument.  Velocity will be integrated over the width of the cell.  The integrated velocity from this cell will be available in the data view table and charts.";
+        public static String HelpPopup_ChannelShape_SideLookingNumberOfCells = "Multi-Cell Profiling Parameter\n\nFor a side-looking instrument, 1 to 128 individual velocity cells can be defined by the user.";
+        public static String HelpPopup_ChannelShape_SideLookingBlankingDistance = "Multi-Cell Profiling Parameter\n\nFor a side-looking instrument, blanking distance refers to the region in front of the transducers where no measurements are made. The distance to the start of the first Multi-cell is the blanking distance plus the Multi-cell size.";
+        public static String HelpPopup_ChannelShape_SideLookingMultiCellBeginDistance = "Multi-Cell Profiling Parameter\n\nFor a side-looking instrument, this distance refers to the beginning or start location of the first multi-cell.  This distance is a combination of the blanking distance and half of the acoustic pulse length which is the total distance to the beginning of the first multi-cell.";
+        public static String HelpPopup_ChannelShape_SideLookingCellSize = "Multi-Cell Profiling Parameter\n\nFor a side-looking instrument, cell size is the horizontal distance from the start of one cell to the start of the next cell.";
+        public static String HelpPopup_FlowSettings_InitializeVolume = "Initialize Volume\n\nThis setting determines the starting value for total volume calculations each time data collection is started.\n\nContinuous: this is the default setting. With this setting, volume continues to accumulate from the last measured value when data collection is stopped and re-started; this includes an estimate of the volume of water for the period that was not measured.\n\nInitalize: with this setting, the user provides an initial volume amount (the Initial Volume Value) and the instrument accumulates volume from that point. After starting data collection, the instrument automatically switches to the Continuous setting, so that volume will continue to accumulate whenever data collection is stopped and started.\n\nWhen installing the instrument at a new site, the system would typically be set for Initialize with an Initial Volume Value of 0, so that the accumulated volume represents only data from the new site.\n\nReset: with this setting, the volume value starts at 0 each time data collection is stopped and re-started.";
+        public static String HelpPopup_FlowSettings_InitialVolumeValue = "Initial Volume Value\n\nWhen using the Initialize setting above, this specifies the starting value for total volume calculations. The units match the total volume output units setting.";
+        public static String HelpPopup_FlowSettings_UseFlowThreshold = "Use Flow Threshold\n\nWhen this option is selected, flow rate and total volume data are only accumulated when the magnitude of the measured flow rate exceeds the flow threshold below. Note that we use magnitude, or absolute value, for this comparison. So the magnitude of a flow rate of -2.1 m3/s would exceed a flow threshold of 2.0 m3/s, and that data would be accumulated for total volume calculations. ";
+        public static String HelpPopup_FlowSettings_FlowThreshold = "Flow Threshold\n\nThis specifies the minimum flow rate threshold used when Use Flow Threshold has been selected.";
+        public static String HelpPopup_FlowSettings_UseVelocityThreshold = "Use Velocity Threshold\n\nWhen this option is selected, flow rate and total volume data are only accumulated when the magnitude of the mean velocity exceeds the velocity threshold below. Note that we use magnitude, or absolute value, for this comparison. So the magnitude of a velocity of -2.1 m/s would exceed a velocity threshold of 2.0 m/s, and that data would be accumulated for total volume calculations. ";
+        public static String HelpPopup_FlowSettings_VelocityThreshold = "Velocity Threshold\n\nThis specifies the minimum velocity threshold used when Use Velocity Threshold has been selected.";
+        public static String HelpPopup_FlowSettings_UseStageThreshold = "Use Stage Threshold\n\nWhen this option is selected, flow rate and total volume data are only accumulated when the measured stage exceeds the stage threshold below. So if Use Stage Threshold is enabled and a stage threshold of 3.5 m has been set, we only calculate flow rate and total volume if the stage is greater than 3.5 m. ";
+        public static String HelpPopup_FlowSettings_StageThreshold = "Stage Threshold\n\nThis specifies the minimum stage threshold used when Use Stage Threshold has been selected.";
+        public static String HelpPopup_FlowSettings_EquationType = "Mean-Velocity Calculation Method\n\nThis parameter is required for internal flow calculations in the system.  The relationship between velocity as measured by the system and mean velocity in the channel can be determined two ways.\n\nTheoretical: A power law based theory, using the location of the measured velocity data within the overall channel geometry, is used to determine the relationship between measured velocity and mean channel velocity.  See the instrument manual for additional details.\n\nIndex: An empirically determined, user-supplied index relationship can be used to relate system velocity to mean velocity in the channel. This requires three index coefficients to define the relationship between measured and mean velocity.";
+        public static String HelpPopup_FlowSettings_ReverseFlow = "Reverse Flow\n\nSelect this option to reverse the sign (+/-) on measured velocities and the direction of flow. This option should be selected when the front of the instrument is looking downstream.";
+        public static String HelpPopup_FlowSettings_VelocityFilter = "Velocity Filter\n\nSelect this option to use intelligent velocity filtering to remove poor quality velocity and flow data.  This option is recommended in areas of turbulent flow.";
+        public static String HelpPopup_FlowSettings_SnrFilter = "SNR Sample Volume Adjustment\n\nSelect this option to use default minimum SNR values to automatically decrease the extent (range) of the sampling volume used in the integrated velocity cell and for the averaged velocities.  This setting does not remove multi-cell data, it only screens and removes low SNR velocity cells from computed averages.  Adjusted sample volumes will be recorded as changes in the Cell End.";
+        public static String HelpPopup_FlowSettings_SmartPulse = "SmartPulse\n\nSmartPulse is self-adjusting sampling method that uses the best velocity measurement method for changing conditions.  For very slow moving water, SmartPulse will switch to a velocity method that greatly reduces the standard deviation of individual samples. For intermediate to fast moving water, SmartPulse will switch to the best method for the maximum measured velocity.  User's employing velocity indexing methods may want to disable SmartPulse to keep a consistent velocity sampling method.";
+        public static String HelpPopup_RealTimeData_Depth = "Depth\n\nThis specifies the units used for any length or distance variable, including water depth and channel dimensions.";
+        public static String HelpPopup_RealTimeData_Velocity = "Velocity\n\nThis specifies the units used for water velocity.";
+        public static String HelpPopup_RealTimeData_Flow = "Flow\n\nThis specifies the units used for the computed flow rate value.";
+        public static String HelpPopup_RealTimeData_Volume = "Volume\n\nThis specifies the units used for the computed total water volume.";
+        public static String HelpPopup_RealTimeData_Temperature = "Temperature\n\nThis specifies the units used for water temperature.";
+        public static String HelpPopup_RealTimeData_SoundSpeed = "Sound Speed\n\nThis specifies the units used for the speed of sound in water.";
+        public static String HelpPopup_RealTimeData_Pressure = "Pressure\n\nThis specifies the units used for the measured water pressure.";
+        public static String HelpPopup_RealTimeData_Area = "Area\n\nThis specifies the units used for the calculated cross sectional area of the channel.";
+        public static String HelpPopup_RealTimeData_CoordinateSystem = "Output Coordinate System\n\nThis setting only applies to the real time ASCII and SDI-12 output.  The velocities will be output in the selected coordinate system (XYZ or BEAM).";
+        public static String HelpPopup_RealTimeData_OutputType = "Output Type\n\nThe instrument supports a number of different methods of real time data output for integration with an external data logger.\n\nVantrel Binary is a proprietary format used only with Vantrel supplied software.\n\nASCII output (RS232) outputs data over the RS232 serial port (9600 baud,  8 data bits, 1 stop bit, no parity) using standard ASCII characters.\n\nAnalog output (4-20 mA) configures the system to control up to 4 analog signals generated by the Flow Display (when the display is equipped with the analog output option).  Each analog signal (4-20 mA) is proportional to a single data variable.\n\nSDI-12 configures the system to interface to an SDI-12 data logger.\n\nModbus configures the system to act as a Modbus slave device over the RS232 serial port.";
+        public static String HelpPopup_RealTimeData_AnalogDataVariable = "Analog Data Variable\n\nEach external analog output device generates a signal proportional to a data value; this specifies what data value is used for each converter.";
+        public static String HelpPopup_RealTimeData_AnalogMinValue = "Analog Min and Max Value\n\nThe min and max values are used to specify the range of values covered by the analog signal.\n\nFor 4-20 mA converters, the min value will generate an output of 4 mA while the max value will generate an output of 20 mA.";
+        public static String HelpPopup_RealTimeData_AnalogMaxValue = "Analog Min and Max Value\n\nThe min and max values are used to specify the range of values covered by the analog signal.\n\nFor 4-20 mA converters, the min value will generate an output of 4 mA while the max value will generate an output of 20 mA.";
+        public static String HelpPopup_RealTimeData_ModbusAddress = "Modbus Address\n\nEach instrument in a Modbus data collection network must have a unique address from 1 to 247.";
+        public static String HelpPopup_RealTimeData_ModbusBaudRate = "Modbus Baud Rate\n\nThis specifies the baud rate for serial communication used when collecting data in a Modbus data collection network.  The default value for Modbus is 19200; values from 300 to 115200 are supported.  For longer cable runs (greater than 15 m / 50 feet), be sure to use a low enough baud rate for reliable communications.";
+        public static String HelpPopup_RealTimeData_ModbusParity = "Modbus Parity\n\nThis specifies the parity for serial communication used when collecting data in a Modbus data collection network.  The default setting is EVEN; settings of EVEN, ODD and NONE are supported.";
+        public static String HelpPopup_RealTimeData_ModbusOutputFormat = "Modbus Output Format\n\nAll Modbus data are output as floating point numbers; this setting determines how the data inside the floating point number are formatted.\n\nIEEE Standard Floating Point uses a format specified by the IEEE standard; this is the default setting for most Modbus data collection platforms.\n\nInverse Floating Point uses an alternative format that is needed for some Modbus system configurations.";
+        public static String HelpPopup_RealTimeData_Sdi12Address = "SDI-12 Address\n\nEach instrument in a SDI-12 data collection network must have a unique address.  Address values from 0 to 9, lower case a to z, and upper case A to Z are allowed.";
+        public static String HelpPopup_RecalculateFlow_UseSiteMemory = "Use Site Memory\n\nIf this box is checked, the site memory stored at the start of each data file will be used for flow calculations.  If not checked, flow calculations will be done without any preliminary knowledge of the flow conditions in the channel.\n\nIf the instrument was moved to this channel immediately prior to this data file, this box should not be checked.\n\nIf the system was collecting data in this channel prior to this data file, and there were no significant changes in flow conditions prior to this data file, the box should remain checked.";
+        public static String HelpPopup_SetSystemClock_SystemDateTime = "System Date and Time\n\nThis is the reading of the system clock at the time this dialog was opened.";
+        public static String HelpPopup_SetSystemClock_ReferenceDateTime = "Reference Date and Time\n\nThis is initially set to the PC clock reading at the time the dialog was opened.  If you un-select Use PC Time, you can manually enter a date and time to be sent to the system clock.";
+        public static String HelpPopup_DataStatistics_MinSampleNumber = "Data Statistics: Min Sample Number\n\nKey statistical values can be calculated for a range of data.  Min sample number represents the first sample number to be used in this range of data.";
+        public static String HelpPopup_DataStatistics_MaxSampleNumber = "Data Statistics: Max Sample Number\n\nKey statistical values can be calculated for a range of  data.  Max sample number represents the last sample number to be used in this range of data.";
+        public static String HelpPopup_DataStatistics_MinDateTime = "Data Statistics: Min Date Time\n\nKey statistical values can be calculated for a range of data.  All samples after the Min Date Time and before the Max Date Time will be used for these calculations.";
+        public static String HelpPopup_DataStatistics_MaxDateTime = "Data Statistics: Max Date Time\n\nKey statistical values can be calculated for a range of data.  All samples after the Min Date Time and before the Max Date Time will be used for these calculations.";
+        public static String HelpPopup_EstimatedBatteryLife_BatteryVoltage = "Battery Voltage\n\nThis is the nominal voltage of the battery that will be used to power the instrument during data collection.  The system operates from a supply voltage between 7-15 VDC.\n\nIf the supply is less the 7 V, the system will not operate reliably.  A supply of greater than 15 V may result in damage to the electronics.";
+        public static String HelpPopup_EstimatedBatteryLife_BatteryCapacity = "Battery capacity\n\nThis is the expected capacity, in amp-hours, of the battery that will be used to power the instrument during data collection.\n\nBattery life calculations assume the battery has a full charge.  If the battery has not been fully charged, the battery life will be reduced.";
+        public static String HelpPopup_EstimatedBatteryLife_EstimatedBatteryLife = "Estimated battery life\n\nBattery life is calculated based on the user supplied battery voltage and capacity, and the conditions at the site.  This value is an estimate only, and actual results may vary.\n\nA number of factors, including the level of charge in the battery and cold weather, may significantly decrease battery life below the expected values shown here. Battery life will also be affected by the presence of a flow display; if a display is currently installed, this is taken into account in the battery life calculations.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_VBpercentGood = "A vertical beam depth measurment is valid if the percentage of good pings exceeds this limit.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_MaximumTiltWarning = "A tilt warning code will be issued when the pitch or roll of the system exceeds this value.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_MaximumTiltChangeWarning = "A tilt change warning code will be issued if the pitch or roll of the system changes by this much at any time during a deployment.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_MaximumTemperatureWarning = "A temperature warning code will be issued if the measured temperature exceeds this value.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_MinimumTemperatureWarning = "A temperature warning code will be issued if the measured temperature is below this value.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_MaximumSnrDifferenceWarning = "A beam burial warning code will be issued if the difference between beam SNRs is more than this value.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_MaxHoursNoPressureAdjust = "After this many hours, a warning code will be issued when using pressure for depth.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_MaxMinutesContinuousVolumeIsValid = "After this many minutes, the continuous volume totals will be reset to zero when starting a new file. If a new file is started within this time frame, the volume totals will carry over from one file to the next including an estimate of volumes computed while the system was off.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_WaterTemperatureMode = "Temperature mode\n\nThe water temperature mode determines if the temperature is measured or if it is set to a constant value.  For most applications, the temperature mode should be MEASURED.  You can use the USER setting if there is a problem with the temperature sensor or if a fixed temperature value is required.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_UserTemperature = "User Temperature\n\nThe User Temperature is applied in place of the real time sound speed computation when the Temperature Mode setting is USER.  This will result in a constant sound speed value based on the this temperature and the salinity setting. This setting should only be used when there is a temperature sensor failure or if a constant temperature and sound speed are required.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_WaterSoundSpeedMode = "Sound speed mode\n\nThe sound speed mode determines if the sound speed is computed in real time using the measured temperature and salinity setting or if a constant sound speed is used.  For most applications, the sound speed mode should be COMPUTED.  You can use the FIXED setting if there is a problem with the temperature sensor or if a fixed sound speed is required.  If the FIXED setting is used, this will override the temperature mode setting.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_UserSoundSpeed = "Fixed Sound Speed\n\nThe Fixed Sound Speed value is applied in place of the real time sound speed computation when the Sound Speed Mode setting is FIXED.  If the Sound Speed Mode is FIXED, this will override the temperature mode, user temperature, and salinity settings.  This will result in a constant sound speed value for all measurments. This setting should only be used when there is a temperature sensor failure or a constant sound speed is required.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_DisableRecorder = "Disable Recorder\n\nThis setting disables the system recorder.  If the recorder is disabled, no data will be recorded during data collection.  Real-time data (Vantrel Binary, ASCII, Analog, SDI-12) will be reported, but none of the data will be recorded.";
+        public static String HelpPopup_ModifySystemConfigurationSettings_PingDelay = "Ping delay settings\n\nThis setting controls the physical distance over which the velocity sampling is active.  This delay is defined as a distance, but it is also related to the amount of time it takes the ping to travel through the water.  Increasing the ping delay distance increases the wait time between pings. Increasing the wait time or ping delay can help to avoid unwanted secondary reflections in the active velocity profiling region.  Increasing the ping delay distance will lower the sample rate (the number of pings per sample).";
+        public static String HelpPopup_ModifySystemConfigurationSettings_SampleRate = "Sample Rate\n\nThis setting controls how many pings are included in each velocity sample. The SL3G is designed to ping as fast as physically possible.  We recommend the Default setting for most locations.  The Default setting is the maximum sample rate.  At some locations where obstructions are nearby, the Default (maximum) sample rate can create folded reflections. Folded reflections can bias the velocity data.  If you suspect this is the case, using the Reduced sample rate can help eliminate folded reflections.  Custom sample rates can also be implemented by changing the ping delay setting.  Please contact Vantrel technical support if you need help with this setting or if you suspect folded reflections in your data.";
+        public static String Common_Ok = "OK";
+        public static String Common_Close = "Close";
+        public static String Common_Cancel = "Cancel";
+        public static String Common_Save = "Save";
+        public static String Common_Start = "Start";
+        public static String Common_Stop = "Stop";
+        public static String Common_Yes = "Yes";
+        public static String Common_No = "No";
+        public static String Common_Default = "Default";
+        public static String Common_Unknown = "Unknown";
+        public static String Common_NotAvailable = "N/a";
+        public static String Common_NoNewData = "no new files";
+        public static String Common_RibbonTab_Home = "Home";
+        public static String Common_File = "new file";
+        public static String Common_Files = "new files";
+        public static String Common_NotSpecified = "(not specified)";
+        public static String Common_Language = "Language";
+        public static String Common_EnterPassword = "Enter password";
+        public static String Common_ContactTechSupport = "Please contact Vantrel Technical Support for further assistance: +1-555-010-0199 or support@vantrel.example";
+        public static String Common_Error = "Error";
+        public static String Common_Warning = "Warning";
+        public static String Common_FixValidationErrors = "Please fix all validation errors first.";
+        public static String Common_NotAValidDate = "Not a valid date.";
+        public static String Common_ErrorReadingFile = "Error reading file";
+        public static String Common_FormatRecorder = "Format Recorder";
+        public static String Common_NoSamples = "No samples";
+        public static String Common_NoDiagnosticSamples = "No diagnostic samples";
+        public static String Common_Help = "Help";
+        public static String Common_Status_FinishedSuccessfully = "Finished successfully";
+        public static String Common_Status_PleaseWait = "Please wait...";
+        public static String Common_Change = "Change";
+        public static String Common_Connect = "Connect";
+        public static String Common_ConnectAutoDetect = "Auto Detect";
+        public static String Common_ConnectManual = "Manual";
+        public static String Common_Disconnect = "Disconnect";
+        public static String Common_BeamCheckFile = "BeamCheck file";
+        public static String Common_SystemConfigurationFile = "System configuration file";
+        public static String Common_GeoFile = "Geo file";
+        public static String Common_CsvFile = "Csv file";
+        public static String Common_IqConfigurationFile = "IQ configuration file";
+        public static String Common_SlConfigurationFile = "SL configuration file";
+        public static String Common_IqFirmwareFile = "IQ firmware file";
+        public static String Common_SlFirmwareFile = "SL firmware file";
+        public static String Common_SlDataFile = "SL data file";
+        public static String Common_FlowDisplayFirmwareFile = "Flow Display firmware file";
+        public static String Common_Units = "Units";
+        public static String Common_CancelMessage = "Are you sure you want to cancel?";
+        public static String Common_Refresh = "Refresh";
+        public static String Common_Name = "Name";
+        public static String Common_IQPlus = "IQ Plus";
+        public static String Common_IQStd = "IQ Std";
+        public static String Common_IQPipe = "IQ Pipe";
+        public static String Common_IQSL3000 = "SL3000";
+        public static String Common_IQSL1500 = "SL1500";
+        public static String Common_Blank = "(blank)";
+        public static String Common_Beam1 = "Beam 1";
+        public static String Common_Beam2 = "Beam 2";
+        public static String Common_Beam3 = "Beam 3";
+        public static String Common_Beam4 = "Beam 4";
+        public static String Common_Beam5 = "Beam 5";
+        public static String Common_AllFiles = "All files";
+        public static String Common_Export = "Export";
+        /// <summary>
+        /// The {0} is a composite-format placeholder. If this text is passed to String.Format, a
+        /// translation that drops it also drops the value, and an unmatched brace makes
+        /// String.Format throw FormatException. The same applies to every text here that contains
+        /// {0} or {1}.
+        /// </summary>
+        public static String Common_Export_Success = "Successfully exported file: {0}";
+        public static String Common_Print = "Print";
+        public static String Common_ShowAboveTheRibbon = "Show Above the Ribbon";
+        public static String Common_ShowBelowTheRibbon = "Show Below the Ribbon";
+        public static String Common_MinimizeTheRibbon = "Minimize the Ribbon";
+        public static String Common_OpenDatabase = "Open database";
+        public static String Common_SelectedFiles = "Selected files";
+        public static String Common_AddFiles = "Add files";
+        public static String Common_ClearFiles = "Clear files";
+        public static String Common_VersionFrom = "from";
+        public static String Common_Day = "day";
+        public static String Common_Days = "days";
+        public static String Common_Hour = "hour";
+        public static String Common_Hours = "hours";
+        public static String Common_Minute = "minute";
+        public static String Common_Minutes = "minutes";
+        public static String Common_Second = "second";
+        public static String Common_Seconds = "seconds";
+        public static String About_Title = "About";
+        public static String Main_Quit = "Quit";
+        public static String Main_Message_TheApplicationWillNowRestart = "The application will now restart to apply your changes.";
+        public static String Main_Status_ServiceModeIsOn = "'Service Mode' is ON";
+        public static String Main_Status_ServiceModeIsOff = "'Service Mode' is now OFF.";
+        public static String Main_Status_NoComPortAvailable = "No COM port available";
+        public static String Main_Status_NoComPortsFound = "No COM ports found, please enter COM port number for connection";
+        public static String Main_Status_NoComPorstFoundReset = "No COM ports found for reset, please enter COM port number";
+        public static String Main_Status_Unableopenport = "Unable to open the port";
+        public static String Main_Status_ResetSystemSuccess = "Reset the system successfully.";
+        public static String Main_LanguageFile = "Language file";
+        public static String Main_ImportLanguageFile = "Import language file";
+        public static String Main_RunTranslator = "Run translator";
+        public static String Main_Language_LanguageFileExists = "A custom language file with this name already exists and will be replaced with the imported file. Continue?";
+        public static String Main_Language_ErrorImportingLanguageFile = "Error importing language file.";
+        public static String Main_Maintenance = "Maintenance";
+        public static String Main_IQUserManual = "SL User's Manual";
+        public static String Main_IQTechnicalManual = "SL Technical Manual";
+        public static String Main_IQSoftwareReleaseNotes = "SL Software Release Notes";
+        public static String Main_IQFirmwareReleaseNotes = "SL Firmware Release Notes";
+        public static String Main_OpenBeamCheckFile = "Open Beam Check File";
+        public static String Main_OpenChannelCheckFile = "Open Channel Check File";
+        public static String Main_DiagnosticBeamCheckData = "View Diagnostic Data";
+        public static String Connect_Searching = "Searching for connected devices...";
+        public static String Connect_SearchingOnPort = "Searching for connected devices on COM";
+        public static String Connect_QuickScanDidNotFindAnyDevicesRunFullScan = "Quick scan did not find any devices. Do you want to run the full scan?";
+        public static String SystemConfiguration_Title = "System configuration";
+        public static String SystemConfiguration_DataCollectionNeedsToBeStoppedBeforeContinuing = "Data collection needs to be stopped for this operation to proceed. Do you want to stop data collection now?";
+        public static String SystemConfiguration_StartDataCollectionMessage = "You have specified the Real Time Data Output Type as SDI-12. With SDI-12 data collection, all data collection is controlled by an external data logger. You do not need to send the Start command; the instrument will start collecting data when it receives a valid measurement command from the data logger.\n\nFor an SDI-12 deployment, after you have specified and checked all operating parameters you should Disconnect from the system and exit the software. Data collection will start when the instrument receives a valid measurement command over its SDI-12  communication line.";
+        public static String SystemConfiguration_DeployMessageSummaryDispalyFailed = "Cannot display deployment summary...Failed to read device time.";
+        public static String SystemConfiguration_DeployMessageStartTimeHasPassed = "The Deployment Start Time has already passed, data collection will begin immediately.";
+        public static String SystemConfiguration_DeployMessageFreeMegabytes = "free Mbytes left on recorder";
+        public static String SystemConfiguration_DeployMessageFreeSpaceSufficient = "Free space is sufficient for";
+        public static String SystemConfiguration_DeployMessageDaysOfOperation = "days of operation";
+        public static String SystemConfiguration_DeployMessageDataCollectionStartsAt = "Data collection will start at";
+        public static String SystemConfiguration_DeployMessageSamplingBeginsAfter = "Sampling will begin after";
+        public static String SystemConfiguration_DeployMessageDays = "days";
+        public static String SystemConfiguration_DeployMessageHours = "hours";
+        public static String SystemConfiguration_DeployMessageMinutes = "minutes";
+        public static String SystemConfiguration_DeployMessageSeconds = "seconds";
+        public static String SystemConfiguration_DeployMessageDataWillBeRecordedToFile = "Data will be recorded to file";
+        public static String SystemConfiguration_DeployMessageReconnectToCheck = "We recommend disconnecting and reconnecting to check the deployment status.";
+        public static String DataDownload_Title = "Download data";
+        public static String DataDownload_NewFiles = "new files";
+        public static String DataDownload_Downloadselected = "Download selected";
+        public static String DataDownload_Downloadall = "Download all";
+        public static String DataDownload_Format = "Format";
+        public static String DataDownload_File = "File";
+        public static String DataDownload_Creationtime = "Creation time";
+        public static String DataDownload_Size = "Size";
+        public static String DataDownload_Notes = "Notes";
+        public static String DataDownload_Downloading = "Downloading";
+        public static String DataDownload_Canceling = "Canceling";
+        public static String DataDownload_Error = "Error:";
+        public static String DataDownload_Errorsoccured = "Errors occured.";
+        public static String DataDownload_Success = "All files downloaded successfully.";
+        public static String DataDownload_partiallydownloaded = "(partially downloaded)";
+        public static String BeamCheck_Title = "Beam Check";
+        public static String BeamCheck_Beams = "Beams";
+        public static String BeamCheck_Functions = "Functions";
+        public static String BeamCheck_XAxis = "X-Axis";
+        public static String BeamCheck_Start = "Start";
+        public static String BeamCheck_Pause = "Pause";
+        public static String BeamCheck_Stop = "Stop";
+        public static String BeamCheck_Resume = "Resume";
+        public static String BeamCheck_Failedstartfile = "Failed to start file:";
+        public static String BeamCheck_FailedstartfileBadName = "File name invalid, file extension must be '.bng'";
+        public static String BeamCheck_Averaging = "Averaging";
+        public static String BeamCheck_RecordFile = "Record File";
+        public static String BeamCheck_RecordingCount = "Recording ({0})";
+        public static String BeamCheck_AveragingCount = "Averaging ({0})";
+        public static String BeamCheck_SelectRange = "Select Range";
+        public static String BeamCheck_PingNumber = "Ping # = {0}";
+        public static String BeamCheckInputEditor_Title = "Data Range for Averaging";
+        public static String BeamCheckInputEditor_SelectSampleRange = "Select Sample Range";
+        public static String BeamCheckInputEditor_FirstSample = "First Sample";
+        public static String BeamCheckInputEditor_LastSample = "Last Sample";
+        public static String ChannelCheck_Title = "Channel Check";
+        public static String DataManagement_Title = "View data";
+        public static String DataManagement_LoadingDataFile = "Loading data file";
+        public static String DataManagement_FitToView = "Fit to view";
+        public static String DataManagement_CopyScreenShot = "Copy screenshot";
+        public static String DataManagement_SaveScreenShot = "Save screenshot";
+        public static String DataManagement_ConfigureYScales = "Configure chart axes and color scales";
+        public static String DataManagement_Chart = "Chart";
+        public static String DataManagement_SelectFields = "Select Fields";
+        public static String DataManagement_SelectAll = "Select All";
+        public static String DataManagement_DeselectAll = "Deselect All";
+        public static String DataManagement_ResetSorting = "Reset Sorting";
+        public static String DataManagement_DataExport = "Data Export";
+        public static String DataManagement_MultiCellDataExport = "Multi Cell Data Export";
+        public static String DataManagement_MatlabExport = "MATLAB Export";
+        public static String DataManagement_TabularData = "Tabular Data";
+        public static String DataManagement_Processing = "Processing";
+        public static String DataManagement_DataStatistics = "Data Statistics";
+        public static String DataManagement_RecalculateFlow = "Recalculate Flow";
+        public static String DataManagement_Charts = "Charts";
+        public static String DataManagement_TimeSeries = "Time Series";
+        public static String DataManagement_Leftverticalaxis = "Left vertical axis";
+        public static String DataManagement_Rightverticalaxis = "Right vertical axis";
+        public static String DataManagement_Horizontalaxis = "Horizontal axis";
+        public static String DataManagement_Profile = "Profile";
+        public static String DataManagement_Subsamplefield = "Subsample field";
+        public static String DataManagement_BeamDataDisplay = "Beam Data Display";
+        public static String DataManagement_SL_BeamDataDisplay = "SL Beam Data Display";
+        public static String DataManagement_VelocityDisplay = "Velocity Display";
+        public static String DataManagement_SL_VelocityDisplay = "SL Velocity Display";
+        public static String DataManagement_VerticalZ = "Vertical (Z)";
+        public static String DataManagement_LeftSideX = "Left Side (X)";
+        public static String DataManagement_CenterX = "Center (X)";
+        public static String DataManagement_RightSideX = "Right Side (X)";
+        public static String DataManagement_SL_IntegratedCellX = "Velocity (XY).X-IVC";
+        public static String DataManagement_SL_IntegratedCellY = "Velocity (XY).Y-IVC";
+        public static String DataManagement_SL_MultiCellX = "Velocity (XY).X-MC";
+        public static String DataManagement_SL_MultiCellY = "Velocity (XY).Y-MC";
+        public static String DataManagement_SL_IntegratedCellBeam1 = "Velocity (beam).1-IVC";
+        public static String DataManagement_SL_IntegratedCellBeam2 = "Velocity (beam).2-IVC";
+        public static String DataManagement_SL_MultiCellBeam1 = "Velocity (beam).1-MC";
+        public static String DataManagement_SL_MultiCellBeam2 = "Velocity (beam).2-MC";
+        public static String DataManagement_SL_VerticalBeam = "Vertical beam";
+        public static String DataManagement_Sortfilesby = "Sort files by";
+        public static String DataManagement_Files = "files";
+        public static String DataManagement_Showsystemconfiguration = "Show system configuration";
+        public static String DataManagement_Samples = "Samples";
+        public static String DataManagement_OperatorsAll = "Operators: all";
+        public static String DataManagement_Operator = "Operator:";
+        public static String DataManagement_OperatorsSelected = "Operators: {0} selected";
+        public static String DataManagement_ClearSelectedFilesFromView = "Would you like to clear the selected files?";
+        public static String DataManagement_RemoveFile = "Remove file";
+        public static String DataStatistics_FullFile = "Statistics are for full data file.";
+        public static String DataStatistics_SubsetFile = "Statistics are from a subset of the data file.";
+        public static String DataStatistics_FirstSample = "First sample used for statistics:";
+        public static String DataStatistics_LastSample = "Last sample used for statistics:";
+        public static String DataStatistics_UserInput = "Data Range for Statistical Analysis";
+        public static String DataStatistics_AllSamples = "All Samples";
+        public static String DataStatistics_SelectSampleNumberRange = "Select Sample Number Range";
+        public static String DataStatistics_MinSampleNumber = "Min Sample Number";
+        public static String DataStatistics_MaxSampleNumber = "Max Sample Number";
+        public static String DataStatistics_SelectDateTimeRange = "Select Date Time Range";
+        public static String DataStatistics_MinDateTime = "Min Date Time";
+        public static String DataStatistics_MaxDateTime = "Max Date Time";
+        public static String StatisticsView_Title = "Statistics View";
+        public static String StatisticsView_FieldName = "Field Name";
+        public static String StatisticsView_Mean = "Mean";
+        public static String StatisticsView_StandardDeviation = "Standard Deviation";
+        public static String StatisticsView_Minimum = "Minimum";
+        public static String StatisticsView_Maximum = "Maximum";
+        public static String StatisticsView_VolumeatStart = "Volume at Start";
+        public static String StatisticsView_VolumeatEnd = "Volume at End";
+        public static String StatisticsView_VolumeDelivered = "Volume Delivered";
+        public static String StatisticsView_StatisticalanalysisGenerated = "Statistical analysis, Generated";
+        public static String StatisticsView_TaltevanSl = "Vantrel SL (Intelligent Flow)";
+        public static String StatisticsView_IqDataFile = "Data file";
+        public static String PlanDeployment_Title = "Plan a deployment";
+        public static String PlanDeployment_NewStandardPlan = "New 'Standard' deployment";
+        public static String PlanDeployment_NewPlusPlan = "New 'Plus' deployment";
+        public static String PlanDeployment_NewPipePlan = "New 'Pipe' deployment";
+        public static String PlanDeployment_NewSL3000Plan = "New 'SL3000' deployment";
+        public static String PlanDeployment_NewSL1500Plan = "New 'SL1500' deployment";
+        public static String PlanDeployment_OpenExisting = "Open existing";
+        public static String Dialogs_ErrorReport_SendErrorReportEmail = "Send error report by email";
+        public static String Dialogs_ErrorReport_CopyErrorReportToClipboard = "Copy error report to clipboard";
+        public static String Dialogs_ErrorReport_EmailError = "Error opening the default email client. The error report has been copied to the clipboard - please paste it in a new email and send it to: ";
+        public static String WarningMessage_NotASettingsFile = "The selected file is not an SL3G settings file.";
+        public static String WarningMessage_ExistingConfiguration = "The existing configuration will be replaced with the configuration in the specified file. Continue?";
+        public static String WarningMessage_ConfigurationLoadFailed = "The configuration from the selected file did not load properly, please try again.";
+        public static String WarningMessage_ConfigurationLoadSuccess = "The configuration file was loaded successfully.";
+        public static String WarningMessage_ConfigurationFrequencyNotCompatible = "The selected configuration settings file is from an instrument with a different operating frequency.  Some of the settings in this file may not be compatible with the instrument you are currently connected to. If you choose to continue you should carefully check all instrument settings for errors or necessary changes. Continue?";
+        public static String WarningMessage_CellSizeError = "The cell size settings are not compatible with this instrument.  Please check the cell settings in the Velocity configuration or Flow configuration sections.";
+        public static String WarningMessage_ErrorRecalculatingFile = "Error Recalculating file.";
+        public static String WarningMessage_DataCollectionDidNotStart = "Data collection did not start, please try again.  If this problem continues to occur, please download all of your data files, and format the recorder before continuing.";
+        public static String WarningMessage_PingDelaySettingsHaveChanged = "The ping delay settings on this instrument have changed.\n\nIf you have recently loaded a settings file or upgraded the firmware, we recommend you confirm the ping delay settings in the Velocity Configuration dialog.\n\nTo reset the ping delay to the default setting, please click the Advanced Utilities>Factory Defaults button.";
+        public static String WarningMessage_TooManyCells = "The number of cells must be equal to or less than the original number of cells recorded in the data file.  Please lower the number of velocity cells.";
+        public static String WarningMessage_RangeError = "The velocity cell settings extend beyond the range of the instrument.  Please adjust the velocity cell settings.";
+        public static String WarningMessage_IvcBeginFartherThanIvcEnd = "The Integrated velocity cell begin must be less than the IVC end location. Please adjust the IVC settings.";
+        public static String WarningMessage_IvcBeginError = "The Integrated velocity cell begin is less than the Multi-cell begin distance.  Please adjust the IVC or Multi-cell settings so that the IVC begin is equal to or greater than Multi-cell begin distance.";
+        public static String WarningMessage_IvcEndError = "The Integrated velocity cell end is beyond the range of the Multi-cells.  Please adjust the IVC or Multi-cell settings so that the IVC end is equal to or less than the end of the Multi-cells.";
+        public static String WarningMessage_FirmwareUpgrade = "The firmware will be upgraded to the selected firmware file. Continue?";
+        public static String WarningMessage_FirmwareUpgrade_LongFormat_Warning1 = "  ====== WARNING ======\n\nA COMPLETE FACTORY FORMAT WILL OCCUR.\nALL RECORDER DATA WILL BE ERASED.\n\n  ====== WARNING ======\n\nClick OK to proceed.\nClick Cancel to abort.";
+        public static String WarningMessage_FirmwareUpgrade_LongFormat_Warning2 = "  ====== WARNING ======\n\nFULL FACTORY FORMAT WILL OCCUR.\nTHIS PROCESS MAY TAKE SIGNIFICANT TIME.\n\nDO NOT DISCONNECT THE SL SYSTEM DURING THIS PROCESS. CONFIRM YOU HAVE SUFFICIENT POWER BEFORE PROCEEDING.\n\n  ====== WARNING ======\n\nClick OK to proceed.\nClick Cancel to abort.";
+        public static String WarningMessage_FirmwareUpgradeReleaseNotes = "Would you like to review the release notes before upgrading the system firmware?\n\nIf you choose not to view the release notes now, they can be accessed through the Help menu or the toolbar in the upper left corner of the software window.";
+        public static String WarningMessage_FirmwareUpgradeWrongFile = "The selected file is not firmware for this instrument.";
+        public static String WarningMessage_SelectedFileIsNotAnSlFile = "The selected file is not an SL data file";
+        public static String WarningMessage_OverwriteConfiguration = "The current system configuration will be overwritten. Continue?";
+        public static String WarningMessage_BackupConfigurationFileExits = "A backup version of the configuration for this instrument is available, would you like to load this configuration?";
+        public static String WarningMessage_SystemReset = "This will perform a reset of the system connected to your PC.  Do you wish to continue?";
+        public static String WarningMessage_SystemResetFailed = "Failed to reset the system. Try again.";
+        public static String WarningMessage_FactoryDefaults = "This will reset all system configuration parameters to the factory default settings. Continue?";
+        public static String WarningMessage_SendCommandFailed = "Failed to send the command. Try again.";
+        public static String WarningMessage_FormatRecorder = "All data on the recorder will be erased. Continue?";
+        public static String WarningMessage_SelectExportFiles = "Nothing to export - select some files and try again.";
+        public static String WarningMessage_SelectExportFields = "Nothing to export - select the table fields you would like to export and try again.";
+        public static String WarningMessage_SelectStatisticsFiles = "Select some file to do statistics and try again.";
+        public static String WarningMessage_SelectSingleStatisticsFile = "Data statistics can only be calculated for a single data file.  Please select a single file for viewing and try again.";
+        public static String WarningMessage_SelectStatisticsRange = "Select the range correctly and try again.";
+        public static String WarningMessage_ErrorDisplayingHelpFile = "There was an error displaying the help file. Please make sure that a PDF viewer is installed and correctly configured and try again?";
+        public static String WarningMessage_SpecifyDestinationFolder = "You need to specify the destination folder for the downloaded files first.";
+        public static String WarningMessage_NoFilesSelected = "There are currently no files selected for viewing, please select a file to open.";
+        public static String WarningMessage_Unabledetectinstrument = "Unable to detect any instrument connected to your PC. Do you wish to reset a system?";
+        public static String WarningMessage_UnableDetectInstrumentManualComPort = "Unable to detect any instrument connected to your PC. Would you like to try manually connecting to a COM port?";
+        public static String WarningMessage_FirmwareUpgradefinishedsuccessfully = "Firmware Upgrade finished successfully. Resetting to factory defaults.";
+        public static String WarningMessage_FirmwareFactoryDefaultsSuccessful = "Factory defaults successful.  Please reconnect to restart firmware.";
+        public static String WarningMessage_FirmwareIsOld = "Your SL3G firmware is outdated. Please upgrade your system to the latest firmware.";
+        public static String WarningMessage_FirmwareVersionNotDetected = "The firmware version of the instrument was not detected. Please reconnect to restart firmware.";
+        public static String WarningMessage_RealTimeDataView = "The real time data view is only available when the Real Time Data – Output Type is set to Vantrel Binary.";
+        public static String WarningMessage_VelocityIndexingCannotStart = "Velocity Index can not start while the instrument is collecting data.  Please stop data collection before starting Velocity Indexing.";
+        public static String WarningMessage_ChannelCheckCannotStart = "Channel Check can not start while the instrument is collecting data.  Please stop data collection before starting Channel Check.";
+        public static String WarningMessage_VelocityIndexingSdi12WillChange = "The current Real Time Data Output type is SDI-12. Velocity Indexing is not possible over SDI-12 mode. When Velocity Indexing is active, the output type will temporarily change to ASCII. After Velocity Indexing is over, the instrument will revert to SDI-12 mode.";
+        public static String WarningMessage_ChannelCheckSdi12WillChange = "The current real-time output type is SDI-12.  Because the system is controlled externally when operating in SDI-12 mode, Channel Check over SDI-12 is not possible.  While Channel Check is active the output type will change to ASCII output.  After Channel Check is finished the instrument will return to SDI-12 mode and will be ready to receive SDI-12 commands.";
+        public static String WarningMessage_ResetSystemFailed = "System reset failed. Check all cables and power supplies.\n\nIf you are unable to connect, use Recover Instrument function under the main water drop icon.";
+        public static String WarningMessage_ConnecionLost = "Connection to the instrument has been lost. Please check all cables and reconnect.";
+        public static String WarningMessage_DataCollectionFailedToStart = "The scheduled data collection failed to start. Please reconfigure the deployment settings and restart the system.";
+        public static String WarningMessage_ScheduledDataCollectionIsNotRunning = "The scheduled data collection start time has passed and the system is not currently collecting data.  Please check the data collection schedule settings and restart the system.";
+        public static String WarningMessage_DataCollectionWasScheduledToStart = "The current deployment was scheduled to start at";
+        public static String WarningMessage_InstrumentIsIndexingOnStartUp = "Velocity Indexing is currently active. If you would like to continue Velocity Indexing, select OK. If you would like to stop and return to your original configuration settings, select CANCEL.";
+        public static String WarningMessage_InsturmentIsChannelCheckingOnStartUp = "The instrument is currently in Channel Check Mode. If you would like to continue the current Channel Check session select OK.  If you would like to Stop Indexing and return the instrument to your original configuration settings, select CANCEL.";
+        public static String WarningMessage_InstrumentIsIndexingButNotSampling = "The instrument is currently in Velocity Indexing Mode, but is not collecting data. This can be caused by a problem reloading the original configuration or power loss. You will need to start data collection manually. Click OK to restore the original configuration.";
+        public static String WarningMessage_InstrumentIsChannelCheckingButNotSampling = "The instrument is currently in Channel Check Mode but it is not collecting data.  This can occur if there was a problem reloading the original configuration or if power was lost momentarily. Data collection will need to be restarted manually.  Click OK if you would like to restore the original configuration.";
+        public static String WarningMessage_SelectSingleIQPlusFile = "Please select a single file and try again.";
+        public static String WarningMessage_RecordOneProfileData = "The Recalculate Flow function requires profile data to be recorded for every sample (meaning Record Profile Data is set to 1). This data file has Record Profile Data set to {0}, so it is not possible to recalculate flow from the recorded data.";
+        public static String WarningMessage_NoHeaderStructure = "Please delete the existing SL data file from your PC and redownload the file.";
+        public static String WarningMessage_RecalculateFlowIqStandard = "The selected data file is from an IQ Standard system. The Recalculate Flow function is only available for data files from IQ Plus, IQ Pipe, and SL3G systems.";
+        public static String WarningMessage_RecalculateFlowSingleIqFile = "The Recalculate Flow function can only be applied to a single file at a time; you currently have multiple files selected. Please select a single data file and try again.";
+        public static String WarningMessage_MatlabExportIqStandard = "The selected data file is from an IQ Standard system. The MATLAB Export function is only available for data files from IQ Plus, IQ Pipe, and SL3G systems.";
+        public static String WarningMessage_MatlabExportSingleIqFile = "The MATLAB Export function can only be applied to a single file at a time; you currently have multiple files selected. Please select a single data file and try again.";
+        public static String WarningMessage_ProfileExportIqStandard = "The selected data file is from an IQ Standard system. The Profile Export function is only available for data files from IQ Plus, IQ Pipe, and SL3G systems.";
+        public static String WarningMessage_MultiCellDataExportSingleFileWarning = "The Multi Cell Data Export function can only be applied to a single file at a time; you currently have multiple files selected or no files selected. Please select a single data file and try again.";
+        public static String WarningMessage_NoMultiCellDataRecorded = "Multi Cell Data was not recorded in this file, no data will be exported.";
+        public static String WarningMessage_RecorderSpaceUnder5Percent = "Free space on the recorder is less than 5%. We strongly recommend that you first download all data and format the recorder before starting data collection. With current settings, this recorder space will last for about {0} days. ";
+        public static String WarningMessage_RecorderSpaceFull = "The recorder is full. We strongly recommend that you first download all data and format the recorder before starting data collection. If you continue with data collection, no data will be stored to the internal recorder.";
+        public static String WarningMessage_RecorderErrorPresent = "The recorder is currently reporting an error.  We strongly recommend that you clear the recorder error before continuing any important data collection.\n\nUpgrading the firmware to the latest version will sometimes clear this error.\n\nIf upgrading the firmware does not clear the error, formatting the recorder will usually fix this problem.\n\nIf you have already upgraded the firmware and formatted the recorder and the error is still showing, you may be able to disable the recorder (click Advanced Utilities:Modify Configuration).\n\nPlease contact Vantrel customer support if you need further assistance.";
+        public static String WarningMessage_RecorderIsDisabled = "The recorder is currently disabled. Velocity and flow will be reported in real-time but will NOT be recorded or be available for download.";
+        public static String WarningMessage_FastSamplingEnabled = "The sample duration and/or sample interval are less than 10 seconds. This activates a fast-sampling test mode, which may produce noisy velocity data. No flow data will be computed during this setting; only velocity will be recorded. The minimum recommended sample interval and duration is 10 seconds";
+        public static String WarningMessage_InvalidChannelShape = "The SL does not have a valid channel shape. If you start data collection, the SL will not report flow or total volume. The SL will still accurately report depth and velocity. Do you want to continue?";
+        public static String WarningMessage_ChangeMaximumBaudRate = "Please disconnect and reconnect for change in maximum baud rate to take into effect.";
+        public static String WarningMessage_ViewDiagnosticDataSingleFile = "The diagnostic data can only be displayed for a single file; you currently have multiple files selected. Please select a single data file and try again.";
+        public static String WarningMessage_ViewDiagnosticDataNotSl = "The selected data file is not from a side-looking instrument. The View Diagnostic Data function is only available for data files from side-looking instruments.";
+        public static String WarningMessage_ViewDiagnosticDataNoData = "The selected data file does not have any diagnostic data.  To enable this feature 'Record Diagnostic Data Profiles' must be greater than 0.";
+        public static String WarningMessage_ViewDiagnosticDataNoFileSelected = "In order to view diagnostic data, please select a single side-looking data file.  You currently have no files selected.";
+        public static String WarningMessage_LowMaximumBaudRateWarning = "The Maximum Baud Rate setting is currently 9600.  This baud rate setting is very slow and is not recommended. Please click on the settings icon and increase the maximum baud rate setting. For most cases it is best to use the default maximum baud rate of 460800.";
+        public static String BusyMessage_LoadConfiguration = "Loading configuration file";
+        public static String BusyMessage_Formatting = "Formatting";
+        public static String BusyMessage_Communicating = "Communicating with the device";
+        public static String BusyMessage_IntializingViMode = "Initializing Velocity Indexing Mode...";
+        public static String BusyMessage_IntializingChannelCheckMode = "Initializing Channel Check Mode...";
+        public static String BusyMessage_Exportingprofiledata = "Exporting {0} profile data";
+        public static String BusyMessage_Scanningfoldersandfiles = "Scanning folders and files.";
+        public static String BusyMessage_Startingfirmware = "Starting firmware";
+        public static String BusyMessage_Resettingdevice = "Resetting the device";
+        public static String BusyMessage_Resettingfactorydefaults = "Resetting to factory defaults";
+        public static String BusyMessage_Upgradingfirmware = "Upgrading firmware";
+        public static String BusyMessage_Resettingsystem9600 = "Resetting system @ 9600...";
+        public static String BusyMessage_Checkingcommunicationwithdevice = "Checking the communication with the device";
+        public static String BusyMessage_Calibratingpressuresensor = "Calibrating pressure sensor";
+        public static String BusyMessage_Startingthesystem = "Starting the system";
+        public static String BusyMessage_Stoppingthesystem = "Stopping the system";
+        public static String StatusMessage_Done = "Done: success = {0}";
+        public static String StatusMessage_Startoperation = "Start operation:";
+        public static String ValidationError_MinMaxStage = "MinStage must be less than MaxStage.";
+        public static String ValidationError_Constant = "At least one of the constants needs to be non zero.";
+        public static String ValidationError_Instrumentnotinsidechannel = "Instrument not inside channel.";
+        public static String ValidationError_VelocityCellOutsideChannel = "Integrated velocity cell boundary is outside of channel.";
+        public static String ValidationError_Pointcoordinatesnotvalid = "Point coordinates not valid.";
+        public static String ValidationError_MultiCellBeginLocationGreaterThan = "Multi-cell begin location must be >=";
+        public static String ValidationError_MultiCellBeginLocationLessThan = "Multi-cell begin location must be <=";
+        public static String ValidationError_NumberOfCellsExceedsMaximumRange = "The number of cells exceeds the maximum instrument range.";
+        public static String ValidationError_IntegratedVelocityCellBeginIsLessThanMultiCellBegin = "The Integrated velocity cell begin location must be greater than or equal to the Multi-cell begin location.";
+        public static String ValidationError_IntegratedVelocityCellEndIsGreaterThanMultiCellEnd = "The Integrated velocity cell end location must be less than or equal to the Multi-cell end location.";
+        public static String ValidationError_nonzeroequationparametersrequired = "At least one non-zero equation parameter is required.";
+        public static String ValidationError_IncorrectMeanVelocityEquationTypeForChannelType = "The selected Mean Velocity Equation Type is not supported by your instrument for the currently specified Channel Type.";
+        public static String ValidationError_IncorrectIntervalDurationSettings = "The flow sample interval must be equal to or greater than the flow sample duration.";
+        public static String ValidationError_MinMaxValue = "MinValue should be less than MaxValue";
+        public static String ValidationError_SampleDurationSampleInterval = "'Sample duration' should not be larger than 'sample interval'.";
+        public static String ValidationError_ValueRequired = "A value is required.";
+        public static String ValidationError_NotValidDateTime = "Not valid date/time.";
+        public static String ValidationError_NotValidNumber = "Not a valid number.";
+        public static String ValidationError_GreaterThan = "Must be >= {0}";
+        public static String ValidationError_LesserThan = "Must be <= {0}";
+        public static String ValidationError_MinLength = "Minimum allowed length is {0}.";
+        public static String ValidationError_MaxLength = "Maximum allowed length is {0}.";
+        public static String ValidationError_NotValidString = "String contains invalid characters.";
+        public static String ValidationError_FileNameCannotBeAReservedWord = "File name cannot be a reserved word (COM1-COM9, LPT1-LPT9, CON, PRN, AUX, NUL)";
+        public static String ValidationError_MinMaxSampleNumber = "Minimum SampleNumber must be less than Maximum SampleNumber.";
+        public static String ValidationError_MinMaxDateTime = "Minimum DateTime must be less than Maximum DateTime.";
+        public static String ValidationError_FirstLastSample = "First Sample must be less than Last Sample.";
+        public static String Exceptions_Invalidfile = "Invalid file.";
+        public static String Exceptions_Version5geofileformatsupported = "Version 5 geo file format is only supported.";
+        public static String Exceptions_Unsupportedchanneltype = "Unsupported channel type.";
+        public static String Exceptions_Invalidfiletype = "Invalid file type.";
+        public static String Exceptions_DifferentConfigurationFile = "Specified configuration file is not for an instrument with the same options (Plus).";
+        public static String Exceptions_TargetVisibility = "The target must be a Visibility";
+        public static String Exceptions_TargetBoolean = "The target must be a boolean";
+        public static String Exceptions_ConvertBackNotImplemented = "ConvertBack not implemented.";
+        public static String Exceptions_Elementdisplaynamesproblem = "Element display names problem";
+        public static String Exceptions_Erroropeningfile = "Error opening file.";
+        public static String Exceptions_IrregularPoints = "Too many irregular points.";
+        public static String Exceptions_IrregularPipePoints = "Too many irregular pipe points.";
+        public static String Exceptions_Cannotconnect = "Cannot connect";
+        public static String Exceptions_RecorderErrorAskToFormatRecorder = "There was problem accessing the system recorder. Do you want to format the recorder now?";
+        public static String Exceptions_StartupMessageFullRecorder = "It appears that the system recorder may be full or that there was a problem accessing the recorder files.  This may significantly reduce the speed at which the software responds to commands.  Please allow extra time for connecting to the system and reading the system information.  After connecting, please check the recorder status and pay attention to any warning messages that may appear.  Thank you for your patience.";
+        public static String Exceptions_StartupMessageLargeNumberOfFiles = "There are numerous files on the recorder, which may increase the time required to connect to the instrument.";
+        public static String Exceptions_ErrorReadingDeviceConfiguration = "Error reading device configuration.";
+        public static String Exceptions_ErrorReadingFileInformation = "Error reading file information from system recorder.";
+        public static String Exceptions_ErrorResettingFirmware = "A firmware reset was unsuccessful.  If the system fails to connect, please disconnect and try a system reset.";
+        public static String Exceptions_ErrorReadingFileNameFromRecorder = "Error reading file name from recorder.  Please download all data and format recorder.";
+        public static String Exceptions_ErrorReadingInstrumentType = "Error detecting instrument type.  Try reducing the maximum baud rate setting and reconnecting.";
+        public static String Exceptions_ErrorSystemNotResponding = "Time out error, system not responding. The software is connected to the instrument, but it is not responding. This may be caused by a corrupted file or a system level error. Please download all necessary data files and format the recorder.\n\nIf a recorder format does not fix this issue, use Recover Instrument under the main water drop icon.";
+        public static String Exceptions_RecorderError = "There is a problem accessing the recorder.\n\nTo clear the error, please try:\n\t(1) Change data output type to Vantrel Binary\n\t(2) Start data collection\n\t(3) Let data collection record a few samples\n\t(4) Stop data collection\n\t(5) Change data output type back to original setting\n\n +If you still see a recorder error or were unable to start the system, try formatting the recorder. Download any necessary files before formatting the recorder.";
+        public static String Exceptions_ErrorUpdatingSetup = "Error updating Setup Configuration.";
+        public static String Exceptions_Devicechanged = "Device changed.";
+        public static String Exceptions_Wronginstrumenttype = "Wrong instrument type.";
+        public static String Exceptions_WrongInstrumentIq = "IQ instruments will not work with SL software.";
+        public static String Exceptions_Errorupdatingdevice = "Error updating device configuration.";
+        public static String Exceptions_Invalidsamplenumbers = "Invalid sample numbers";
+        public static String Exceptions_Duplicatefieldindex = "Duplicate field index.";
+        public static String Exceptions_Fieldnotfound = "Field not found:";
+        public static String Exceptions_Noprofiles = "No profiles";
+        public static String Exceptions_Invalidmeasurementtype = "Invalid measurement type(s).";
+        public static String Exceptions_Invalidunits = "Invalid units (no corresponding standard unit.)";
+        public static String Enum_Averaging_Enabled = "Enabled";
+        public static String Enum_Averaging_Disabled = "Disabled";
+        public static String Enum_AlignSampleToHour_Donotalign = "Do not align";
+        public static String Enum_AlignSampleToHour_Samplestartsatthetopofanhour = "Sample starts at the top of an hour";
+        public static String Enum_AlignSampleToHour_Sampleendsatthetopofanhour = "Sample ends at the top of an hour";
+        public static String Enum_IqCoordinateSystem_Xyz = "XYZ";
+        public static String Enum_IqCoordinateSystem_Beam = "Beam";
+        public static String Enum_IqTemperatureMode_Measured = "Measured";
+        public static String Enum_IqTemperatureMode_User = "User";
+        public static String Enum_IqSampleRateMode_Default = "Default (Max)";
+        public static String Enum_IqSampleRateMode_Reduced = "Reduced";
+        public static String Enum_IqSampleRateMode_Custom = "Custom";
+        public static String Enum_IqSoundSpeedMode_Computed = "Computed";
+        public static String Enum_IqSoundSpeedMode_Fixed = "Fixed";
+        public static String Enum_AlignSampleToHour_DeployStartDateTime = "Deployment starts at specific date/time";
+        public static String Enum_AnalogOutputVariable_NoData = "No output";
+        public static String Enum_AnalogOutputType_Current = "Current";
+        public static String Enum_AnalogOutputType_Voltage = "Voltage";
+        public static String Enum_AreaEquationType_Quadratic = "Quadratic";
+        public static String Enum_AreaEquationType_Power = "Power";
+        public static String Enum_ChannelType_Irregularopenchannel = "Irregular open channel";
+        public static String Enum_ChannelType_Trapezoidalopenchannel = "Trapezoidal open channel";
+        public static String Enum_ChannelType_Trapezoidalculvert = "Trapezoidal culvert";
+        public static String Enum_ChannelType_Roundpipe = "Round pipe";
+        public static String Enum_ChannelType_Ellipticalpipe = "Elliptical pipe";
+        public static String Enum_ChannelType_Irregularpipe = "Irregular pipe";
+        public static String Enum_ChannelType_Stageareaequation = "Stage/area equation";
+        public static String Enum_ChannelType_None = "None";
+        public static String Enum_IqOrientation_UpLooking = "Bottom mounted, looking up";
+        public static String Enum_IqOrientation_DownLooking = "Top mounted, looking down";
+        public static String Enum_IqOrientation_SideLookingRight = "Left Bank";
+        public static String Enum_IqOrientation_SideLookingLeft = "Right Bank";
+        public static String Enum_RealTimeOutputType_SonTekbinary = "Vantrel binary";
+        public static String Enum_RealTimeOutputType_ASCIIoutputRS232 = "ASCII output (RS232)";
+        public static String Enum_RealTimeOutputType_Analogoutput420mA = "Analog output (4-20 mA)";
+        public static String Enum_RealTimeOutputType_SDI12output = "SDI-12 output";
+        public static String Enum_RealTimeOutputType_Modbusoutput = "Modbus output";
+        public static String Enum_IndexVelocityType_MainVx = "Main Vx";
+        public static String Enum_IndexVelocityType_MainVz = "Main Vz";
+        public static String Enum_IndexVelocityType_Vxbeam3 = "Vx beam 3";
+        public static String Enum_IndexVelocityType_Vxbeam4 = "Vx beam 4";
+        public static String Enum_IndexVelocityType_AverageofallVx = "Average of all Vx";
+        public static String Enum_IndexVelocityType_Beam1velocity = "Beam 1 velocity";
+        public static String Enum_IndexVelocityType_Beam2velocity = "Beam 2 velocity";
+        public static String Enum_IndexVelocityType_Beam3velocity = "Beam 3 velocity";
+        public static String Enum_IndexVelocityType_Beam4velocity = "Beam 4 velocity";
+        public static String Enum_IndexVelocityTypeSl_MainVx = "Velocity(XY).X-MC";
+        public static String Enum_IndexVelocityTypeSl_MainVy = "Velocity(XY).Y-MC";
+        public static String Enum_IndexVelocityTypeSl_TotalV = "Velocity Magnitude-MC";
+        public static String Enum_IndexVelocityTypeSl_VxCell = "Velocity(XY).X-IVC";
+        public static String Enum_IndexVelocityTypeSl_VyCell = "Velocity(XY).Y-IVC";
+        public static String Enum_IndexVelocityTypeSl_TotalCell = "Velocity Magnitude-IVC";
+        public static String Enum_IndexVelocityTypeSl_Beam1Velocity = "Velocity (beam).1";
+        public static String Enum_IndexVelocityTypeSl_Beam2Velocity = "Velocity (beam).2";
+        public static String Enum_IndexVelocityTypeSl_ObsBeam1MCX = "Velocity(XY).X-MC (Beam 1 Only)";
+        public static String Enum_IndexVelocityTypeSl_ObsBeam2MCX = "Velocity(XY).X-MC (Beam 2 Only)";
+        public static String Enum_IndexVelocityTypeSl_ObsBeam1IVCX = "Velocity(XY).X-IVC (Beam 1 Only)";
+        public static String Enum_IndexVelocityTypeSl_ObsBeam2IVCX = "Velocity(XY).X-IVC (Beam 2 Only)";
+        public static String Enum_SmartPageStatus_Notspecified = "Not specified";
+        public static String Enum_SmartPageStatus_Recorderfreespaceunder5 = "Recorder free space is under 5%";
+        public static String Enum_SmartPageStatus_Filenamenotspecified = "'File name' not specified";
+        public static String Enum_SmartPageStatus_Indexvelocitycoefficients = "Index velocity coefficients are not valid; no flow calculations will be performed.";
+        public static String Enum_SmartPageStatus_Invalidchannelconfiguration = "Invalid configuration.";
+        public static String Enum_SmartPageStatus_verifycurrentsettings = "Click 'Change' to verify the current settings and update this section status to green";
+        public static String Enum_SmartPageStatus_Recorderfreespaceunder10 = "Recorder free space is under 10%";
+        public static String Enum_SmartPageStatus_Sitenamenotspecified = "'Site name' not specified";
+        public static String Enum_SmartPageStatus_sectionOK = "This section is OK";
+        public static String Enum_SmartPageStatus_Unknownerrorcode = "Unknown error code";
+        public static String Enum_BeamCheckXAxis_SNR = "SNR";
+        public static String Enum_BeamCheckXAxis_Amplitude = "Amplitude";
+        public static String Enum_BeamCheckXAxis_Range = "Range";
+        public static String Enum_SurveyOrigin_LeftBank = "Left Bank";
+        public static String Enum_SurveyOrigin_RightBank = "Right Bank";
+        public static String Enum_MeanVelocityEquationType_Theoretical = "Theoretical";
+        public static String Enum_MeanVelocityEquationType_Index = "Index";
+        public static String Enum_MeanVelocityEquationType_TheoreticalBeam1 = "Theoretical (Beam 1 Only)";
+        public static String Enum_MeanVelocityEquationType_TheoreticalBeam2 = "Theoretical (Beam 2 Only)";
+        public static String Enum_ModbusParity_None = "None";
+        public static String Enum_ModbusParity_Odd = "Odd";
+        public static String Enum_ModbusParity_Even = "Even";
+        public static String Enum_ModbusFloatFormat_IEEEstandardfloatingpoint = "IEEE standard floating point";
+        public static String Enum_ModbusFloatFormat_Inversefloatingpoint = "Inverse floating point";
+        public static String Enum_ScanBaudRatesBelow57600_Always = "Always";
+        public static String Enum_ScanBaudRatesBelow57600_Askifnodevicesfound = "Ask if no devices found";
+        public static String Enum_ScanBaudRatesBelow57600_Never = "Never";
+        public static String Enum_ProfileDataExport_GoodCellsOnly = "Good Cells Only";
+        public static String Enum_ProfileDataExport_AllCells = "All Cells";
+        public static String Enum_SystemConfigurationViewBackground_None = "None";
+        public static String Enum_SystemConfigurationViewBackground_Image = "Image";
+        public static String Enum_SystemConfigurationViewBackground_Sketch = "Sketch";
+        public static String Enum_FlowInitializeVolume_Continuous = "Continuous";
+        public static String Enum_FlowInitializeVolume_Initialize = "Initialize";
+        public static String Enum_FlowInitializeVolume_Reset = "Reset";
+        public static String Enum_IqType_OpenChannel = "Open Channel";
+        public static String Enum_IqType_Pipe = "Pipe";
+        public static String Enum_IqType_SL3000 = "SL3000-3G";
+        public static String Enum_IqType_SL1500 = "SL1500-3G";
+        public static String Enum_IqType_SL500 = "SL500-3G";
+        public static String Units_Angle_Degree = "Degree";
+        public static String Units_Angle_Degree_Abbreviation = "deg";
+        public static String Units_Area_SquareMeter = "Square meters";
+        /// <summary>
+        /// Adding a char to a string concatenates the character rather than its numeric code, so
+        /// this yields "m²". The same holds for the other unit abbreviations built this way.
+        /// </summary>
+        public static String Units_Area_SquareMeter_Abbreviation = "m" + '²';
+        public static String Units_Area_SquareFoot = "Square feet";
+        public static String Units_Area_SquareFoot_Abbreviation = "ft" + '²';
+        public static String Units_Flow_CubicMetersPerSecond = "Cubic meters per second";
+        public static String Units_Flow_CubicMetersPerSecond_Abbreviation = "m" + '³' + "/s";
+        public static String Units_Flow_LitersPerSecond = "Liters per second";
+        public static String Units_Flow_LitersPerSecond_Abbreviation = "L/s";
+        public static String Units_Flow_CubicMetersPerHour = "Cubic meters per hour";
+        public static String Units_Flow_CubicMetersPerHour_Abbreviation = "m" + '³' + "/hr";
+        public static String Units_Flow_MegalitersPerDay = "Megaliters per day";
+        public static String Units_Flow_MegalitersPerDay_Abbreviation = "ML/day";
+        public static String Units_Flow_CubicFeetPerSecond = "Cubic feet per second";
+        public static String Units_Flow_CubicFeetPerSecond_Abbreviation = "ft" + '³' + "/s";
+        public static String Units_Flow_UsGallonsPerMinute = "US gallons per minute";
+        public static String Units_Flow_UsGallonsPerMinute_Abbreviation = "US gallons/min";
+        public static String Units_Flow_UkGallonsPerMinute = "UK gallons per minute";
+        public static String Units_Flow_UkGallonsPerMinute_Abbreviation = "UK gallons/min";
+        public static String Units_Flow_MillionUsGallonsPerDay = "Million US gallons per day";
+        public static String Units_Flow_MillionUsGallonsPerDay_Abbreviation = "Million US gallons/day";
+        public static String Units_Flow_MillionUkGallonsPerDay = "Million UK gallons per day";
+        public static String Units_Flow_MillionUkGallonsPerDay_Abbreviation = "Million UK gallons/day";
+        public static String Units_Flow_AcreFeetPerDay = "Acre feet per day";
+        public static String Units_Flow_AcreFeetPerDay_Abbreviation = "acre ft/day";
+        public static String Units_Flow_AcreFeetPerHour = "Acre feet per hour";
+        public static String Units_Flow_AcreFeetPerHour_Abbreviation = "acre ft/hour";
+        public static String Units_Length_Centimeter = "Centimeters";
+        public static String Units_Length_Centimeter_Abbreviation = "cm";
+        public static String Units_Length_Fathom = "Fathoms";
+        public static String Units_Length_Fathom_Abbreviation = "fms";
+        public static String Units_Length_Foot = "Feet";
+        public static String Units_Length_Foot_Abbreviation = "ft";
+        public static String Units_Length_Inch = "Inches";
+        public static String Units_Length_Inch_Abbreviation = "in";
+        public static String Units_Length_Meter = "Meters";
+        public static String Units_Length_Meter_Abbreviation = "m";
+        public static String Units_Length_Millimeter = "Millimeters";
+        public static String Units_Length_Millimeter_Abbreviation = "mm";
+        public static String Units_Length_Yard = "Yards";
+        public static String Units_Length_Yard_Abbreviation = "yd";
+        public static String Units_Length_Kilometer = "Kilometers";
+        public static String Units_Length_Kilometer_Abbreviation = "km";
+        public static String Units_Length_Mile = "Miles";
+        public static String Units_Length_Mile_Abbreviation = "miles";
+        public static String Units_Fraction_Percent = "Percent";
+        public static String Units_Fraction_Percent_Abbreviation = "%";
+        public static String Units_Pressure_Decibar = "Decibar";
+        public static String Units_Pressure_Decibar_Abbreviation = "dbar";
+        public static String Units_Pressure_Bar = "Bar";
+        public static String Units_Pressure_Bar_Abbreviation = "bar";
+        public static String Units_Pressure_PoundForcePerSquareInch = "Pound Force per Square Inch";
+        public static String Units_Pressure_PoundForcePerSquareInch_Abbreviation = "psi";
+        public static String Units_Pressure_Pascal = "Pascal";
+        public static String Units_Pressure_Pascal_Abbreviation = "Pa";
+        public static String Units_Pressure_MeterWater = "Meters of water";
+        public static String Units_Pressure_MeterWater_Abbreviation = "m H₂O";
+        public static String Units_Pressure_FootWater = "Feet of water";
+        public static String Units_Pressure_FootWater_Abbreviation = "ft H₂O";
+        public static String Units_Temperature_Celsius = "Celsius";
+        public static String Units_Temperature_Celsius_Abbreviation = "°C";
+        public static String Units_Temperature_Fahrenheit = "Fahrenheit";
+        public static String Units_Temperature_Fahrenheit_Abbreviation = "°F";
+        public static String Units_Temperature_Kelvin = "Kelvin";
+        public static String Units_Temperature_Kelvin_Abbreviation = "°K";
+        public static String Units_Velocity_MetersPerSecond = "Meters per second";
+        public static String Units_Velocity_MetersPerSecond_Abbreviation = "m/s";
+        public static String Units_Velocity_CentimetersPerSecond = "Centimeters per second";
+        public static String Units_Velocity_CentimetersPerSecond_Abbreviation = "cm/s";
+        public static String Units_Velocity_MillimetersPerSecond = "Millimeters per second";
+        public static String Units_Velocity_MillimetersPerSecond_Abbreviation = "mm/s";
+        public static String Units_Velocity_KilometersPerHour = "Kilometers per hour";
+        public static String Units_Velocity_KilometersPerHour_Abbreviation = "km/h";
+        public static String Units_Velocity_FeetPerSecond = "Feet per second";
+        public static String Units_Velocity_FeetPerSecond_Abbreviation = "ft/s";
+        public static String Units_Velocity_InchesPerSecond = "Inches per second";
+        public static String Units_Velocity_InchesPerSecond_Abbreviation = "in/s";
+        public static String Units_Velocity_YardsPerSecond = "Yards per second";
+        public static String Units_Velocity_YardsPerSecond_Abbreviation = "yd/s";
+        public static String Units_Velocity_MilesPerHour = "Miles per hour";
+        public static String Units_Velocity_MilesPerHour_Abbreviation = "mph";
+        public static String Units_Velocity_Knots = "Knots";
+        public static String Units_Velocity_Knots_Abbreviation = "kn";
+        public static String Units_Velocity_FurlongsPerFortnight = "Furlongs per fortnight";
+        public static String Units_Velocity_FurlongsPerFortnight_Abbreviation = "furlongs/fortnight";
+        public static String Units_Volume_CubicMeter = "Cubic meters";
+        public static String Units_Volume_CubicMeter_Abbreviation = "m" + '³';
+        public static String Units_Volume_Liter = "Liters";
+        public static String Units_Volume_Liter_Abbreviation = "L";
+        public static String Units_Volume_Megaliter = "Megaliters";
+        public static String Units_Volume_Megaliter_Abbreviation = "ML";
+        public static String Units_Volume_AcreFoot = "Acre feet";
+        public static String Units_Volume_AcreFoot_Abbreviation = "acre ft";
+        public static String Units_Volume_CubicFoot = "Cubic feet";
+        public static String Units_Volume_CubicFoot_Abbreviation = "ft" + '³';
+        public static String Units_Volume_UsGallon = "US gallons";
+        public static String Units_Volume_UsGallon_Abbreviation = "US gallons";
+        public static String Units_Volume_UkGallon = "UK gallons";
+        public static String Units_Volume_UkGallon_Abbreviation = "UK gallons";
+        public static String Units_Volume_MillionUsGallon = "Million US gallons";
+        public static String Units_Volume_MillionUsGallon_Abbreviation = "Million US gallons";
+        public static String Units_Volume_MillionUkGallon = "Million UK gallons";
+        public static String Units_Volume_MillionUkGallon_Abbreviation = "Million UK gallons";
+        public static String Units_SystemStatus_ErrorCodes = "Status codes";
+        public static String Units_SystemStatus_ErrorCodes_Abbreviation = "status codes";
+        public static String Parameter_BatteryVoltageVolts = "Battery Voltage (V)";
+        public static String Parameter_BatteryCapacityAmpHours = "Battery Capacity (amp-hours)";
+        public static String Parameter_BatteryVoltage = "Battery voltage";
+        public static String Parameter_MaxFileSize = "Maximum file size (MB)";
+        public static String Parameter_DateTime = "Date/Time";
+        public static String Parameter_DateTime_LastSample = "Date/Time of Last Sample";
+        public static String Parameter_SampleNumber = "Sample number";
+        public static String Parameter_SampleTime = "Sample time";
+        public static String Parameter_SampleTimeFlowPack = "Year, Month, Day, Hour, Minute, Second";
+        public static String Parameter_SampleYear = "Year";
+        public static String Parameter_SampleMonth = "Month";
+        public static String Parameter_SampleDay = "Day";
+        public static String Parameter_SampleHour = "Hour";
+        public static String Parameter_SampleMinute = "Minute";
+        public static String Parameter_SampleSecond = "Second";
+        public static String Parameter_SystemInWater = "System in water";
+        public static String Parameter_SampleStartTime = "Start time";
+        public static String Parameter_PingTime = "Ping time";
+        public static String Parameter_VerticalBeamNoise = "Vertical beam noise";
+        public static String Parameter_Beam1Noise = "Beam 1 noise";
+        public static String Parameter_Beam2Noise = "Beam 2 noise";
+        public static String Parameter_PressureDepth = "Depth (pressure)";
+        public static String Parameter_Depth = "Depth";
+        public static String Parameter_Depthverticalbeam = "Depth (vertical beam)";
+        public static String Parameter_Temperature = "Temperature";
+        public static String Parameter_SoundSpeed = "Sound speed";
+        public static String Parameter_Pitchdeg = "Pitch (deg)";
+        public static String Parameter_Rolldeg = "Roll (deg)";
+        public static String Parameter_Pitch = "Pitch";
+        public static String Parameter_Roll = "Roll";
+        public static String Parameter_FlowRate = "Flow Rate";
+        public static String Parameter_Stage = "Stage";
+        public static String Parameter_Velocity = "Velocity";
+        public static String Parameter_Flow = "Flow";
+        public static String Parameter_Volume = "Volume";
+        public static String Parameter_Area = "Area";
+        public static String Parameter_Velocitybeam = "Velocity (beam)";
+        public static String Parameter_Velocitymean = "Velocity (mean)";
+        public static String Parameter_VelocityBeam1 = "Velocity (beam).1";
+        public static String Parameter_VelocityBeam2 = "Velocity (beam).2";
+        public static String Parameter_VelocityGeneral = "Velocity";
+        public static String Parameter_VelocityX = "Velocity (XY).X";
+        public static String Parameter_VelocityY = "Velocity (XY).Y";
+        public static String Parameter_VelocityZ = "Z-Velocity";
+        public static String Parameter_VelocityXZ = "Velocity (XZ)";
+        public static String Parameter_VelocityXY = "Velocity (XY)";
+        public static String Parameter_VelocityXOneBeam = "Velocity (X-OBS)";
+        public static String Parameter_VelocityXY_X = "Velocity (XY).X";
+        public static String Parameter_VelocityXY_Y = "Velocity (XY).Y";
+        public static String Parameter_VelocityXYZ = "Velocity (XYZ)";
+        public static String Parameter_Speed = "Speed";
+        public static String Parameter_Direction = "Direction";
+        public static String Parameter_Vmean = "V_mean";
+        public static String Parameter_Meanvelocity = "Mean velocity";
+        public static String Parameter_Standarddeviationvel = "Standard deviation (vel)";
+        public static String Parameter_Flowsamplenumber = "Flow sample number";
+        public static String Parameter_Flowsampletime = "Flow sample time";
+        public static String Parameter_Flowsampleduration = "Flow sample duration";
+        public static String Parameter_Flowsampleinterval = "Flow sample interval";
+        public static String Parameter_VolumeTotal = "Volume (total)";
+        public static String Parameter_VolumePositiveFlowOnly = "Volume (positive flow only)";
+        public static String Parameter_VolumeNegativeFlowOnly = "Volume (negative flow only)";
+        public static String Parameter_Volumepositive = "Volume (positive)";
+        public static String Parameter_Volumenegative = "Volume (negative)";
+        public static String Parameter_Powerlawexponent = "Power law exponent";
+        public static String Parameter_BestPowerLawExponent = "Best power law exponent";
+        public static String Parameter_PressureAdjustValue = "Pressure adjust value";
+        public static String Parameter_Watersalinityppt = "Water salinity (ppt)";
+        public static String Parameter_WaterTemperatureMode = "Temperature mode";
+        public static String Parameter_WaterUserTemperature = "User Temperature";
+        public static String Parameter_WaterSoundSpeedMode = "Sound speed mode";
+        public static String Parameter_WaterFixedSoundSpeed = "Fixed Sound speed";
+        public static String Parameter_HeadingOffset = "Heading offset (degrees)";
+        public static String Parameter_Sampledurationsec = "Sample duration (sec)";
+        public static String Parameter_Sampleintervalsec = "Sample interval (sec)";
+        public static String Parameter_Serialnumber = "Serial number";
+        public static String Parameter_Firmwareversion = "Firmware version";
+        public static String Parameter_SystemFrequency = "System Frequency";
+        public static String Parameter_DepthZ = "Depth / Z";
+        public static String Parameter_WidthY = "Width / Y";
+        public static String Parameter_None = "(none)";
+        public static String Parameter_Horizontalskew = "Horizontal skew";
+        public static String Parameter_VBpercentgood = "VB percent good";
+        public static String Parameter_Snr = "SNR";
+        public static String Parameter_Amplitude = "Amplitude";
+        public static String Parameter_Correlation = "Correlation";
+        public static String Parameter_Signalstrength = "Signal strength";
+        public static String Parameter_Noise = "Noise";
+        public static String Parameter_Pressureuncorrected = "Pressure (uncorrected)";
+        public static String Parameter_Pressureadjustvalueold = "Pressure adjust value-old";
+        public static String Parameter_Range = "Range";
+        public static String Parameter_YLocation = "Y-Location";
+        public static String Parameter_Snrdb = "SNR (dB)";
+        public static String Parameter_AmplitudeCounts = "Amplitude (Counts)";
+        public static String Parameter_SystemStatus = "System status";
+        public static String Parameter_CellEnd = "Multi-Cell End";
+        public static String Parameter_CellEndIvc = "Cell End IVC";
+        public static String Parameter_VelocityIndex = "Index Velocity";
+        public static String Parameter_VelocityColormap = "Speed Colormap";
+        public static String Parameter_DirectionColormap = "Direction Colormap";
+        public static String Parameter_SpeedDirectionArrows = "Speed-Direction Arrows";
+        public static String Parameter_SnrColormap = "SNR Colormap";
+        public static String Parameter_AmpColorMap = "Amplitude Colormap";
+        public static String Parameter_CellSpeed = "Cell Speed";
+        public static String Parameter_CellDirection = "Cell Direction";
+        public static String Parameter_CellVelocityX = "Cell Velocity X";
+        public static String Parameter_CellVelocityY = "Cell Velocity Y";
+        public static String Parameter_CellVelocityZ = "Cell Velocity Z";
+        public static String Parameter_BlankingDistance = "Blanking distance";
+        public static String Parameter_PulseLength = "Pulse length";
+        public static String Parameter_PingMethod = "Ping method";
+        public static String Parameter_PulseSeparation = "Pulse separation";
+        public static String Parameter_AmbiguityVelocity = "Ambiguity velocity";
+        public static String Parameter_NumberOfPings = "Number of pings";
+        public static String Parameter_CellSize = "Cell size";
+        public static String Parameter_NumberOfCells = "Number of cells";
+        public static String Parameter_PingDelayBeam1 = "Ping delay beam 1";
+        public static String Parameter_PingDelayBeam2 = "Ping delay beam 2";
+        public static String Parameter_CellStart = "Cell start";
+        public static String Parameter_CellLocation = "Location";
+        public static String Parameter_CellCell = "Cell";
+        public static String Parameter_CellNaN = "#N/A";
+        public static String Parameter_IncoherentAbbreviation = "IC";
+        public static String Parameter_BroadbandAbbreviation = "BB";
+        public static String Parameter_PulseCoherentAbbreviation = "PC";
+        public static String CalibratePressure_Repeat = "Repeat Pressure Calibration";
+        public static String CalibratePressure_Exit = "Exit";
+        public static String CalibratePressure_Calibrate = "Calibrate Pressure Sensor";
+        public static String CalibratePressure_DoNotCalibrate = "Do Not Calibrate";
+        public static String CalibratePressure_Title = "Calibrate Pressure";
+        public static String CalibratePressure_ManualMessage = "Do you want to calibrate the pressure sensor?";
+        public static String CalibratePressure_NotCalibrated = "Do you want to calibrate the pressure sensor?";
+        public static String CalibratePressure_DiffMessage = "It has been {0} days since the last pressure calibration. Do you want to calibrate the pressure sensor?";
+        public static String CalibratePressure_RecommendCalibrationInformation = "Since atmospheric conditions can change with time, we recommend\ncalibrating the pressure sensor prior to starting a deployment.\nThis can be performed with the system in air or in water with\nat least 0.1 m or 0.3 ft of stable water on top.";
+        public static String CalibratePressure_Success = "Adjust Pressure In Air command has been sent successfully.";
+        public static String CalibratePressure_FailedResponse = "Pressure sensor calibration failed. Calibration requires the system to be dry in the air OR in stable conditions with sufficiently deep water (> 0.1 m / 0.3 ft).\n\nConsider repeating the calibration. If calibration continues to fail, you may need to relocate the sensor.";
+        public static String CalibratePressure_SuccessInAir = "Pressure calibration successful (in air)";
+        public static String CalibratePressure_SuccessGenericInAir = "Success: Pressure calibration succeeded with system in air.";
+        public static String CalibratePressure_SuccessGeneric90InAir = "Success: Pressure calibration succeeded with at least 90% of samples in air.";
+        public static String CalibratePressure_SuccessInWater = "Pressure calibration successful (in water)";
+        public static String CalibratePressure_SuccessGenericInWater = "Success: Pressure calibration succeeded with system in water.";
+        public static String CalibratePressure_ErrorNotReliableVb = "Error: Vertical beam data not reliable enough for calibration.";
+        public static String CalibratePressure_ErrorNotValidVb = "Error: No valid vertical beam samples.";
+        public static String CalibratePressure_ErrorFullPipe = "Error: Cannot perform pressure calibration in full or nearly full pipe.";
+        public static String CalibratePressure_ErrorDownLooking = "Error: Cannot perform pressure calibration in water with DOWN looking system.";
+        public static String RecorderCheck_Title = "Recorder";
+        public static String RecorderCheck_StartDataCollection = "Start data collection";
+        public static String RecorderCheck_StartDataCollectionWithoutRecording = "Start data collection without recording";
+        public static String RecorderCheck_DoNotStartDataCollection = "Do not start data collection";
+        public static String ChannelShapeCheck_Title = "Channel Shape";
+        public static String ChannelShapeCheck_StartDataCollection = "Start instrument without flow calculations";
+        public static String ChannelShapeCheck_DoNotStartDataCollection = "Do not start";
+        public static String ChartYScaleConfiguration_Error_LeftYMinMax = "Left Y min should be less than left Y max.";
+        public static String ChartYScaleConfiguration_Error_LeftYMax = "Enter Left Y max.";
+        public static String ChartYScaleConfiguration_Error_LeftYMin = "Enter Left Y min.";
+        public static String ChartYScaleConfiguration_Error_RightYMinMax = "Right Y min should be less than right Y max.";
+        public static String ChartYScaleConfiguration_Error_RightYMax = "Enter Right Y max.";
+        public static String ChartYScaleConfiguration_Error_RightYMin = "Enter Right Y min.";
+        public static String ChartYScaleConfiguration_Error_LeftZMinMax = "Left colormap min should be less than left colormap max.";
+        public static String ChartYScaleConfiguration_Error_LeftZMax = "Enter Left colormap max.";
+        public static String ChartYScaleConfiguration_Error_LeftZMin = "Enter Left colormap min.";
+        public static String ChartYScaleConfiguration_Error_RightZMinMax = "Right colormap min should be less than right colormap max.";
+        public static String ChartYScaleConfiguration_Error_RightZMax = "Enter Right colormap max.";
+        public static String ChartYScaleConfiguration_Error_RightZMin = "Enter Right colormap min.";
+        public static String ChartYScaleConfiguration_Title = "Configure default chart axes and color scales";
+        public static String ChartYScaleConfiguration_LeftYMin = "Left Y min";
+        public static String ChartYScaleConfiguration_LeftLineColor = "Left axis line color";
+        public static String ChartYScaleConfiguration_LeftZMin = "Left axis colormap value min";
+        public static String ChartYScaleConfiguration_RightYMin = "Right Y min";
+        public static String ChartYScaleConfiguration_RightLineColor = "Right axis line color";
+        public static String ChartYScaleConfiguration_RightZMin = "Right axis colormap value min";
+        public static String ChartYScaleConfiguration_LeftYMax = "Left Y max";
+        public static String ChartYScaleConfiguration_LeftZMax = "Left axis colormap value max";
+        public static String ChartYScaleConfiguration_RightYMax = "Right Y max";
+        public static String ChartYScaleConfiguration_RightZMax = "Right axis colormap value max";
+        public static String ChartYScaleConfiguration_Automatic_Left_Axis = "Use Automatic Scaling for Left Axis";
+        public static String ChartYScaleConfiguration_Automatic_Left_Axis_Color = "Use Automatic Scaling for Left Colormap";
+        public static String ChartYScaleConfiguration_Automatic_Right_Axis = "Use Automatic Scaling for Right Axis";
+        public static String ChartYScaleConfiguration_Automatic_Right_Axis_Color = "Use Automatic Scaling for Right Colormap";
+        public static String ChartXYScaleConfiguration_Title = "Configure chart axes";
+        public static String ChartXYScaleConfiguraiton_XaxisMinimum = "X-axis minimum";
+        public static String ChartXYScaleConfiguration_XaxisMaximum = "X-axis maximum";
+        public static String ChartXYScaleConfiguration_YaxisMinimum = "Y-axis minimum";
+        public static String ChartXYScaleConfiguration_YaxisMaximum = "Y-axis maximum";
+        public static String ChartXYScaleConfiguration_UseAutoScalingOnXaxis = "Use automatic scaling on X-axis";
+        public static String ChartXYScaleConfiguration_UseAutoScalingOnYaxis = "Use automatic scaling on Y-axis";
+        public static String ChartXYScaleConfiguration_ScaleConfigurationError = "Axis minimum should be less than axis maximum";
+        public static String ChartXYScaleConfiguration_MinimumValueMissing = "Please enter an axis minimum value";
+        public static String ChartXYScaleConfiguration_MaximumValueMissing = "Please enter an axis maximum value";
+        public static String ComportList_Title = "Select a COM Port";
+        public static String ComportBox_Title = "Enter a COM Port Number";
+        public static String ComportNumber_TextBoxLabel = "COM Port Number:";
+        public static String CsvImportWizard_Title = "Csv import";
+        public static String CsvImportWizard_EmptyFile = "File is empty.";
+        public static String CsvImportWizard_FileContents = "File contents:";
+        public static String CsvImportWizard_FieldNames = "Field names on first line";
+        public static String CsvImportWizard_ImportType = "Import type";
+        public static String CsvImportWizard_Width_Y = "Width (Y)";
+        public static String CsvImportWizard_Height_Z = "Height (Z)";
+        public static String CsvImportWizard_Height_Bottom_Z = "Height Bottom (Z)";
+        public static String CsvImportWizard_Height_Top_Z = "Height Top (Z)";
+        public static String CsvImportWizard_Invert_Z = "Invert Z";
+        public static String CsvImportWizard_RowsToBeSkippedDueToConversionError = "Number of rows to be skipped due to conversion errors: {0}.\r\nContinue?";
+        public static String EstimateBatteryLife_Title = "Estimate Battery Life";
+        public static String EstimateBatteryLife_Calculate = "Calculate";
+        public static String EstimateBatteryLife_Description = "Input the nominal voltage and capacity of the battery that will be used to power the system.  Estimated battery life will be calculated based on the current operating parameters.";
+        public static String EstimateBatteryLife_Days = "Estimated Battery Life (days)";
+        public static String RealTimeDisplay_Title = "Real Time Display";
+        public static String ChannelCheckDisplay_Title = "Channel Check Mode";
+        public static String ChannelCheckDisplay_ChannelCheckTimeSpan = "Channel Check Time Span";
+        public static String ChannelCheckDisplay_OkToDisconnect = "Channel Check has successfully started.  It is now OK to close this dialog and disconnect your computer.  The instrument will continue sampling and will return to its original sampling configuration after Channel Check is complete.";
+        public static String ChannelCheckDisplay_ChannelCheckDidNotStart = "There was a problem starting Channel Check. Please try again. If this problem continues to occur, please exit Channel Check, download all of your data files, and format the recorder before continuing.";
+        public static String ChannelCheck_InstrumentWillNotRestart = "WARNING!!! The current Channel Check settings will return the instrument to an idle state (not sampling) when the Channel Check time period has expired. If you would like the instrument to restart automatically, please cancel this warning and select the ''Automatically start Sampling when finished'' checkbox before continuing.  IF YOU DO NOT WANT THE INSTRUMENT TO RESTART, SELECT OK TO CONTINUE.";
+        public static String ChannelCheck_LostConnection = "WARNING!! The connection to the instrument was lost during Channel Check.";
+        public static String VelocityIndexingDisplay_Title = "Velocity Indexing Mode";
+        public static String VelocityIndexingDisplay_ChartSelection = "Chart Selection";
+        public static String VelocityIndexingDisplay_InstrumentStatus = "Instrument Status";
+        public static String VelocityIndexingDisplay_SamplesRemaining = "Samples Remaining";
+        public static String VelocityIndexingDisplay_TimeRemaining = "Time Remaining";
+        public static String VelocityIndexingDisplay_IndexSampleDuration = "Sample Duration";
+        public static String VelocityIndexingDisplay_IndexSampleInterval = "Sample Interval";
+        public static String VelocityIndexingDisplay_IndexTimeSpan = "Indexing Time Span";
+        public static String VelocityIndexingDisplay_IndexMinutes = "(min)";
+        public static String VelocityIndexingDisplay_IndexSeconds = "(sec)";
+        public static String VelocityIndexingDisplay_ChartXLabelDistance = "Distance";
+        public static String VelocityIndexingDisplay_CloseButtonToolTip = "The CLOSE button will close this window but Velocity Indexing will continue to run. Use the STOP button if you would like to cancel Velocity Indexing and return the instrument to its original settings.";
+        public static String VelocityIndexingDisplay_Sampling = "Sampling";
+        public static String VelocityIndexingDisplay_IdleNotSampline = "Idle not sampling";
+        public static String VelocityIndexingDispaly_EndOfVelocityIndexing = "Velocity Indexing time has expired";
+        public static String VelocityIndexingDisplay_VelocityIndexingCancelled = "Velocity Indexing was canceled";
+        public static String VelocityIndexingDisplay_SavingConfiguration = "Saving configuration";
+        public static String VelocityIndexingDisplay_IndexingConfiguration = "Changing to Velocity Indexing configuration";
+        public static String VelocityIndexingDisplay_RestoreConfiguration = "Restoring original configuration";
+        public static String VelocityIndexingDisplay_LostConfiguration = "ERROR, configuration was lost, restoring default settings.";
+        public static String VelocityIndexingDisplay_CloseDisplayAutomatically = "Close display automatically when finished";
+        public static String VelocityIndexingDisplay_AutomaticallyRestartSampling = "Automatically start sampling when finished";
+        public static String VelocityIndexingDisplay_StopDataCollectionWarning = "Data collection must be stopped to begin Velocity Indexing; collection will automatically resume when Velocity Indexing is complete.\n\nStop data collection to begin Velocity Indexing Sampling?";
+        public static String VelocityIndexingDisplay_Restarting = "Restarting data collection with original settings";
+        public static String VelocityIndexingDisplay_WindowWillClose = "Window will close in a few minutes";
+        public static String VelocityIndexingDisplay_SystemRestartedSuccessfully = "System restarted successfully";
+        public static String VelocityIndexingDisplay_SystemSDI12Restart = "System is ready for SDI-12 commands.";
+        public static String VelocityIndexingDisplay_CheckingSystemSettings = "Checking system settings";
+        public static String VelocityIndexingDisplay_SystemSettingsCheckFailed = "System settings check FAILED";
+        public static String VelocityIndexingDisplay_SystemSettingsCheckOk = "System settings check OK";
+        public static String VelocityIndexingDisplay_StartingSystemPleaseWait = "System is now starting, please wait";
+        public static String VelocityIndexingDisplay_OriginalSettingsSuccessfullyRestored = "Original data collection settings successfully restored.";
+        public static String VelocityIndexingDisplay_ProblemRestoringOriginalSettings = "There was a problem restoring the original settings.";
+        public static String VelocityIndexingDisplay_SystemDidNotRestartWarning = "WARNING!! System did not restart, check all settings and restart manually";
+        public static String VelocityIndexingDisplay_InstrumentWillNotRestart = "The current Velocity Indexing settings will return the instrument to idle (not sampling) after the indexing time finishes. If you would like the instrument to restart sampling, cancel this warning and check \"Automatically start sampling when finished\" before continuing. If you do NOT want the instrument to restart, select OK.";
+        public static String VelocityIndexingDisplay_VelocityIndexingDidNotStart = "There was a problem starting Velocity Indexing. Please try again.";
+        public static String VelocityIndxingDisplay_LostConnection = "WARNING!! The connection to the instrument was lost while Velocity Indexing.";
+        public static String VelocityIndexingDisplay_OkToDisconnect = "Velocity Indexing has successfully started.  It is now OK to close this dialog and disconnect your computer.  The instrument will continue sampling and will return to its original sampling configuration after Velocity Indexing is complete.";
+        public static String RecorderFileConfigurationViewer_Title = "Recorded file system configuration";
+        public static String RecalculateFlow_Title = "Recalculate flow";
+        public static String RecalculateFlow_NewSettings = "Recalculate flow with new settings";
+        public static String RecalculateFlow_Revert = "Revert to original flow calculations";
+        public static String RecalculateFlow_Exit = "Exit without changes";
+        public static String RecalculateFlow_UseSiteMemory = "Use site memory";
+        public static String ResetAndFirmwareUpgrade_Title = "Reset And Firmware Upgrade";
+        public static String ResetAndFirmwareUpgrade_Description = "A system was detected on port number {0} during its initialization period. \nDo you wish to start the firmware, or perform a firmware upgrade?";
+        public static String ResetAndFirmwareUpgrade_StartFirmwareFailed = "A system was detected on port number {0} during its initialization period. \nFailed to start the firmware. Do you want to upgrade the firmware?";
+        public static String ResetAndFirmwareUpgrade_StartIQFirmware = "Start firmware";
+        public static String ResetAndFirmwareUpgrade_UpgradeIQFirmware = "Upgrade firmware";
+        public static String RecoverInstrument_Title = "Recover instrument";
+        public static String RecoverInstrument_IntroMessage = "The following dialogs will guide you through the process of establishing communications with an SL3G instrument.  Would you like to continue?";
+        public static String RecoverInstrument_AlreadyConnectedMessage = "It appears you are already connected with an IQ system. The recovery process cannot continue if the COM Port is in use. Disconnect from the instrument and restart the Instrument Recovery process.";
+        public static String RecoverInstrument_CheckCablesAndWiresMessage = "Please make sure that all cables and wires are secure and properly connected.";
+        public static String RecoverInstrument_CheckPowerMessage = "Please confirm that power is on, properly connected, and at least 10 volts.";
+        public static String RecoverInstrument_BeginRecoveryMessage = "We will now begin the recovery process. Select OK to continue or CANCEL to quit.";
+        public static String RecoverInstrument_SelectComPortMessage = "Please select the COM Port that the SL3G is connected to.";
+        public static String RecoverInstrument_DisconnectPowerMessage = "Please disconnect power to the instrument (turn the power off) and click OK.";
+        public static String RecoverInstrument_ReconnectPowerMessage = "Please wait 20 to 30 seconds, and then reconnect power to the instrument (turn the power on). After you have reconnected the power, click OK to continue.";
+        public static String RecoverInstrument_ConnectToInstrumentMessage = "Please wait 5 seconds, and then click the OK button to connect to the instrument.";
+        public static String FlowDisplayFirmwareUpgrade_Title = "Flow Display Firmware Upgrade";
+        public static String FlowDisplayFirmwareUpgrade_Failed = "Firmware upgrade failed";
+        public static String FlowDisplayFirmwareUpgrade_Instructions = "To upgrade the flow display firmware, the display must be placed in upgrade mode:\n\t1. Disconnect power from the flow display.  Wait 5 seconds.\n\t2. Disconnect the instrument cable from the flow display.\n\t3. Hold down both flow display buttons and then connect power to the display.\n\t4. You should see two rows of solid blocks (∎) on the display, indicating it is in upgrade mode. If you do not see these blocks, repeat the above steps.\n\t5. When the flow display is in upgrade mode, click OK below to start the upgrade.";
+        public static String FlowDisplayFirmwareUpgrade_Close = "The flow display upgrade is now complete.\n\t1. Disconnect power from the flow display.  Wait 5 seconds.\n\t2. Reconnect the instrument cable to the flow display.\n\t3. Reconnect power to the flow display and continue operating as normal.\n\t4. Click OK below to close this dialog.";
+        public static String FlowDisplayCalibration_Title = "Flow Display Calibration";
+        public static String FlowDisplayCalibration_Instruction = "This dialog is used to calibrate the optional 4-20 mA output channels on the flow display. It generates known output levels on all channels. By collecting data at known levels on the users data acquisition system, you can precisely calibrate the output current levels.\n\nIt takes 5 seconds from the time any button is pressed until the flow display will start outputting the given current level.";
+        public static String FlowDisplayCalibration_OutputMinCurrentLevel = "Output Min Current Level";
+        public static String FlowDisplayCalibration_Output4mA = "Output 4 mA";
+        public static String FlowDisplayCalibration_OutputMaxCurrentLevel = "Output Max Current Level";
+        public static String FlowDisplayCalibration_Output20mA = "Output 20 mA";
+        public static String FlowDisplayCalibration_OutputMidRangeCurrentLevel = "Output Mid Range Current Level";
+        public static String FlowDisplayCalibration_Output12mA = "Output 12 mA";
+        public static String FlowDisplayCalibration_Output4mAButton = "Output 4 mA button was pressed and the corresponding values will be set in 5 seconds";
+        public static String FlowDisplayCalibration_Output20mAButton = "Output 20 mA button was pressed and the corresponding values will be set in 5 seconds";
+        public static String FlowDisplayCalibration_Output12mAButton = "Output 12 mA button was pressed and the corresponding values will be set in 5 seconds";
+        public static String ResetSiteMemory_Title = "Reset Site Memory";
+        public static String ResetSiteMemory_DoNotReset = "Do Not Reset";
+        public static String ResetSiteMemory_ManualMessage = "This function clears all memory related to the flow conditions at a site. This include total volume and parameters relating to flow conditions in the channel. This should be done whenever a system is installed at a new site. Continue?";
+        public static String ResetSiteMemory_Message = "You have changed one or more parameters that affect flow calculations. If this indicates that you are moving this instrument to a new installation site, or that the channel conditions at this site have significantly changed, you should reset site memory. If you are only fixing an incorrectly entered parameter, you do not need to reset site memory.\n\nIMPORTANT: Resetting site memory will also reset the volume calculations, which will start from 0. If you do not wish to restart volume calculations, do NOT reset site memory.";
+        public static String ResetSiteMemory_DiffMessage = "It has been {0} days since the system last collected data. If the flow conditions have changed, you may want to reset the site memory to allow the IQ to learn the new flow conditions.\n\nIMPORTANT: Resetting site memory will also reset the volume calculations to start from 0. If you do not wish to restart volume calculations, do NOT reset site memory.";
+        public static String ResetSiteMemory_Success = "Initialize Site Reset command has been sent successfully.";
+        /// <summary>
+        /// This field must stay above the two fields that append it. Static initialisers in one
+        /// file run in textual order. If this line came after them, they would read null, and
+        /// concatenating null adds nothing, so the question would silently disappear from both
+        /// texts.
+        /// </summary>
+        public static String SetSystemClock_DoYouWantToResetSystemClock = "Do you want to reset the system clock?";
+        /// <summary>
+        /// This concatenation runs once, when the static fields are initialised, and that happens
+        /// before the static constructor applies any translation. The appended question is
+        /// therefore always the English text of SetSystemClock_DoYouWantToResetSystemClock.
+        /// Translating that field alone does not change this one, so this field needs its own full
+        /// translation, question included.
+        /// </summary>
+        public static String SetSystemClock_DifferByTime = "The system clock differs from the PC clock by {0}. " + SetSystemClock_DoYouWantToResetSystemClock;
+        /// <summary>
+        /// This field takes two placeholders: {0} comes before "days" and {1} comes after it. A
+        /// translation may reorder them but must keep both indices.
+        /// </summary>
+        public static String SetSystemClock_DifferByDays = "The system clock differs from the PC clock by {0} days, {1}. " + SetSystemClock_DoYouWantToResetSystemClock;
+        public static String SetSystemClock_Success = "System Clock has been reset";
+        public static String SetSystemClock_Failed = "Failed to set system time.";
+        public static String Settings_Title = "Settings";
+        public static String Settings_Main = "Main";
+        public static String Settings_SpecifyFolder = "Please specify a correct folder for the downloaded files.";
+        public static String Settings_SelectFolder = "Select downloaded files folder";
+        public static String Settings_Background = "System configuration view background";
+        public static String Settings_DisplaySettings = "Graphical and Tabular Display Settings";
+        public static String Settings_DefaultValues = "Set to Default Values";
+        public static String Settings_MaximumBaudRate = "Maximum baud rate";
+        public static String Settings_ScanBelow57600 = "Scan baud rates below 57600";
+        public static String Settings_ProfileExport = "Profile Data Export";
+        public static String Settings_VerifySystemClock = "Verify System Clock";
+        public static String Settings_MaximumTimeDifference = "Max Time Difference (seconds)";
+        public static String Settings_VerifySiteMemory = "Verify Site Memory";
+        public static String Settings_MaximumIdleTime = "Max Idle Time (days)";
+        public static String Settings_PressureCalibration = "Check Pressure Calibration";
+        public static String Settings_IQFolder = "Data folder";
+        public static String Settings_Units_Description = "These settings affect only data that is viewed within the software and are not applied to real time data output by the instrument. Units for real time data output by the instrument must be specified in the Real Time Data section when configuring the system.";
+        public static String Settings_Units_DefaultMetric = "Set default Metric units";
+        public static String Settings_Units_DefaultEnglish = "Set default English units";
+        public static String VelocityConfigurationSection_Title = "Velocity configuration";
+        public static String VelocityConfigurationSection_SlCellStart = "Integrated velocity cell begin";
+        public static String VelocityConfigurationSection_SlCellEnd = "Integrated velocity cell end";
+        public static String VelocityConfigurationSection_SideLookingNumberOfCells = "Number of multi-cells";
+        public static String VelocityConfigurationSection_SideLookingBlankingDistance = "Multi-cell blanking distance";
+        public static String VelocityConfigurationSection_SideLookingMultiCellBeginDistance = "Multi-cell begin distance";
+        public static String VelocityConfigurationSection_SideLookingCellSize = "Multi-cell size";
+        public static String VelocityConfigurationSection_UseReverseFlow = "Use Reverse Flow";
+        public static String VelocityConfigurationSection_UseVelocityFilter = "Use Velocity Filter";
+        public static String VelocityConfigurationSection_UseSnrFilter = "Use SNR to adjust sample volume";
+        public static String VelocityConfigurationSection_EnableSmartPulse = "Use SmartPulse";
+        public static String VelocityConfigurationSection_PingDelay = "Ping Delay (Beam 1, Beam 2)";
+        public static String ChannelShapeSection_Title = "Channel shape";
+        public static String ChannelShapeSection_Geometrytype = "Geometry type";
+        public static String ChannelShapeSection_Surveyorigin = "Survey origin";
+        public static String ChannelShapeSection_Channeldepth = "Channel depth";
+        public static String ChannelShapeSection_Topwidth = "Top width";
+        public static String ChannelShapeSection_Bottomwidth = "Bottom width";
+        public static String ChannelShapeSection_Pipediameter = "Pipe diameter";
+        public static String ChannelShapeSection_ChannelWidthStageAreaEquation = "Channel Width Estimate";
+        public static String ChannelShapeSection_ChannelDepthStageAreaEquation = "Channel Depth Estimate";
+        public static String ChannelShapeSection_Pipewidth = "Pipe width";
+        public static String ChannelShapeSection_Pipeheight = "Pipe height";
+        public static String ChannelShapeSection_InstrumentY = "Instrument Y";
+        public static String ChannelShapeSection_InstrumentZ = "Instrument Z";
+        public static String ChannelShapeSection_SlCellStart = "Integrated velocity cell begin";
+        public static String ChannelShapeSection_SlCellEnd = "Integrated velocity cell end";
+        public static String ChannelShapeSection_SideLookingNumberOfCells = "Number of multi-cells";
+        public static String ChannelShapeSection_SideLookingBlankingDistance = "Multi-cell blanking distance";
+        public static String ChannelShapeSection_SideLookingBeginMultiCellDistance = "Multi-cell begin";
+        public static String ChannelShapeSection_SideLookingCellSize = "Multi-cell size";
+        public static String ChannelShapeSection_ChannelTypeNotValid = "The selected channel type is not supported by your instrument.";
+        public static String ChannelShapeSection_IqOrientation = "Orientation";
+        public static String FlowConfigurationSection_Title = "Flow configuration";
+        public static String FlowConfigurationSection_MeanVelocityEquationType = "Mean velocity equation type";
+        public static String FlowConfigurationSection_RememberTotalVolume = "Remember total volume";
+        public static String FlowConfigurationSection_VelocityThreshold = "Velocity threshold";
+        public static String FlowConfigurationSection_FlowThreshold = "Flow threshold";
+        public static String FlowConfigurationSection_StageThreshold = "Stage threshold";
+        public static String FlowConfigurationSection_Geometrytype = "Geometry type";
+        public static String FlowConfigurationSection_Surveyorigin = "Survey origin";
+        public static String FlowConfigurationSection_Channeldepth = "Channel depth";
+        public static String FlowConfigurationSection_Topwidth = "Top width";
+        public static String FlowConfigurationSection_Bottomwidth = "Bottom width";
+        public static String FlowConfigurationSection_Pipediameter = "Pipe diameter";
+        public static String FlowConfigurationSection_Pipewidth = "Pipe width";
+        public static String FlowConfigurationSection_Pipeheight = "Pipe height";
+        public static String FlowConfigurationSection_InstrumentY = "Instrument Y";
+        public static String FlowConfigurationSection_InstrumentZ = "Instrument Z";
+        public static String FlowConfigurationSection_ChannelTypeNotValid = "The selected channel type is not supported by your instrument.";
+        public static String FlowConfigurationSection_IqOrientation = "Orientation";
+        public static String FlowSettingsSection_Title = "Flow settings";
+        public static String FlowSettingsSection_MeanVelocityEquationType = "Mean velocity equation type";
+        public static String FlowSettingsSection_RememberTotalVolume = "Remember total volume";
+        public static String FlowSettingsSection_VelocityThreshold = "Velocity threshold";
+        public static String FlowSettingsSection_FlowThreshold = "Flow threshold";
+        public static String FlowSettingsSection_StageThreshold = "Stage threshold";
+        public static String FlowSettingsSection_UseReverseFlow = "Use Reverse Flow";
+        public static String FlowSettingsSection_UseVelocityFilter = "Use Velocity Filter";
+        public static String FlowSettingsSection_UseSnrFilter = "Use SNR to adjust sample volume";
+        public static String FooterSection_PrintConfiguration = "Print Configuration";
+        public static String FooterSection_ExportConfiguration = "Export configuration";
+        public static String FooterSection_StartDataCollection = "Start Data Collection";
+        public static String FooterSection_StopDataCollection = "Stop Data Collection";
+        public static String FooterSection_DaysRemaining = "days remaining";
+        public static String FooterSection_Recorder = "Recorder";
+        public static String FooterSection_StartDaqButtonDisabledTooltip = "Real Time Data Output is set to SDI-12. All sampling activity\nis currently controlled by SDI-12 commands from data logger.";
+        public static String IqStateSection_Title = "SL state";
+        public static String IqStateSection_FlowRate = "Flow rate";
+        public static String TemperatureSalinitySection_Title = "Temperature salinity settings";
+        public static String RealTimeOutputSection_Title = "Output data";
+        public static String RealTimeOutputSection_OutputCoordinateSystem = "Output Coordinate System";
+        public static String RealTimeOutputSection_Outputtype = "Output type";
+        public static String RealTimeOutputSection_Modbusaddress = "Modbus address";
+        public static String RealTimeOutputSection_Modbusbaudrate = "Modbus baud rate";
+        public static String RealTimeOutputSection_Modbusparity = "Modbus parity";
+        public static String RealTimeOutputSection_Modbusoutputformat = "Modbus output format";
+        public static String RealTimeOutputSection_SDI12address = "SDI-12 address";
+        public static String RealTimeOutputSection_Channel = "Channel";
+        public static String SiteDetailsSection_Title = "Site details";
+        public static String SiteDetailsSection_Filename = "File name";
+        public static String SiteDetailsSection_Sitename = "Site name";
+        public static String SiteDetailsSection_Operatorname = "Operator name";
+        public static String SiteDetailsSection_Comments = "Comments";
+        public static String DataCollectionScheduleSection_Title = "Data collection schedule";
+        public static String DataCollectionScheduleSection_RecordMultiCelldata = "Record Multi Cell Data";
+        public static String DataCollectionScheduleSection_RecordBeamCheckData = "Record diagnostic beam check data";
+        public static String DataCollectionScheduleSection_RecordExtendedDiagnosticsData = "Record extended diagnostics data";
+        public static String DataCollectionScheduleSection_Alignsampletohour = "Align sample to hour";
+        public static String DataCollectionScheduleSection_Recorderlife = "Recorder life";
+        public static String DataCollectionScheduleSection_days = "days";
+        public static String AreaEquationEditor_Stagelimits = "Stage limits";
+        public static String AreaEquationEditor_Minstage = "Min stage";
+        public static String AreaEquationEditor_Maxstage = "Max stage";
+        public static String AreaEquationEditor_Equationformat = "Equation format";
+        public static String AreaEquationEditor_Type = "Type";
+        public static String ChannelShapeEditor_Importchannelinfo = "Import channel info";
+        public static String ChannelShapeEditor_DefaultMultiCellSettings = "Default Multi-cell settings";
+        public static String ChannelShapeEditor_Instrumentnotdrawntoscale = "Instrument not drawn to scale";
+        public static String ChannelShapeEditor_Channeltype = "Channel type";
+        public static String ChannelShapeEditor_Appendsurveypoint = "Append point";
+        public static String ChannelShapeEditor_Insertsurveypoint = "Insert point";
+        public static String ChannelShapeEditor_Deletesurveypoint = "Delete point";
+        public static String ChannelShapeEditor_Stageareaequations = "Stage-area equations";
+        public static String ChannelShapeEditor_Deleteequation = "Delete equation";
+        public static String ChannelShapeEditor_Editequation = "Edit equation";
+        public static String ChannelShapeEditor_Addequation = "Add equation";
+        public static String ChannelShapeEditor_bottom = "bottom";
+        public static String ChannelShapeEditor_Ztop = "Z top";
+        public static String ChannelShapeEditor_SurveyData = "Survey data";
+        public static String ChannelShapeEditor_VelocitySettings = "Velocity settings";
+        public static String ChannelShapeEditor_PingRateSettings = "Ping rate settings";
+        public static String ChannelShapeEditor_MulitCellSettings = "Multi-cell settings";
+        public static String ChannelShapeEditor_ChannelSettings = "Channel settings";
+        public static String ChannelShapeEditor_FlowSettings = "Flow settings";
+        public static String FlowSettingsEditor_Equationtype = "Equation type";
+        public static String FlowSettingsEditor_Velocitytype = "Velocity type";
+        public static String FlowSettingsEditor_Velocityoffset = "Velocity offset";
+        public static String FlowSettingsEditor_Velocitycoefficient = "Velocity coefficient";
+        public static String FlowSettingsEditor_Stagecoefficient = "Stage coefficient";
+        /// <summary>
+        /// This is display text only. It spells out the index formula with its variable names. For
+        /// example, an offset of 0.01, a velocity of 1.2, a velocity coefficient of 0.9, a stage of
+        /// 2 and a stage coefficient of 0.05 read as 0.01 + 1.2 × (0.9 + 2 × 0.05) = 1.21.
+        /// </summary>
+        public static String FlowSettingsEditor_VelocityEquation = "V_mean = VelocityOffset + Velocity*(VelocityCoeff + Stage*StageCoeff)";
+        public static String FlowSettingsEditor_Totalvolume = "Total volume";
+        public static String FlowSettingsEditor_Initializevolume = "Initialize volume";
+        public static String FlowSettingsEditor_Initialvolumevalue = "Initial volume value";
+        public static String FlowSettingsEditor_Usevelocitythreshold = "Use velocity threshold";
+        public static String FlowSettingsEditor_Velocitythreshold = "Velocity threshold";
+        public static String FlowSettingsEditor_Useflowthreshold = "Use flow threshold";
+        public static String FlowSettingsEditor_Flowthreshold = "Flow threshold";
+        public static String FlowSettingsEditor_Usestagethreshold = "Use stage threshold";
+        public static String FlowSettingsEditor_Stagethreshold = "Stage threshold";
+        public static String FlowSettingsEditor_Reverseflow = "Reverse flow direction";
+        public static String FlowSettingsEditor_VelocityFilter = "Use Velocity Filter";
+        public static String FlowSettingsEditor_SnrFilter = "Use SNR to adjust sample volume";
+        public static String FlowSettingsEditor_EnableSmartPulse = "Use SmartPulse";
+        public static String RealTimeOutputEditor_Title = "Real time data (Units selection/Modbus/SDI-12/Analog)";
+        public static String RealTimeOutputEditor_ChannelNumber = "Channel";
+        public static String RealTimeOutputEditor_Datavariable = "Data variable";
+        public static String RealTimeOutputEditor_Minvalue = "Min value";
+        public static String RealTimeOutputEditor_Maxvalue = "Max value";
+        public static String RealTimeOutputEditor_CoordinateSystem = "Coordinate System";
+        public static String RealTimeOutputEditor_Configuration = "Configuration";
+        public static String SetClockEditor_Title = "Set System Clock";
+        public static String SetClockEditor_ResetClock = "Reset Clock";
+        public static String SetClockEditor_DoNotChangeClock = "Do Not Change Clock";
+        public static String SetClockEditor_SystemDateTime = "System Date Time";
+        public static String SetClockEditor_DifferencePCIQTime = "Difference Betwen PC and system Time";
+        public static String SetClockEditor_PCDateTime = "PC Date Time";
+        public static String SetClockEditor_ReferenceDateTime = "Reference Date Time";
+        public static String StandardSettingsEditor_General = "General";
+        public static String StandardSettingsEditor_Daysremaining = "Days remaining";
+        public static String StandardSettingsEditor_Battery = "Battery";
+        public static String StandardSettingsEditor_BatteryVoltagevolts = "Battery Voltage (volts)";
+        public static String SystemInformationSection_Title = "System information";
+        public static String SystemInformationSection_Datafiles = "Data files";
+        public static String SystemInformationSection_Status = "Status";
+        public static String SystemInformationSection_Collectingdata = "Collecting data";
+        public static String SystemInformationSection_Idlenotcollectingdata = "Idle (not collecting data)";
+        public static String SystemInformationSection_RecorderError = "RECORDER ERROR";
+        public static String SystemInformationSection_ViewLiveData = "View Live Data";
+        public static String SystemInformationSection_VelocityIndexingMode = "Velocity Indexing Mode";
+        public static String SystemInformationSection_ChannelCheckMode = "Channel Check Mode";
+        public static String SystemInformationSection_Downloaddata = "Download data";
+        public static String SystemInformationSection_AvailableRecorderSpace = "Available recorder space";
+        public static String SystemInformationSection_FlowDisplay = "Flow Display";
+        public static String SystemInformationSection_NotPresent = "Not present";
+        public static String SystemInformationSection_StandardDisplayPresent = "Standard display present (ver {0})";
+        public static String SystemInformationSection_AnalogOutputPresent = "Display with 4-20 mA present (ver {0})";
+        public static String SystemInformationSection_NotRecording = "RECORDER DISABLED (NOT RECORDING)";
+        public static String SystemStatusDisplayControl_Batterylife = "Battery life";
+        public static String SystemStatusDisplayControl_Printing = "Printing";
+        public static String SystemStatusDisplayControl_Systemconfiguration = "System configuration";
+        public static String SystemConfigurationRibbon_LoadSettings = "Load Settings";
+        public static String SystemConfigurationRibbon_SaveSettings = "Save Settings";
+        public static String SystemConfigurationRibbon_Saveas = "Save as...";
+        public static String SystemConfigurationRibbon_Utilities = "Utilities";
+        public static String SystemConfigurationRibbon_Firmwareupgrade = "Firmware upgrade";
+        public static String SystemConfigurationRibbon_FirmwareUpgradeSuccess = "Firmware upgrade successful. Resetting to factory defaults.";
+        public static String SystemConfigurationRibbon_Formatrecorder = "Format recorder";
+        public static String SystemConfigurationRibbon_AdvancedUtilities = "Advanced Utilities";
+        public static String SystemConfigurationRibbon_Factorydefaults = "Factory defaults";
+        public static String SystemConfigurationRibbon_FactoryDefaultsSuccess = "Factory defaults reset successful";
+        public static String SystemConfigurationRibbon_Directconnection = "Direct connection";
+        public static String SystemConfigurationRibbon_Loadconfiguration = "Load configuration";
+        public static String SystemConfigurationRibbon_LoadConfigurationSuccess = "Load configuration successful";
+        public static String SystemConfigurationRibbon_Saveconfiguration = "Save configuration";
+        public static String SystemConfigurationRibbon_Modifyconfiguration = "Modify configuration";
+        public static String SystemConfigurationRibbon_EnableExtendedDiagnosticsRecording = "Enable extended diagnostics recording";
+        public static String SystemConfigurationRibbon_ExtendedDiagnosticsRecordingAlreadyEnabled = "Extended diagnostics recording is already enabled. Please use the Standard Settings editor to change this setting.";
+        public static String SystemConfigurationRibbon_SystemReset = "System reset";
+        public static String SystemConfigurationRibbon_ComPortReset = "COM port reset";
+        public static String SystemConfigurationRibbon_FlowDisplayUpgrade = "Flow display upgrade";
+        public static String SystemConfigurationRibbon_Operations = "Operations";
+        public static String SystemConfigurationRibbon_4To20mACalibration = "4-20 mA Calibration";
+        public static String DeviceConfiguration_Minimumsurveypositions = "Minimum 2 survey positions required.";
+        public static String DeviceConfiguration_Maximumsurveypositions = "Maximum number of survey positions is {0}.";
+        public static String DeviceConfiguration_Minimumpoints = "Minimum 3 points required.";
+        public static String DeviceConfiguration_Maximumpoints = "Maximum number of points allowed is {0}.";
+        public static String DeviceConfiguration_Channeltoowide = "Channel too wide.";
+        public static String DeviceConfiguration_Channeltoodeep = "Channel too deep.";
+        public static String DeviceConfiguration_Noequationsdefined = "No equations defined.";
+        public static String DeviceConfiguration_Toomanyequations = "Too many equations.";
+        public static String DeviceConfiguration_Mixmaxstagesnotvalid = "Min/max stages not valid.";
+        public static String DeviceConfiguration_Allconstantszero = "All constants are 0.";
+        public static String DeviceConfiguration_StageEquationsNotConsecutive = "Equation stages not consecutive. Each equation must be defined for an independent range of stage values. The range of stage values should line up with no overlap so only one equation is used for each stage.";
+        public static String DeviceConfiguration_YAscendingOrder = "The order of survey points must have Y locations either all in ascending order or all in descending order. The survey points begin with locations in ascending Y order, but at Y location ({0}) the Y location decreases. This must be corrected to provide a valid channel definition.";
+        public static String DeviceConfiguration_YDescendingOrder = "The order of survey points must have Y locations either all in ascending order or all in descending order. The survey points begin with locations in descending Y order, but at Y location ({0}) the Y location increases. This must be corrected to provide a valid channel definition.";
+        public static String DeviceConfiguration_YMustNotBeIdentical = "All survey points must have a unique Y location; you cannot enter multiple points at the same Y location. There are currently multiple points at the Y location of ({0}). This must be corrected to provide a valid channel definition.";
+        public static String DeviceConfiguration_VelocityCellOutsideChannel = "The integrated velocity cell is outside of the defined channel.  Please correct the location of the cell. Note that the cell is defined as distances from the instrument regardless of which way the instrument is looking.";
+        public static String DeviceConfiguration_VelocityCellPastInstrumentRange = "The integrated velocity cell boudnary is beyond the range of the instrument.  Please reduce integrated velocity end location.";
+        public static String DeviceConfiguration_VelocityCellOutsideMultiCells = "One or both of the integrated velocity cell boundaries is outside the range of the multi-cells.  The integrated velocity cell must be located inside the multi-cells.  You can either change the multi-cell parameters or adjust the integrated velocity cell location.";
+        public static String DeviceConfiguration_MultiCellOutsideChannel = "One or more of the multi-cells is outside of the defined channel.  Please correct the location of the cells by adjusting the multi-cell paramters. Note that the multi-cells are defined as distances from the instrument regardless of which way the instrument is looking.";
+        public static String DeviceConfiguration_MultiCellPastInstrumentRange = "One or more of the multi-cells is beyond the range of the instrument.  Please reduce the number of multi-cells or the size of the multi-cell.";
+        public static String ModifySystemConfigurationSettings_Title = "Modify system configurations settings";
+        /// <summary>
+        /// The support text is copied in here once, during field initialisation, in English. A
+        /// later translation of Common_ContactTechSupport does not reach this field, and the
+        /// English text saved for this field already includes it. Common_ContactTechSupport must
+        /// stay declared above this line in this file; otherwise it is still null when this runs
+        /// and contributes nothing.
+        /// </summary>
+        public static String ModifySystemConfigurationSettings_Warning = "WARNING! These system settings should not be changed without guidance from Vantrel Technical Support. Changing these settings can result in data loss and deactivation of system warnings.\n\n" + Common_ContactTechSupport;
+        public static String ModifySystemConfigurationSettings_Success = "WARNING!! The system settings have been changed.  Changing these settings can result in loss of data and deactivation of system warnings.  To undo these settings, please use the Factory Defaults function.";
+        public static String ModifySystemConfigurationSettings_Cancel = "System settings were not changed.";
+        public static String ModifySystemConfigurationSettings_VBpercentGood = "Minimum percent good for valid vertical beam depth";
+        public static String ModifySystemConfigurationSettings_MaximumTiltWarning = "Maximum system tilt warning (deg)";
+        public static String ModifySystemConfigurationSettings_MaximumTiltChangeWarning = "Maximum system tilt change warning (deg)";
+        public static String ModifySystemConfigurationSettings_MaximumTemperatureWarning = "Maximum temperature warning (deg)";
+        public static String ModifySystemConfigurationSettings_MinimumTemperatureWarning = "Minimum temperature warning (deg)";
+        public static String ModifySystemConfigurationSettings_MaximumSnrDifferenceWarning = "Maximum beam SNR difference warning (dB)";
+        public static String ModifySystemConfigurationSettings_WaterDetectionMethod = "Water detection method";
+        public static String ModifySystemConfigurationSettings_WaterDetectionSnr = "Water detection SNR (dB)";
+        public static String ModifySystemConfigurationSettings_MaxHoursNoPressureAdjust = "Maximum number of hours pressure is valid for depth";
+        public static String ModifySystemConfigurationSettings_MaxMinutesContinuousVolumeIsValid = "Maximum number of minutes continuous volume is valid";
+        public static String ModifySystemConfigurationSettings_DisableRecorder = "Disable recorder (do not record data)";
+        public static String ModifySystemConfigurationSettings_Beam1PingDelay = "Beam 1 ping delay";
+        public static String ModifySystemConfigurationSettings_Beam2PingDelay = "Beam 2 ping delay";
+        public static String ModifySystemConfigurationSettings_SampleRate = "Ping Rate";
+        public static String StatusCode_AllClear = "All clear";
+        public static String StatusCode_Bit0 = "High tilt values - check instrument mount";
+        public static String StatusCode_Bit1 = "Tilt values have changed; instrument may have moved";
+        public static String StatusCode_Bit2 = "Recorder space low – less than 14 days remaining";
+        public static String StatusCode_Bit3 = "No valid depth data; check for debris or burial";
+        public static String StatusCode_Bit4 = "One or more beams may be buried";
+        public static String StatusCode_Bit5 = "Low battery voltage";
+        public static String StatusCode_Bit6 = "Internal recorder is full";
+        public static String StatusCode_Bit7 = "Stage is outside defined channel; no flow data will be reported";
+        public static String StatusCode_Bit8 = "Invalid temperature data; system may need repair";
+        public static String StatusCode_Bit9 = "Low SNR warning";
+        public static String StatusCode_Bit10 = "Velocity sample filtered - turbulent or low flow detected";
+        public static String StatusCode_Bit11 = "Pipe size warning - outside recommended limits for theoretical flow";
+        public static String StatusCode_Bit12 = "Vertical beam range exceeded - water depth from pressure only";
+        public static String StatusCode_Bit13 = "Poor vertcial beam and pressure quality - Flow data may not be accurate";
+        public static String StatusCode_GenericErrorHeader = "UndefinedError_";
+        public static String StatusCode_Invalid = "Invalid code";
+        public static String StatusCodeLookup_RibbonText = "Status code";
+        public static String StatusCodeLookup_TextBoxLabel = "Status code:";
+        public static String StatusCodeLookup_DialogTitle = "Status code lookup";
+        public static String StatusCodeLookup_LookupButtonText = "Lookup status code";
+        public static String StatusCodeLookup_Information = "As part of its SmartQC™ functions, the system outputs a status code that warns the user of potential problems.  This dialog allows you to interpret those status codes to determine what problems, if any, may be present. \r\n\r\nInput the status code below and click the appropriate button to see the associated message(s).";
+
+        #endregion
+    }
+}
