@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 
 using Components3;
-using Interop.IQWAVESENSORTYPELib;
 using Talrarel.BusinessLogic.Devices;
 using Talrarel.BusinessLogic.IqWave.Devices.UserControls;
 using Talrarel.Framework.Units;

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using Microsoft.ExceptionMessageBox;
 
 namespace Talrarel.Globals.Localization
 {

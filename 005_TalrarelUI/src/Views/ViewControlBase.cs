@@ -1,4 +1,3 @@
-using Microsoft.Practices.Unity;
 using Talrarel.Framework.UI;
 
 namespace Talrarel.UI.Views

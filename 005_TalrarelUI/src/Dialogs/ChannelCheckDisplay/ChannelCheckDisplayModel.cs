@@ -5,7 +5,6 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
     using System.Linq;
     using System.Windows;
     using System.Windows.Threading;
-    using Microsoft.Practices.Unity;
     using Talrarel.BusinessLogic.Devices;
     using Talrarel.Framework.Serialization;
     using Talrarel.Framework.UI;

@@ -18,7 +18,6 @@ using Talrarel.UI.Utilities.D3;
 using Talrarel.UI.Views;
 using Talrarel.UI.Views.BeamCheck;
 using Talrarel.BusinessLogic.Devices;
-using Microsoft.Practices.Unity;
 
 namespace Talrarel.UI.Views.ChannelCheck
 {

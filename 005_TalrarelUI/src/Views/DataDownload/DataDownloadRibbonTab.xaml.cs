@@ -3,7 +3,6 @@ namespace Talrarel.UI.Views.DataDownload
     using System.Windows;
     using System.Windows.Controls;
     using Framework.UI;
-    using Microsoft.Practices.Unity;
 
     /// <summary>
     /// Interaction logic for DataDownloadRibbonTab.xaml

@@ -8,7 +8,6 @@ namespace Talrarel.UI.Views.DataDownload
     using System.Windows.Input;
     using System.Collections.Generic;
     using Framework.UI;
-    using Microsoft.Practices.Unity;
     using BusinessLogic.Devices;
     using Talrarel.Globals;
     using Talrarel.Globals.Localization;

@@ -6,7 +6,6 @@ namespace Talrarel.UI.Views.DataDownload
     using Framework.Ioc;
     using Framework.UI.Collections;
     using Globals;
-    using Microsoft.Practices.Unity;
     using System.Windows;
     using Framework;
 

@@ -1,5 +1,4 @@
 using Divelements.SandRibbon;
-using Microsoft.Practices.Unity;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Microsoft.Practices.Unity;
 using Talrarel.BusinessLogic.Devices;
 using Talrarel.BusinessLogic.FileStorage;
 using Talrarel.Framework.Ioc;

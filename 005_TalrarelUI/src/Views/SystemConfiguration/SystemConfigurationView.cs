@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Practices.Unity;
 using Taltevan.C3.Extensions;
 using Talrarel.BusinessLogic.Devices;
 using Talrarel.Globals;

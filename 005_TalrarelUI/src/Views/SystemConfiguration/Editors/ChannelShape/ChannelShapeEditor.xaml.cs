@@ -8,7 +8,6 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using Microsoft.Practices.Unity;
     using Microsoft.Research.DynamicDataDisplay;
     using Microsoft.Research.DynamicDataDisplay.Charts;
     using Microsoft.Research.DynamicDataDisplay.Common.Auxiliary;

@@ -16,7 +16,6 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
     using Talrarel.UI.Utilities.Validation;
     using Talrarel.UI.Views.SystemConfiguration;
 
-    using Microsoft.Practices.Unity;
 
     using Talrarel.Framework.Units;
     
