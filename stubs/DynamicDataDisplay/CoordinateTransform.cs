@@ -1,0 +1,36 @@
+// Stand-in for DynamicDataDisplay, a WPF chart-plotting library: conversion between data
+// coordinates and screen coordinates of a chart's plot area.
+using System.Windows;
+
+namespace Microsoft.Research.DynamicDataDisplay
+{
+    /// <summary>
+    /// Maps the visible data rectangle onto the output rectangle of the plot area: data X grows to
+    /// the right and data Y grows upwards, while screen Y grows downwards.
+    /// </summary>
+    public sealed class CoordinateTransform
+    {
+        private readonly DataRect _visible;
+        private readonly Rect _output;
+
+        public CoordinateTransform(DataRect visible, Rect output)
+        {
+            _visible = visible;
+            _output = output;
+        }
+
+        public Point DataToScreen(Point dataPoint)
+        {
+            var x = _output.Left + (dataPoint.X - _visible.XMin) / _visible.Width * _output.Width;
+            var y = _output.Bottom - (dataPoint.Y - _visible.YMin) / _visible.Height * _output.Height;
+            return new Point(x, y);
+        }
+
+        public Point ScreenToData(Point screenPoint)
+        {
+            var x = _visible.XMin + (screenPoint.X - _output.Left) / _output.Width * _visible.Width;
+            var y = _visible.YMin + (_output.Bottom - screenPoint.Y) / _output.Height * _visible.Height;
+            return new Point(x, y);
+        }
+    }
+}
