@@ -138,7 +138,7 @@ namespace Talrarel.Globals
             return CanEncodeToAscii(text) ? Encoding.ASCII : Encoding.UTF8;
         }
 
-        public static string Quote(string input)
+        public static string Quote(this string input)
         {
             if (input == null)
             {
@@ -230,7 +230,7 @@ namespace Talrarel.Globals
             return IsCommonException(exception) || exception is NullReferenceException || exception is InvalidCastException;
         }
 
-        public static bool HandleCommonExceptionTypes(Window parentWindow, Exception exception)
+        public static bool HandleCommonExceptionTypes(this Window parentWindow, Exception exception)
         {
             if (IsCommonException(exception))
             {
@@ -291,7 +291,7 @@ namespace Talrarel.Globals
             }
         }
 
-        public static bool StringIsNullEmptyOrValue(string originalString, string compareToValue)
+        public static bool StringIsNullEmptyOrValue(this string originalString, string compareToValue)
         {
             return string.IsNullOrEmpty(originalString) || originalString == compareToValue;
         }
@@ -493,12 +493,12 @@ namespace Talrarel.Globals
             return instrumentType.ToUpperInvariant() == "YBOOT" && instrumenSubType.ToUpperInvariant() == "IQ";
         }
 
-        public static object DbNullReplace(object value, object dbNullReplacement)
+        public static object DbNullReplace(this object value, object dbNullReplacement)
         {
             return value == DBNull.Value ? dbNullReplacement : value;
         }
 
-        public static double? NaNDoubleToNullDouble(double value)
+        public static double? NaNDoubleToNullDouble(this double value)
         {
             if (double.IsNaN(value))
             {
