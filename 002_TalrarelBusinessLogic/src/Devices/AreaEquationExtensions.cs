@@ -27,7 +27,7 @@ namespace Talrarel.BusinessLogic.Devices
             // Every type other than Parabolic uses the power form (A*(stage-B))^C. Example: A=2,
             // B=1, C=1.5, stage=3 gives 4^1.5 = 8. When A*(stage-B) is negative and C is not a
             // whole number, Math.Pow returns NaN.
-            if (areaEquation.EquationType != AreaEquationType.Parabolic)
+            if (areaEquation.EquationType != AreaEquationType.Quadratic)
             {
                 return Math.Pow((areaEquation.ConstantA * (stage - areaEquation.ConstantB)), areaEquation.ConstantC);
             }

@@ -38,7 +38,7 @@ namespace Talrarel.BusinessLogic.Devices
             {
                 _downloadedFilesFolder = downloadedFilesFolder;
                 ConnectionInfo = connectionInfo;
-                _isRecorderFull = true;
+                _isRecorderFull = isRecorderFull;
                 MaxBaudRate = maxBaudRate;
                 IsRecorderErrorDetected = false;
                 HasRecorderBeenChecked = false;
@@ -2616,7 +2616,7 @@ namespace Talrarel.BusinessLogic.Devices
             }
             else
             {
-                iqTime = DateTime.Now.AddMilliseconds(dtDifferenceUs / 120.0);
+                iqTime = DateTime.Now.AddMilliseconds(dtDifferenceUs / 1000.0);
                 return false;
             }
         }
@@ -2719,6 +2719,11 @@ namespace Talrarel.BusinessLogic.Devices
             deviceConfiguration.SaveToDevice(RealTimeSession);
 
             RefreshDeviceInfoSnapshot();
+        }
+
+        public bool UpgradeFirmware(string firmwareFilePath, OperationStatusHandler statusHandler)
+        {
+            return UpgradeFirmware(new[] { new UpgradeFirmwareFileInfo { FileData = File.ReadAllBytes(firmwareFilePath) } }, statusHandler);
         }
 
         public bool UpgradeFirmware(UpgradeFirmwareFileInfo[] firmwareVariants, OperationStatusHandler statusHandler)

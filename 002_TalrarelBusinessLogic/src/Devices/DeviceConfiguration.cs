@@ -1088,8 +1088,8 @@ namespace Talrarel.BusinessLogic.Devices
             OriginalBeamCheckInterval = serializationInfo.GetInt32("OriginalBeamCheckInterval", 100);
             OriginalRealTimeOutputType = serializationInfo.GetEnum("OriginalRealTimeOutputType", RealTimeOutputType.Ycp);
             OriginalAlignSampleToHour = serializationInfo.GetEnum("OriginalAlignSampleToHour", AlignSampleToHour.DoNotAlign);
-            // Dates are saved with ToLongDateString, so only the date part survives the file round
-            // trip, and parsing depends on the current culture.
+            // Dates are saved in the round-trip format, which parses in any culture. Files written
+            // by older versions hold only the date, as ToLongDateString in the current culture.
             IndexStartTime = DateTime.Parse(serializationInfo.GetString("IndexStartTime", new DateTime(2010, 1, 1, 0, 0, 0).ToLongDateString()));
             OriginalSampleDuration = serializationInfo.GetInt32("OriginalSampleDuration", 60);
             OriginalSampleInterval = serializationInfo.GetInt32("OriginalSampleInterval", 60);
@@ -1503,7 +1503,7 @@ namespace Talrarel.BusinessLogic.Devices
             serializationInfo.AddValue("OriginalAlignSampleToHour", OriginalAlignSampleToHour);
             serializationInfo.AddValue("OriginalBeamCheckInterval", OriginalBeamCheckInterval);
 
-            serializationInfo.AddValue("IndexStartTime", IndexStartTime.ToLongDateString());
+            serializationInfo.AddValue("IndexStartTime", IndexStartTime.ToString("o", CultureInfo.InvariantCulture));
             serializationInfo.AddValue("OriginalSampleDuration", OriginalSampleDuration);
             serializationInfo.AddValue("OriginalSampleInterval", OriginalSampleInterval);
             serializationInfo.AddValue("IndexDuration", IndexDuration);
@@ -1515,7 +1515,7 @@ namespace Talrarel.BusinessLogic.Devices
 
             // Added on version 2.202
             serializationInfo.AddValue("OutputCoordinateSystem", OutputCoordinateSystem);
-            serializationInfo.AddValue("DeployStartDateTime", DeployStartingDateTime.ToLongDateString());
+            serializationInfo.AddValue("DeployStartDateTime", DeployStartingDateTime.ToString("o", CultureInfo.InvariantCulture));
             serializationInfo.AddValue("WaterTemperatureMode", WaterTemperatureMode);
             serializationInfo.AddValue("WaterTemperature", WaterTemperature);
             serializationInfo.AddValue("IsTemperatureEnabled", IsTemperatureEnabled);
@@ -1696,7 +1696,7 @@ namespace Talrarel.BusinessLogic.Devices
                     DeviceConfigurationHelper.IsIvcBeginOk(this) &&
                     DeviceConfigurationHelper.IsIvcEndOk(this);
             }
-            else if (ChannelShapeConfiguration.ChannelType == BusinessLogic.Devices.ChannelType.IrregularChannel ||
+            else if (ChannelShapeConfiguration.ChannelType == BusinessLogic.Devices.ChannelType.Irregular ||
                      ChannelShapeConfiguration.ChannelType == BusinessLogic.Devices.ChannelType.IrregularPipe)
             {
                 Double dObstructionSquareSideLength;
@@ -1800,7 +1800,7 @@ namespace Talrarel.BusinessLogic.Devices
                     var structIdentificationInfo = sensorInfo.get_Structures("IdentificationInfo");
                     if (structIdentificationInfo != null)
                     {
-                        instType = ((String)structIdentificationInfo.Get("instrumentSubType", "", (byte)ValueTypes.StringFixed)).DbNullReplace("");
+                        instType = (String)structIdentificationInfo.Get("instrumentSubType", "", (byte)ValueTypes.StringFixed).DbNullReplace("");
                     }
                 }
 

@@ -185,9 +185,9 @@ namespace Talrarel.BusinessLogic.Devices
 		/// <returns></returns>
 		public static string CheckIrregularChannelPoints(DeviceConfiguration deviceConfiguration, out double y)
 		{
-			// Only IrregularNormal points are order-checked. Every other type reports valid, with
+			// Only Irregular points are order-checked. Every other type reports valid, with
 			// y = 0.
-			if (deviceConfiguration.ChannelShapeConfiguration.ChannelType != ChannelType.IrregularNormal)
+			if (deviceConfiguration.ChannelShapeConfiguration.ChannelType != ChannelType.Irregular)
 			{
 				y = 0;
 				return null;
@@ -308,7 +308,7 @@ namespace Talrarel.BusinessLogic.Devices
 			// allows an end up to 11.5.
 			if (deviceConfiguration.ChannelShapeConfiguration.SideLookingCellEnd > deviceConfiguration.ChannelShapeConfiguration.MaxRange + (deviceConfiguration.ChannelShapeConfiguration.MaxRange * 0.15))
 			{
-				return Localization.Lang.DeviceConfiguration_MultiCellPastInstrumentRange;
+				return Localization.Lang.DeviceConfiguration_VelocityCellPastInstrumentRange;
 			}
 
 			// The velocity cell must also lie between the first and last multi-cell edges. See
@@ -815,9 +815,9 @@ namespace Talrarel.BusinessLogic.Devices
 			// The rules below only ever grant support and never revoke it. Any single matching
 			// rule makes the equation supported, whatever the rule order.
 			var isSupported = false;
-			if (iqType == IqType.Standard)
+			if (iqType == IqType.OpenChannel)
 			{
-				if (((channelType == ChannelType.TrapezoidOpen) || (channelType == ChannelType.IrregularNormal)))
+				if (((channelType == ChannelType.TrapezoidOpen) || (channelType == ChannelType.Irregular)))
 				{
 					if (equationType == MeanVelocityEquationType.Theoretical)
 					{
@@ -828,7 +828,7 @@ namespace Talrarel.BusinessLogic.Devices
 
 			// The && binds tighter than ||, so this reads as (Standard with the Elite option) or
 			// Pipe.
-			if (iqType == IqType.Standard && isElite || iqType == IqType.Pipe)
+			if (iqType == IqType.OpenChannel && isElite || iqType == IqType.Pipe)
 			{
 				if (equationType == MeanVelocityEquationType.Index)
 				{
@@ -851,7 +851,7 @@ namespace Talrarel.BusinessLogic.Devices
 				}
 			}
 
-			if (iqType == IqType.Standard && isElite || iqType == IqType.Pipe)
+			if (iqType == IqType.OpenChannel && isElite || iqType == IqType.Pipe)
 			{
 				if (channelType == ChannelType.Equation)
 				{

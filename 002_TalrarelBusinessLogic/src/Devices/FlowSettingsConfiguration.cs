@@ -174,9 +174,9 @@ namespace Talrarel.BusinessLogic.Devices
         public FlowSettingsConfiguration(YtsFixedValue iqSetup, ushort uFirmwareVersion)
         {
             int nMeanVelocityEquationType = (int)iqSetup.Get("flowSetup.equationType", string.Empty, (byte)DefTyp.TypDEFT_INT);
-            // A stored 0 is read as Linear. Any other value is cast directly, even if no member
+            // A stored 0 is read as Index. Any other value is cast directly, even if no member
             // matches it.
-            MeanVelocityEquationType = nMeanVelocityEquationType == 0 ? MeanVelocityEquationType.Linear : (MeanVelocityEquationType)nMeanVelocityEquationType;
+            MeanVelocityEquationType = nMeanVelocityEquationType == 0 ? MeanVelocityEquationType.Index : (MeanVelocityEquationType)nMeanVelocityEquationType;
             MeanVelocityEquationOffset = (double)iqSetup.Get("flowSetup.velocityOffset", BaseUnits.Velocity.IqUnitName, (byte)DefTyp.TypDEFT_DOUBLE);
             MeanVelocityEquationCoefficient = (double)iqSetup.Get("flowSetup.velocityCoeff", string.Empty, (byte)DefTyp.TypDEFT_DOUBLE);
             // The stage coefficient is read in 1/m regardless of the display unit.

@@ -6,7 +6,6 @@ using System.Windows;
 
 using Components3;
 using Talrarel.BusinessLogic.Devices;
-using Talrarel.BusinessLogic.IqWave.Devices.UserControls;
 using Talrarel.Framework.Units;
 using Talrarel.Globals.Localization;
 

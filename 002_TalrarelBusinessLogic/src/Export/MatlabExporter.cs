@@ -205,7 +205,7 @@ namespace Talrarel.BusinessLogic.Export
                 // workspace changes are applied.
                 if (0 == sampleCount)
                 {
-                    throw new IOException(Localization.Lang.Common_NoSamples);
+                    throw new IOException(Globals.Localization.Lang.Common_NoSamples);
                 }
 
                 session.Close();
@@ -359,8 +359,8 @@ namespace Talrarel.BusinessLogic.Export
                 // Subdata values
                 double[,] adpSamplesInWater = (double[,])GetTableFieldData<double>(subSampleTable, "AdpSamplesInWater", 1, "", double.NaN);        // subSample.adpsamplesinwater
                 double[,] firstAdpSampleTime = (double[,])GetTableFieldData<double>(subSampleTable, "FirstAdpSampleTime", 1, "", double.NaN);       // subSample.firstadpsampletime
-                // Read from the sub-data table but indexed by flow-sample number in the flow loop
-                // below; only beams 0 and 1 feed the good-cell maximum.
+                // Read from the sub-data table, one row per subsample; the flow loop below takes its
+                // rows that are exported, and only beams 0 and 1 feed the good-cell maximum.
                 int[,] gcells = (int[,])GetTableFieldData<int>(subSampleTable, "UswFlow.NumberGoodCells", 4, "", 0);
                 int[,] ping0Method = (int[,])GetTableFieldData<int>(subSampleTable, "PrfHeader-0.PingMethod", 1, "", 0);
                 double[,] ping0Blank = (double[,])GetTableFieldData<double>(subSampleTable, "PrfHeader-0.BlankingDistance", 1, ProfileDepthUnits.ConversionString, double.NaN);
@@ -542,12 +542,12 @@ namespace Talrarel.BusinessLogic.Export
 
                     // Excel does not let add depth beyond sa 32,000 so we need to only include the 
                     // good cells.  Find the maximum for all cells on all samples here.
-                    if (gcells[i, 0] > topP0)
+                    if (i < subDataSampleCount && gcells[i, 0] > topP0)
                     {
                         topP0 = gcells[i, 0];
                     }
 
-                    if (gcells[i, 1] > topP0)
+                    if (i < subDataSampleCount && gcells[i, 1] > topP0)
                     {
                         topP0 = gcells[i, 1];
                     }
@@ -932,7 +932,7 @@ namespace Talrarel.BusinessLogic.Export
             fieldData.Init(sampleCount, (uint)(elementCount == 0 ? 0 : elementCount), 0, elementType, fieldAccessor.TargetBadValue);
             if (!table.GetArray(fieldAccessor, startSampleIndex, sampleCount, fieldData))
             {
-                throw new IOException(Localization.Lang.Exceptions_Fieldnotfound + " " + fieldName + ".");
+                throw new IOException(Globals.Localization.Lang.Exceptions_Fieldnotfound + " " + fieldName + ".");
             }
             
             // In old systems, e.g. pressOffsetAdjust, fields were saved in SI Units. Units are now saved in human units.

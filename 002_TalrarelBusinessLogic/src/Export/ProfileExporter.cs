@@ -118,7 +118,7 @@ namespace Talrarel.BusinessLogic.Export
                     if (vReverse * vOrientation < 0)
                         reverseFlow = true;
 
-                    ProfileDerivedData(subsampleIndex, derivedData, isServiceModeEnabled, reverseFlow);
+                    ProfileDerivedData(subsampleIndex, Array.IndexOf(selectedDeviceFileData.FistSubsampleIndex, subsampleIndex), derivedData, isServiceModeEnabled, reverseFlow);
                 }
 
                 return true; ;
@@ -167,7 +167,7 @@ namespace Talrarel.BusinessLogic.Export
 
         }
 
-        private void ProfileDerivedData(int subsampleIndex, ProfileDerivedData.DerivedDataType derivedData, bool isServiceModeEnabled, bool reverseFlow)
+        private void ProfileDerivedData(int subsampleIndex, int sampleIndex, ProfileDerivedData.DerivedDataType derivedData, bool isServiceModeEnabled, bool reverseFlow)
         {
             switch (derivedData)
             {
@@ -218,7 +218,7 @@ namespace Talrarel.BusinessLogic.Export
                     Beams = Enumerable.Range(0, 2).Select(i => new ProfileDataPerBeam(FlowSubsampleTable, subsampleIndex, i, ProfileFields.GetSingleFieldToLoad(ProfileFields.SignalStrength))).ToArray();
 
                     // NoiseLevel row 0 holds one value per beam, indexed by the beam number below.
-                    double[,] noise = (double[,])DeviceFileData.GetTableFieldData<double>(FlowTable, "NoiseLevel", (uint)subsampleIndex, 1, 5, "", double.NaN);
+                    double[,] noise = (double[,])DeviceFileData.GetTableFieldData<double>(FlowTable, "NoiseLevel", (uint)sampleIndex, 1, 5, "", double.NaN);
 
                     Data = Beams.Select((b, bi) =>
                     {
