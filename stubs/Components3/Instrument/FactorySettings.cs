@@ -98,6 +98,14 @@ namespace Components3.Instrument
             s.Set("basicSetup.alignFlowSampleToHour", "", 0);
             s.Set("basicSetup.userSalinity", "ppt", 0.0);
             s.Set("basicSetup.beamCheckInterval", "", 0);
+            s.Set("unitsSetup.depthUnits", "", "m");
+            s.Set("unitsSetup.velocityUnits", "", "m/s");
+            s.Set("unitsSetup.flowUnits", "", "m3/s");
+            s.Set("unitsSetup.volumeUnits", "", "m3");
+            s.Set("unitsSetup.areaUnits", "", "m2");
+            s.Set("unitsSetup.temperatureUnits", "", "C");
+            s.Set("unitsSetup.soundSpeedUnits", "", "m/s");
+            s.Set("unitsSetup.pressureUnits", "", "dbar");
             s.Set("basicSetup.flowResetSample", "", 0);
             s.Set("basicSetup.outputFormat", "", 0);
             s.Set("basicSetup.outputCoordSys", "", (byte)0);
