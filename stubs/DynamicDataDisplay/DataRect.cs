@@ -59,6 +59,14 @@ namespace Microsoft.Research.DynamicDataDisplay
         }
 
         /// <summary>
+        /// Whether the point lies inside the rectangle or on its edge.
+        /// </summary>
+        public bool Contains(double x, double y)
+        {
+            return x >= XMin && x <= XMax && y >= YMin && y <= YMax;
+        }
+
+        /// <summary>
         /// Grows the rectangle so that it holds the point.
         /// </summary>
         public void Union(Point point)

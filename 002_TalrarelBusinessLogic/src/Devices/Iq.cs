@@ -171,7 +171,7 @@ namespace Talrarel.BusinessLogic.Devices
 
     public enum IqType
     {
-        OpenChannel, Pipe, SL3000, SL1500, SL500, Unknown
+        OpenChannel, Pipe, SL3000, SL1500, SL500, Unknown, VectrinoPlus2, VectrinoNano, VectrinoProfilerNano
     }
 
     /// <summary>

@@ -250,10 +250,10 @@ namespace Talrarel.UI.Dialogs.RealTimeDisplay
             SystemInWater = (rtd.SystemInWater > 0) ? Lang.Common_Yes : Lang.Common_No;
             SystemStatus.Value = rtd.SystemStatus;           
             // Speed and direction use values already converted to display units. Direction is the
-            // Atan2 angle in radians, from -π to π, measured from X toward Y. Example: X = 1, Y =
-            // 1 gives speed 1.414 and direction 0.785. When both are 0, direction is 0.
+            // Atan2 angle in degrees, from -180 to 180, measured from X toward Y. Example: X = 1, Y =
+            // 1 gives speed 1.414 and direction 45. When both are 0, direction is 0.
             Speed.Value = Math.Sqrt(VelocityX.Value * VelocityX.Value + VelocityY.Value * VelocityY.Value);
-            Direction.Value = Math.Atan2(VelocityY.Value, VelocityX.Value);
+            Direction.Value = Math.Atan2(VelocityY.Value, VelocityX.Value) * 180 / Math.PI;
             // The status is truncated to an integer before decoding, and each update assigns a new
             // list.
             ErrorCodes = StatusCodeInterpreter.GetErrorsForCode((int)SystemStatus.Value);

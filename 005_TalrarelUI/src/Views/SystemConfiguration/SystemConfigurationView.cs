@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Taltevan.C3.Extensions;
 using Talrarel.BusinessLogic.Devices;
 using Talrarel.Globals;
 using Talrarel.Globals.Localization;
@@ -293,7 +292,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 			smartPageStatus = this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageChannelShapeStatus;
 			// The cell, range and IVC checks run only when the channel shape page changed. The
 			// first failing check shows its warning and aborts.
-			if (smartPageStatus == SmartPageStatus.EnabledAndValueChanged)
+			if (smartPageStatus == SmartPageStatus.ChannelSettingsInvalidChannelDefinition)
 			{
 				if (!DeviceConfigurationHelper.AreCellSettingsOk(this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration))
 				{
@@ -357,7 +356,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 			smartPageStatus = this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageDataCollectionScheduleStatus;
 			// The other pages must be exactly EnabledAndValueOk. Any other status is shown through
 			// the translator and aborts the start.
-			if (smartPageStatus != SmartPageStatus.EnabledAndValueOk)
+			if (smartPageStatus != SmartPageStatus.CommonOk)
 			{
 				MessageBox.Show(
 					Window.GetWindow(this),
@@ -368,7 +367,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 				return;
 			}
 
-			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageStandardSettingsStatus != SmartPageStatus.EnabledAndValueOk)
+			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageStandardSettingsStatus != SmartPageStatus.CommonOk)
 			{
 				MessageBox.Show(
 					Window.GetWindow(this),
@@ -379,7 +378,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 				return;
 			}
 
-			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageFlowSettingsStatus != SmartPageStatus.EnabledAndValueOk)
+			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageFlowSettingsStatus != SmartPageStatus.CommonOk)
 			{
 				MessageBox.Show(
 					Window.GetWindow(this),
@@ -390,7 +389,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 				return;
 			}
 
-			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageRealTimeOutputSettingsStatus != SmartPageStatus.EnabledAndValueOk)
+			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageRealTimeOutputSettingsStatus != SmartPageStatus.CommonOk)
 			{
 				MessageBox.Show(
 					Window.GetWindow(this),
@@ -411,7 +410,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 
 			// Saved changes stay saved, but collection is not started when there is no real-time
 			// output.
-			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.RealTimeOutputType == RealTimeOutputType.NoRealTimeOutput)
+			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.RealTimeOutputType == RealTimeOutputType.Sdi12)
 			{
 				MessageBox.Show(
 				Window.GetWindow(this),
@@ -460,7 +459,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 
 			var deviceInfo = this.ViewModel.AppContext.Connection.DeviceInfo;
 
-			if (deviceInfo.DeviceConfiguration.AlignSampleToHour == AlignSampleToHour.AtScheduledTime)
+			if (deviceInfo.DeviceConfiguration.AlignSampleToHour == AlignSampleToHour.DeployStartDateTime)
 			{
 				string message = "";
 				DateTime qTime;

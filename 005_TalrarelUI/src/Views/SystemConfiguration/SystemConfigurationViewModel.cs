@@ -356,8 +356,8 @@ namespace Talrarel.UI.Views.SystemConfiguration
                 {
                     // Retry messages carry a progress percentage too. Every other report type only
                     // gives the UI its turn below.
-                    case Talrarel.BusinessLogic.Devices.OperationStatusHandlerReportType.ProgressChanged:
-                    case Talrarel.BusinessLogic.Devices.OperationStatusHandlerReportType.RetryMessageReceived:
+                    case Talrarel.BusinessLogic.Devices.OperationStatusHandlerReportType.ReportProgress:
+                    case Talrarel.BusinessLogic.Devices.OperationStatusHandlerReportType.ReportStatus:
                         OperationProgressPercentage = operationStatusHandler.ReportedProgressPercent;
                         break;
 

@@ -95,9 +95,9 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                 // values. The else branch restores identity, because
                                                 // the same chart is reused when the data context
                                                 // changes.
-                                                if ((config.ChannelShapeConfiguration.ChannelType == ChannelType.Custom || config.ChannelShapeConfiguration.ChannelType == ChannelType.TransformedCustom) && (config.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.LeftBankTopWidth) ||
-                                                    (config.ChannelShapeConfiguration.ChannelType == ChannelType.OpenChannelVee && config.ChannelShapeConfiguration.IqOrientation == IqOrientation.TopBankRight) ||
-                                                    (config.ChannelShapeConfiguration.ChannelType == ChannelType.OpenChannelCustom && config.ChannelShapeConfiguration.IqOrientation == IqOrientation.TopBankRight))
+                                                if ((config.ChannelShapeConfiguration.ChannelType == ChannelType.Irregular || config.ChannelShapeConfiguration.ChannelType == ChannelType.IrregularPipe) && (config.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.RightEdgeOfWater) ||
+                                                    (config.ChannelShapeConfiguration.ChannelType == ChannelType.TrapezoidOpen && config.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft) ||
+                                                    (config.ChannelShapeConfiguration.ChannelType == ChannelType.TrapezoidClosed && config.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft))
                                                 {
                                                     ((HorizontalAxis)this.Chart.MainHorizontalAxis).ConvertFromDouble = d => -d;
                                                     ((HorizontalAxis)this.Chart.MainHorizontalAxis).ConvertToDouble = d => -d;
@@ -122,18 +122,18 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                 this._chart.MainVerticalAxisVisibility = Visibility.Visible;
                                                 switch (config.ChannelShapeConfiguration.ChannelType)
                                                 {
-                                                    case ChannelType.FlowTrackerRound:
+                                                    case ChannelType.RoundPipe:
                                                         // The pipe is centred on x = 0. A diameter of 2
                                                         // gives x -1..1 and y 0..2.
                                                         viewportRestriction = new DataRect(-config.ChannelShapeConfiguration.ChannelPipeDiameter / 2.0, 0, config.ChannelShapeConfiguration.ChannelPipeDiameter, config.ChannelShapeConfiguration.ChannelPipeDiameter);
                                                         break;
 
-                                                    case ChannelType.RectangularPipe:
+                                                    case ChannelType.EllipsePipe:
                                                         viewportRestriction = new DataRect(-config.ChannelShapeConfiguration.ChannelPipeWidth / 2.0, 0, config.ChannelShapeConfiguration.ChannelPipeWidth, config.ChannelShapeConfiguration.ChannelPipeHeight);
                                                         break;
 
-                                                    case ChannelType.OpenChannelVee:
-                                                    case ChannelType.OpenChannelCustom:
+                                                    case ChannelType.TrapezoidOpen:
+                                                    case ChannelType.TrapezoidClosed:
                                                         {
                                                             var maxWidth = Math.Max(config.ChannelShapeConfiguration.ChannelTopWidth, config.ChannelShapeConfiguration.ChannelBottomWidth);
                                                             var minWidth = Math.Min(config.ChannelShapeConfiguration.ChannelTopWidth, config.ChannelShapeConfiguration.ChannelBottomWidth);
@@ -149,11 +149,11 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                             }
 
                                                             viewportRestriction = new DataRect(-maxWidth / 2.0, 0, maxWidth, config.ChannelShapeConfiguration.ChannelDepth);
-                                                            if (config.ChannelShapeConfiguration.IqOrientation == IqOrientation.TopBankLeft)
+                                                            if (config.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingRight)
                                                             {
                                                                 viewportRestriction = new DataRect(nbm, 0, maxWidth - nbm, config.ChannelShapeConfiguration.ChannelDepth);
                                                             }
-                                                            if (config.ChannelShapeConfiguration.IqOrientation == IqOrientation.TopBankRight)
+                                                            if (config.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft)
                                                             {
                                                                 // With the top bank on the right the shape lies at x
                                                                 // -maxWidth..0. The negated axis then labels it
@@ -162,8 +162,8 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                             }
                                                             break;
                                                         }
-                                                    case ChannelType.Custom:
-                                                    case ChannelType.TransformedCustom:
+                                                    case ChannelType.Irregular:
+                                                    case ChannelType.IrregularPipe:
                                                         {
                                                             // Custom points use Y as horizontal and Z as
                                                             // vertical. NaN coordinates are skipped so partially
@@ -173,7 +173,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                             {
                                                                 var zValues = from p in config.ChannelShapeConfiguration.ChannelCustomShape where !double.IsNaN(p.Z) select p.Z;
 
-                                                                if (config.ChannelShapeConfiguration.ChannelType == ChannelType.TransformedCustom)
+                                                                if (config.ChannelShapeConfiguration.ChannelType == ChannelType.IrregularPipe)
                                                                 {
                                                                     // Transformed shapes also draw Z2, so its values are
                                                                     // included in the vertical bounds.
@@ -189,7 +189,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                             break;
                                                         }
 
-                                                    case ChannelType.AreaEquations:
+                                                    case ChannelType.Equation:
                                                         if (config.ChannelShapeConfiguration.AreaEquations.Any())
                                                         {
                                                             var minH = config.ChannelShapeConfiguration.AreaEquations.Min(ae => ae.MinStage);
@@ -233,7 +233,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                         }
                                                         break;
                                                     
-                                                    case ChannelType.Adcp:
+                                                    case ChannelType.None:
                                                         // X spans 0 to 1.2 times the first beam's maximum
                                                         // range, and Y is a fixed -1..1 band. BeamInfo must
                                                         // hold at least one entry.
@@ -246,14 +246,14 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                 // converted to display units. They return here,
                                                 // skipping the instrument position, the 10% margin
                                                 // and the 0.01 minimum size applied below.
-                                                if (config.ChannelShapeConfiguration.ChannelType == ChannelType.AreaEquations)
+                                                if (config.ChannelShapeConfiguration.ChannelType == ChannelType.Equation)
                                                 {
                                                     this._fixedViewportRestriction.SuggestedVisible = viewportRestriction;
                                                     this._chart.Visible = viewportRestriction;
                                                     return;
                                                 }
 
-                                                if (config.ChannelShapeConfiguration.ChannelType != ChannelType.Adcp)
+                                                if (config.ChannelShapeConfiguration.ChannelType != ChannelType.None)
                                                 {
                                                     var arrivalPoint = config.ChannelShapeConfiguration.ChannelInstrumentPosition;
                                                     if (!double.IsNaN(arrivalPoint.Y) && !double.IsNaN(arrivalPoint.Z))
@@ -272,7 +272,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                 // shapes surveyed from the left bank. Data X is
                                                 // flipped to -1 times X here and negated again for
                                                 // labels, so the labels read the surveyed values.
-                                                var horizontalWorld = (config.ChannelShapeConfiguration.ChannelType == ChannelType.Custom || config.ChannelShapeConfiguration.ChannelType == ChannelType.TransformedCustom) && config.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.LeftBankTopWidth
+                                                var horizontalWorld = (config.ChannelShapeConfiguration.ChannelType == ChannelType.Irregular || config.ChannelShapeConfiguration.ChannelType == ChannelType.IrregularPipe) && config.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.RightEdgeOfWater
                                                                           ? -1
                                                                           : 1;
 
@@ -396,13 +396,13 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             // custom one, so repeated calls never stack navigations.
             this.Chart.Children.RemoveAll(typeof(MouseNavigation));
             if (this._channelShapeEditor == null ||
-                (this._channelShapeEditor.ViewModel.ChannelType != ChannelType.Custom && this._channelShapeEditor.ViewModel.ChannelType != ChannelType.TransformedCustom && this._channelShapeEditor.ViewModel.ChannelType != ChannelType.AreaEquations))
+                (this._channelShapeEditor.ViewModel.ChannelType != ChannelType.Irregular && this._channelShapeEditor.ViewModel.ChannelType != ChannelType.IrregularPipe && this._channelShapeEditor.ViewModel.ChannelType != ChannelType.Equation))
             {
                 return;
             }
 
             // Selection on the chart is forwarded to the editor's ChartSelectionApplied.
-            var mouseNavigation = new ChartPlotterNavigation.CustomChartsMouseNavigation(true);
+            var mouseNavigation = new Utilities.D3.ChartPlotterNavigation.CustomChartsMouseNavigation(true);
             mouseNavigation.SelectionApplied += this._channelShapeEditor.ChartSelectionApplied;
             this.Chart.Children.Add(mouseNavigation);
         }
@@ -431,7 +431,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
             // Fixed ratio is turned on only for the two pipe types. Every other type turns it off
             // again.
-            this._fixedViewportRestriction.FixedRatio = dConfig.ChannelShapeConfiguration.ChannelType == ChannelType.RectangularPipe || (dConfig.ChannelShapeConfiguration.ChannelType == ChannelType.FlowTrackerRound);
+            this._fixedViewportRestriction.FixedRatio = dConfig.ChannelShapeConfiguration.ChannelType == ChannelType.EllipsePipe || (dConfig.ChannelShapeConfiguration.ChannelType == ChannelType.RoundPipe);
         }
     }
 }

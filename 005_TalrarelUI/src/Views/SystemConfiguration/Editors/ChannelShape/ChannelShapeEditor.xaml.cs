@@ -10,8 +10,6 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
     using System.Windows.Input;
     using Microsoft.Research.DynamicDataDisplay;
     using Microsoft.Research.DynamicDataDisplay.Charts;
-    using Microsoft.Research.DynamicDataDisplay.Common.Auxiliary;
-    using Microsoft.Research.DynamicDataDisplay.DataSources;
     using Talrarel.BusinessLogic;
     using Talrarel.BusinessLogic.Devices;
     using Talrarel.Framework.UI;
@@ -156,7 +154,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                 // other types the stored values are left as they were. The same applies to the
                 // initial volume and the thresholds below. Display units are converted to base
                 // units.
-                if (ViewModel.MeanVelocityEquationType == MeanVelocityEquationType.ManningsFormula) {
+                if (ViewModel.MeanVelocityEquationType == MeanVelocityEquationType.Index) {
                     newDeviceConfiguration.FlowSettingsConfiguration.MeanVelocityEquationOffset = PresentationConstants.VelocityUnit.ConvertToBaseUnit(ViewModel.MeanVelocityEquationOffset.Value);
                     newDeviceConfiguration.FlowSettingsConfiguration.MeanVelocityEquationCoefficient = ViewModel.MeanVelocityEquationCoefficient.Value;
                     newDeviceConfiguration.FlowSettingsConfiguration.MeanVelocityEquationStageCoefficient = ViewModel.MeanVelocityEquationStageCoefficient.Value;
@@ -165,7 +163,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                 newDeviceConfiguration.FlowSettingsConfiguration.IndexVelocityTypeSl = ViewModel.IndexVelocityTypeSl;
 
                 newDeviceConfiguration.FlowSettingsConfiguration.FlowInitializeVolume = ViewModel.FlowInitializeVolume;
-                if (ViewModel.FlowInitializeVolume == FlowInitializeVolume.UseValue) {
+                if (ViewModel.FlowInitializeVolume == FlowInitializeVolume.Initialize) {
                     newDeviceConfiguration.FlowSettingsConfiguration.InitialVolumeValue = PresentationConstants.VolumeUnit.ConvertToBaseUnit(ViewModel.InitialVolumeValue.Value);
                 }
 
@@ -324,7 +322,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                         switch (channelType) {
                             case 0: { //Irregular
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.Irregular;
-                                    deviceConfiguration.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.Left;
+                                    deviceConfiguration.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.LeftEdgeOfWater;
 
                                     var points = new List<PositionYzz2>();
                                     var items = configuration.GetItemValue("Points", null) as Components3.ICollection;
@@ -353,7 +351,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                                     break;
                                 }
                             case 1: { //Trapeze
-                                    deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.Trapeze;
+                                    deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.TrapezoidOpen;
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelDepth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("TrapezoidDepth", double.NaN));
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelTopWidth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("TrapezoidTop", double.NaN));
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelBottomWidth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("TrapezoidBottom", double.NaN));
@@ -373,14 +371,14 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                             // The culvert type maps to Rectangular but still reads depth, top and
                             // bottom width from the culvert keys.
                             case 4: { //Culvert
-                                    deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.Rectangular;
+                                    deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.TrapezoidClosed;
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelDepth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("CulvertDepth", double.NaN));
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelTopWidth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("CulvertTop", double.NaN));
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelBottomWidth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("CulvertBottom", double.NaN));
                                     break;
                                 }
                             case 5: { //Custom
-                                    deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.Custom;
+                                    deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.Equation;
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelDepth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("TrapezoidDepth", double.NaN));
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelTopWidth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("TrapezoidTop", double.NaN));
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelBottomWidth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("TrapezoidBottom", double.NaN));
@@ -414,7 +412,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                                                 break;
                                             }
 
-                                            equations.Add(new AreaEquation(iequationType == 0 ? AreaEquationType.VCyl : AreaEquationType.LCyl, minStage, maxStage, constantA, constantB, constantC));
+                                            equations.Add(new AreaEquation(iequationType == 0 ? AreaEquationType.Quadratic : AreaEquationType.Power, minStage, maxStage, constantA, constantB, constantC));
                                         }
                                     }
                                     deviceConfiguration.ChannelShapeConfiguration.AreaEquations = equations.ToArray();
@@ -439,14 +437,14 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
 
                     var deviceConfiguration = ViewModel.ClonedDataForDrawing.DeviceConfiguration.Clone();
                     deviceConfiguration.ChannelShapeConfiguration.ChannelType = csvW.IsPipeImport ? ChannelType.IrregularPipe : ChannelType.Irregular;
-                    deviceConfiguration.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.Left;
+                    deviceConfiguration.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.LeftEdgeOfWater;
                     deviceConfiguration.ChannelShapeConfiguration.ChannelCustomShape = csvW.ResultPositions.ToArray();
                     // The orientation is set by instrument type: these three types get Downside
                     // and all others get Upside.
                     if (deviceConfiguration.IqType == IqType.VectrinoPlus2 || deviceConfiguration.IqType == IqType.VectrinoNano || deviceConfiguration.IqType == IqType.VectrinoProfilerNano) {
-                        deviceConfiguration.ChannelShapeConfiguration.IqOrientation = IqOrientation.Downside;
+                        deviceConfiguration.ChannelShapeConfiguration.IqOrientation = IqOrientation.DownLooking;
                     } else {
-                        deviceConfiguration.ChannelShapeConfiguration.IqOrientation = IqOrientation.Upside;
+                        deviceConfiguration.ChannelShapeConfiguration.IqOrientation = IqOrientation.UpLooking;
                     }
                     ViewModel.TransferDeviceConfigurationToEditedValues(deviceConfiguration);
                 } else {
@@ -463,7 +461,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
             // Custom shapes plot area against stage. A click picks the equation whose area at the
             // clicked stage lies nearest the clicked area, within a 10-pixel vertical tolerance. A
             // drag only clears the selection.
-            if (ViewModel.ChannelType == ChannelType.Custom) {
+            if (ViewModel.ChannelType == ChannelType.Equation) {
                 ViewModel.SelectedEquation = null;
 
                 if (!e.IsClickSelect) {
@@ -573,7 +571,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
             return Abs(origin - area2.Y);
         }
 
-        private bool InvertX => (ViewModel.ChannelType == ChannelType.Irregular || ViewModel.ChannelType == ChannelType.IrregularPipe) && ViewModel.SurveyOrigin == SurveyOrigin.Right;
+        private bool InvertX => (ViewModel.ChannelType == ChannelType.Irregular || ViewModel.ChannelType == ChannelType.IrregularPipe) && ViewModel.SurveyOrigin == SurveyOrigin.RightEdgeOfWater;
 
         private void DeleteEquation(object sender, RoutedEventArgs e) {
             ViewModel.AreaEquations.Remove(ViewModel.SelectedEquation);
@@ -584,7 +582,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
             // A new equation starts at the highest stage already used by any equation, taking both
             // minimum and maximum stages into account. With no equations, Max over the nullable
             // values is null, so the start is NaN.
-            var equations = AreaEquationEditor.ShowDialog(ViewModel.Resolver, new AreaEquation(AreaEquationType.VCyl, ViewModel.AreaEquations.Max(ae => (double?)Max(ae.MinStage, ae.MaxStage)) ?? double.NaN, double.NaN, double.NaN, double.NaN, double.NaN), Owner);
+            var equations = AreaEquationEditor.ShowDialog(ViewModel.Resolver, new AreaEquation(AreaEquationType.Quadratic, ViewModel.AreaEquations.Max(ae => (double?)Max(ae.MinStage, ae.MaxStage)) ?? double.NaN, double.NaN, double.NaN, double.NaN, double.NaN), Owner);
             if (equations != null) {
                 AddEquationToCorrectPositionInList(equations);
             }

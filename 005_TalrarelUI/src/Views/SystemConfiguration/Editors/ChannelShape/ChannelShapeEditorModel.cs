@@ -9,7 +9,6 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
     using Talrarel.BusinessLogic.Devices;
     using Talrarel.Framework.UI;
     using Talrarel.Framework.UI.Collections;
-    using Talrarel.Framework.UI.DataAccess;
     using Talrarel.Globals.Localization;
     using Talrarel.Globals.Structures;
     using Talrarel.UI.Utilities;
@@ -121,7 +120,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             // Hidden only when the Elite option is off, service mode is off and the stored type is
             // MigrationVelocity.
             IsMeanVelocityGroupBoxVisible = deviceConfig.IsEliteOptionEnabled || AppContext.IsServiceModeEnabled ||
-                                            deviceConfig.FlowSettingsConfiguration.MeanVelocityEquationType != MeanVelocityEquationType.MigrationVelocity;
+                                            deviceConfig.FlowSettingsConfiguration.MeanVelocityEquationType != MeanVelocityEquationType.Theoretical;
             // Sets the field directly, bypassing the setter, so no notification and no equation
             // check run yet.
             _meanVelocityEquationType = deviceConfig.FlowSettingsConfiguration.MeanVelocityEquationType;
@@ -162,7 +161,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             SampleRateMode = deviceConfig.SampleRateMode;
             // Custom is offered only when the device already uses it. It can be kept, but it
             // cannot be picked after choosing Medium or Fast.
-            SampleRateItems = new ReadOnlyCollection<IqSampleRateMode>(SampleRateMode != (IqSampleRateMode.Custom) ? new[] {IqSampleRateMode.Medium, IqSampleRateMode.Fast} : new[] {IqSampleRateMode.Medium, IqSampleRateMode.Fast, SampleRateMode});
+            SampleRateItems = new ReadOnlyCollection<IqSampleRateMode>(SampleRateMode != (IqSampleRateMode.Custom) ? new[] {IqSampleRateMode.Reduced, IqSampleRateMode.Default} : new[] {IqSampleRateMode.Reduced, IqSampleRateMode.Default, SampleRateMode});
 
             IsCustomSampleRateVisible = Visibility.Collapsed;
             if (SampleRateMode == IqSampleRateMode.Custom)
@@ -243,15 +242,15 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
                 if (_useAllVelocityTypes)
                 {
-                    mvEquationType.Add(MeanVelocityEquationType.MigrationVelocity);
-                    mvEquationType.Add(MeanVelocityEquationType.CustomVelocity);
-                    mvEquationType.Add(MeanVelocityEquationType.ChannelMounted);
-                    mvEquationType.Add(MeanVelocityEquationType.RsvMounted);
+                    mvEquationType.Add(MeanVelocityEquationType.Theoretical);
+                    mvEquationType.Add(MeanVelocityEquationType.Index);
+                    mvEquationType.Add(MeanVelocityEquationType.TheoreticalBeam1);
+                    mvEquationType.Add(MeanVelocityEquationType.TheoreticalBeam2);
                 }
                 else
                 {
-                    mvEquationType.Add(MeanVelocityEquationType.MigrationVelocity);
-                    mvEquationType.Add(MeanVelocityEquationType.CustomVelocity);
+                    mvEquationType.Add(MeanVelocityEquationType.Theoretical);
+                    mvEquationType.Add(MeanVelocityEquationType.Index);
                 }
                 return mvEquationType;
             }
@@ -265,29 +264,29 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
                 if (_useAllVelocityTypes)
                 {
-                    slIndVelocityType.Add(IndexVelocitySlType.MigrationVelocityCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.MigrationVelocityUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.CustomVelocityCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.CustomVelocityUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.PathAverageCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.PathAverageUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.MultiCellBeginToCellEndCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.MultiCellBeginToCellEndUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.ChannelMountedCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.ChannelMountedUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.RsvMountedCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.RsvMountedUncor);
+                    slIndVelocityType.Add(IndexVelocitySlType.VxMain);
+                    slIndVelocityType.Add(IndexVelocitySlType.VyMain);
+                    slIndVelocityType.Add(IndexVelocitySlType.VxCell);
+                    slIndVelocityType.Add(IndexVelocitySlType.VyCell);
+                    slIndVelocityType.Add(IndexVelocitySlType.VMain);
+                    slIndVelocityType.Add(IndexVelocitySlType.VCell);
+                    slIndVelocityType.Add(IndexVelocitySlType.Beam1);
+                    slIndVelocityType.Add(IndexVelocitySlType.Beam2);
+                    slIndVelocityType.Add(IndexVelocitySlType.Obs1McX);
+                    slIndVelocityType.Add(IndexVelocitySlType.Obs2McX);
+                    slIndVelocityType.Add(IndexVelocitySlType.Obs1IvcX);
+                    slIndVelocityType.Add(IndexVelocitySlType.Obs2IvcX);
                 }
                 else
                 {
-                    slIndVelocityType.Add(IndexVelocitySlType.MigrationVelocityCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.MigrationVelocityUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.CustomVelocityCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.CustomVelocityUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.PathAverageCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.PathAverageUncor);
-                    slIndVelocityType.Add(IndexVelocitySlType.MultiCellBeginToCellEndCor);
-                    slIndVelocityType.Add(IndexVelocitySlType.MultiCellBeginToCellEndUncor);
+                    slIndVelocityType.Add(IndexVelocitySlType.VxMain);
+                    slIndVelocityType.Add(IndexVelocitySlType.VyMain);
+                    slIndVelocityType.Add(IndexVelocitySlType.VxCell);
+                    slIndVelocityType.Add(IndexVelocitySlType.VyCell);
+                    slIndVelocityType.Add(IndexVelocitySlType.VMain);
+                    slIndVelocityType.Add(IndexVelocitySlType.VCell);
+                    slIndVelocityType.Add(IndexVelocitySlType.Beam1);
+                    slIndVelocityType.Add(IndexVelocitySlType.Beam2);
                 }
                 return slIndVelocityType;
             }
@@ -771,27 +770,27 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                     // including the last one.
                     return Enum.GetValues(typeof (ChannelType)).Cast<ChannelType>().ToArray();
                 }
-                if (SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.ChannelAndPipe ||
-                    SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.QuadPlusCorrelationChannel ||
-                    SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.QuadCorrelation)
+                if (SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL1500 ||
+                    SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL3000 ||
+                    SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL500)
                 {
                     // Fast sampling on these types allows PathAverage only.
                     if (SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.SampleDuration < 10)
                     {
-                        return new[] { ChannelType.PathAverage };
+                        return new[] { ChannelType.None };
                     }
                     
-                    return new[] { ChannelType.CustomChannel, ChannelType.RectangularChannel, ChannelType.TrapezoidalChannel, ChannelType.TabulatedChannel, ChannelType.PathAverage };
+                    return new[] { ChannelType.Irregular, ChannelType.TrapezoidClosed, ChannelType.TrapezoidOpen, ChannelType.Equation, ChannelType.None };
                 }
                 
                 if (_isEliteOptionEnabled)
                 {
-                    return new[] { ChannelType.CustomChannel, ChannelType.RectangularChannel, ChannelType.TrapezoidalChannel, ChannelType.TabulatedChannel };
+                    return new[] { ChannelType.Irregular, ChannelType.TrapezoidClosed, ChannelType.TrapezoidOpen, ChannelType.Equation };
                 }
             }
             // Fallback, also reached when the pipe option is set but none of service mode, pipe or
             // Elite applies.
-            return new[] { ChannelType.CustomChannel, ChannelType.RectangularChannel };
+            return new[] { ChannelType.Irregular, ChannelType.TrapezoidClosed };
         }
 
         /// <summary>
@@ -802,23 +801,23 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
         {
             if (AppContext.IsServiceModeEnabled)
             {
-                return new[] { IqOrientation.Horizontal, IqOrientation.Vertical, IqOrientation.Left, IqOrientation.Right };
+                return new[] { IqOrientation.UpLooking, IqOrientation.DownLooking, IqOrientation.SideLookingLeft, IqOrientation.SideLookingRight };
             }
-            if (SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.ChannelAndPipe ||
-                SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.QuadPlusCorrelationChannel ||
-                SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.QuadCorrelation)
+            if (SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL1500 ||
+                SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL3000 ||
+                SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL500)
             {
                 // Correlation-capable types only allow Left and Right.
-                return new[] { IqOrientation.Left, IqOrientation.Right };
+                return new[] { IqOrientation.SideLookingLeft, IqOrientation.SideLookingRight };
             }
             else
             {
-                if (ChannelType == ChannelType.RectangularChannel || ChannelType == ChannelType.CustomChannel)
+                if (ChannelType == ChannelType.TrapezoidClosed || ChannelType == ChannelType.Irregular)
                 {
-                    return new[] { IqOrientation.Horizontal };
+                    return new[] { IqOrientation.UpLooking };
                 }
             }
-            return new[] { IqOrientation.Horizontal, IqOrientation.Vertical };
+            return new[] { IqOrientation.UpLooking, IqOrientation.DownLooking };
         }
 
         public void TransferDeviceConfigurationToEditedValues(DeviceConfiguration deviceConfiguration)
@@ -906,24 +905,24 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
             switch (ChannelType)
             {
-                case ChannelType.RectangularChannel:
-                case ChannelType.TrapezoidalChannel:
+                case ChannelType.TrapezoidClosed:
+                case ChannelType.TrapezoidOpen:
                     deviceConfiguration.ChannelShapeConfiguration.ChannelBottomWidth = PresentationConstants.LengthUnit.ConvertToBaseUnit(ChannelBottomWidth.GetValueOrDefault(assignDefaultsForInvalidValues));
                     deviceConfiguration.ChannelShapeConfiguration.ChannelDepth = PresentationConstants.LengthUnit.ConvertToBaseUnit(ChannelDepth.GetValueOrDefault(assignDefaultsForInvalidValues));
                     deviceConfiguration.ChannelShapeConfiguration.ChannelTopWidth = PresentationConstants.LengthUnit.ConvertToBaseUnit(ChannelTopWidth.GetValueOrDefault(assignDefaultsForInvalidValues));
                     break;
 
-                case ChannelType.RoundedChannel:
+                case ChannelType.RoundPipe:
                     deviceConfiguration.ChannelShapeConfiguration.ChannelPipeDiameter = PresentationConstants.LengthUnit.ConvertToBaseUnit(ChannelPipeDiameter.GetValueOrDefault(assignDefaultsForInvalidValues));
                     break;
 
-                case ChannelType.CustomPipe:
+                case ChannelType.EllipsePipe:
                     deviceConfiguration.ChannelShapeConfiguration.ChannelPipeWidth = PresentationConstants.LengthUnit.ConvertToBaseUnit(ChannelPipeWidth.GetValueOrDefault(assignDefaultsForInvalidValues));
                     deviceConfiguration.ChannelShapeConfiguration.ChannelPipeHeight = PresentationConstants.LengthUnit.ConvertToBaseUnit(ChannelPipeHeight.GetValueOrDefault(assignDefaultsForInvalidValues));
                     break;
 
-                case ChannelType.CustomChannel:
-                case ChannelType.CorrelationChannel:
+                case ChannelType.Irregular:
+                case ChannelType.IrregularPipe:
                     deviceConfiguration.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin;
                     deviceConfiguration.ChannelShapeConfiguration.ChannelCustomShape =
                         ChannelCustomShape.Select(p => new PositionYzz2(
@@ -932,7 +931,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                             PresentationConstants.LengthUnit.ConvertToBaseUnit(p.Z2.GetValueOrDefault(assignDefaultsForInvalidValues)))).ToArray();
                     break;
 
-                case ChannelType.TabulatedChannel:
+                case ChannelType.Equation:
                     // Builds new AreaEquation instances, so the target never shares objects with
                     // the edited list.
                     deviceConfiguration.ChannelShapeConfiguration.AreaEquations = AreaEquations.Select(ae => new AreaEquation(ae.EquationType, ae.MinStage, ae.MaxStage, ae.ConstantA, ae.ConstantB, ae.ConstantC)).ToArray();
@@ -950,10 +949,10 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                     }
                     break;
 
-                case ChannelType.PathAverage:
+                case ChannelType.None:
                     deviceConfiguration.ChannelShapeConfiguration.ChannelInstrumentPosition = new PositionYzz2(0.0, 0.0);
                     // Forced the orientation due to drawing issues
-                    IqOrientation = IqOrientation.Right;
+                    IqOrientation = IqOrientation.SideLookingRight;
                     break;
             }
             // Placed after the switch so that an orientation forced by PathAverage is the one
@@ -1008,14 +1007,15 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                     deviceConfiguration.BeamInfo[1].PingDelay = PresentationConstants.LengthUnit.ConvertToBaseUnit(Beam2PingDelay.Value);
                 }
             }
-            // Medium uses 6.0, or 22.0 for ChannelAndPipe, written as-is with no unit conversion.
-            // Fast below works the same way with 12.0 or 40.0.
-            double pingDelaySlow = 6.0;
-            if (deviceConfiguration.IqType == IqType.ChannelAndPipe)
+            // Medium (the reduced rate) uses 12.0, or 40.0 for the SL1500, written as-is with no
+            // unit conversion. Fast (the default, maximum rate) below works the same way with 6.0
+            // or 22.0. These are the delays DeviceConfiguration reads back as those modes.
+            double pingDelaySlow = 12.0;
+            if (deviceConfiguration.IqType == IqType.SL1500)
             {
-                pingDelaySlow = 22.0;
+                pingDelaySlow = 40.0;
             }
-            if (SampleRateMode == IqSampleRateMode.Medium)
+            if (SampleRateMode == IqSampleRateMode.Reduced)
             {
                 if (Math.Abs(deviceConfiguration.BeamInfo[0].PingDelay - pingDelaySlow) >= 0.001)
                 {
@@ -1027,12 +1027,12 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 }
             }
 
-            double pingDelayFast = 12.0;
-            if (deviceConfiguration.IqType == IqType.ChannelAndPipe)
+            double pingDelayFast = 6.0;
+            if (deviceConfiguration.IqType == IqType.SL1500)
             {
-                pingDelayFast = 40.0;
+                pingDelayFast = 22.0;
             }
-            if (SampleRateMode == IqSampleRateMode.Fast)
+            if (SampleRateMode == IqSampleRateMode.Default)
             {
                 if (Math.Abs(deviceConfiguration.BeamInfo[0].PingDelay - pingDelayFast) >= 0.001)
                 {
@@ -1135,7 +1135,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             // Each point is checked on its own first, so the global helpers only see coordinates
             // that parsed. The global check can overwrite the instrument and cell messages, which
             // is why it runs after them.
-            if (ChannelType == ChannelType.CustomChannel || ChannelType == ChannelType.CorrelationChannel)
+            if (ChannelType == ChannelType.Irregular || ChannelType == ChannelType.IrregularPipe)
             {
                 if (!CheckChannelPointsValidStandalone())
                 {
@@ -1151,7 +1151,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 PointsErrorMessage = null;
             }
 
-            if (ChannelType == ChannelType.TabulatedChannel)
+            if (ChannelType == ChannelType.Equation)
             {
                 // Null means the equations passed.
                 EquationsErrorMessage = DeviceConfigurationHelper.CheckAreaEquations(ClonedDataForDrawing.DeviceConfiguration);
@@ -1174,7 +1174,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
         /// </summary>
         private bool CheckInstrumentInsideRegularShapedChannel()
         {
-            if (ChannelType == ChannelType.PathAverage)
+            if (ChannelType == ChannelType.None)
             {
                 return true;
             }
@@ -1186,22 +1186,22 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
             switch (ChannelType)
             {
-                case ChannelType.RectangularChannel:
-                case ChannelType.TrapezoidalChannel:
+                case ChannelType.TrapezoidClosed:
+                case ChannelType.TrapezoidOpen:
                     if (!ChannelDepth.IsValidStandalone || !ChannelTopWidth.IsValidStandalone || !ChannelBottomWidth.IsValidStandalone)
                     {
                         return true;
                     }
                     break;
 
-                case ChannelType.RoundedChannel:
+                case ChannelType.RoundPipe:
                     if (!ChannelPipeDiameter.IsValidStandalone)
                     {
                         return true;
                     }
                     break;
 
-                case ChannelType.CustomPipe:
+                case ChannelType.EllipsePipe:
                     if (!ChannelPipeWidth.IsValidStandalone || !ChannelPipeHeight.IsValidStandalone)
                     {
                         return true;
@@ -1227,25 +1227,25 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             {
                 switch (ChannelType)
                 {
-                    case ChannelType.RectangularChannel:
-                    case ChannelType.TrapezoidalChannel:
+                    case ChannelType.TrapezoidClosed:
+                    case ChannelType.TrapezoidOpen:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelDepth.IsValid && ChannelTopWidth.IsValid && ChannelBottomWidth.IsValid;
 
-                    case ChannelType.RoundedChannel:
+                    case ChannelType.RoundPipe:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeDiameter.IsValid;
 
-                    case ChannelType.CustomPipe:
+                    case ChannelType.EllipsePipe:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeHeight.IsValid && ChannelPipeWidth.IsValid;
                     
-                    case ChannelType.CustomChannel:
-                    case ChannelType.CorrelationChannel:
+                    case ChannelType.Irregular:
+                    case ChannelType.IrregularPipe:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && PointsErrorMessage == null;
 
-                    case ChannelType.TabulatedChannel:
+                    case ChannelType.Equation:
                         // Tabulated channels need only InstrumentZ. InstrumentY is not checked.
                         return InstrumentZ.IsValid && EquationsErrorMessage == null;
 
-                    case ChannelType.PathAverage:
+                    case ChannelType.None:
                         return true;
                 }
             }
@@ -1253,26 +1253,26 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             {
                 switch (ChannelType)
                 {
-                    case ChannelType.RectangularChannel:
-                    case ChannelType.TrapezoidalChannel:
+                    case ChannelType.TrapezoidClosed:
+                    case ChannelType.TrapezoidOpen:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelDepth.IsValid && ChannelTopWidth.IsValid && ChannelBottomWidth.IsValid;
 
-                    case ChannelType.RoundedChannel:
+                    case ChannelType.RoundPipe:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeDiameter.IsValid;
 
-                    case ChannelType.CustomPipe:
+                    case ChannelType.EllipsePipe:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeHeight.IsValid && ChannelPipeWidth.IsValid;
 
-                    case ChannelType.CustomChannel:
-                    case ChannelType.CorrelationChannel:
+                    case ChannelType.Irregular:
+                    case ChannelType.IrregularPipe:
                         return InstrumentY.IsValid && InstrumentZ.IsValid && PointsErrorMessage == null;
 
-                    case ChannelType.TabulatedChannel:
+                    case ChannelType.Equation:
                         return InstrumentZ.IsValid && EquationsErrorMessage == null;
                 }
             }
 
-            if (MeanVelocityEquationType == MeanVelocityEquationType.CustomVelocity)
+            if (MeanVelocityEquationType == MeanVelocityEquationType.Index)
             {
                 if (!MeanVelocityEquationOffset.IsValid)
                 {
@@ -1288,7 +1288,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 }
             }
 
-            if (FlowInitializeVolume == FlowInitializeVolume.StoredVolume)
+            if (FlowInitializeVolume == FlowInitializeVolume.Continuous)
             {
                 if (!InitialVolumeValue.IsValid)
                 {
@@ -1324,8 +1324,8 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
             // Reads the channel type stored in the snapshot, not the edited ChannelType.
             // PathAverage combined with MigrationVelocity is never accepted.
-            if (deviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.PathAverage &&
-                MeanVelocityEquationType == MeanVelocityEquationType.MigrationVelocity)
+            if (deviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.None &&
+                MeanVelocityEquationType == MeanVelocityEquationType.Theoretical)
             {
                 return false;
             }
@@ -1337,7 +1337,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
         {
             // Z2 is required only for CorrelationChannel. An empty shape passes this test, and its
             // size is left to the global check.
-            return ChannelCustomShape.All(p => p.Y.IsValid && p.Z.IsValid && (ChannelType != ChannelType.CorrelationChannel || p.Z2.IsValid));
+            return ChannelCustomShape.All(p => p.Y.IsValid && p.Z.IsValid && (ChannelType != ChannelType.IrregularPipe || p.Z2.IsValid));
         }
 
         /// <summary>
@@ -1400,7 +1400,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             string equationParametersErrorText = null;
             // Applies only to CustomVelocity, and only when both coefficients parsed. For example,
             // an offset of 0.1 with both coefficients at 0 puts the nonzero error on both fields.
-            if (MeanVelocityEquationType == MeanVelocityEquationType.CustomVelocity &&
+            if (MeanVelocityEquationType == MeanVelocityEquationType.Index &&
                   MeanVelocityEquationCoefficient.IsValidStandalone &&
                   MeanVelocityEquationStageCoefficient.IsValidStandalone &&
                   MeanVelocityEquationCoefficient.Value == 0.0 &&

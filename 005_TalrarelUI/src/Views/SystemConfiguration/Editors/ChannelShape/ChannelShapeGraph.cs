@@ -66,17 +66,17 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 return NewBlankImage();
 
             //Instrument and custom shapes are drawn mirrored when the survey origin is CM
-            bool invertX = (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelInstrument || deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelCustom) &&
-                (deviceConfig.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.CM);
+            bool invertX = (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.Irregular || deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.IrregularPipe) &&
+                (deviceConfig.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.RightEdgeOfWater);
 
             // The three blocks below run in order, and each later one overrides the earlier ones.
             // A side-looking channel type wins over everything. When isSL3000RelatedOption is set,
             // the cell and beam Y offsets are negated, so they extend toward negative Y.
             bool isSL3000RelatedOption = false;
 
-            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationNone)
+            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft)
             {
-                if (deviceConfig.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.CM)
+                if (deviceConfig.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.RightEdgeOfWater)
                 {
                     isSL3000RelatedOption = false;
 
@@ -92,9 +92,9 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 // Only instrument and custom shapes keep their own survey origin. Every other
                 // channel type is forced to CM and always mirrored here. This assignment is
                 // written into the configuration itself, so it persists beyond this frame.
-                if ((deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.ChannelInstrument) && (deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.ChannelCustom))
+                if ((deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.Irregular) && (deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.IrregularPipe))
                 {
-                    deviceConfig.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.CM;
+                    deviceConfig.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.RightEdgeOfWater;
 
                     isSL3000RelatedOption = false;
 
@@ -102,9 +102,9 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 }
             }
 
-            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationSideLooking)
+            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingRight)
             {
-                if (deviceConfig.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.SideLooking)
+                if (deviceConfig.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.LeftEdgeOfWater)
                 {
                     isSL3000RelatedOption = false;
 
@@ -120,9 +120,9 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 // Only instrument and custom shapes keep their own origin. Every other channel
                 // type is forced to the SideLooking origin and is never mirrored. This is written
                 // into the configuration.
-                if ((deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.ChannelInstrument) && (deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.ChannelCustom))
+                if ((deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.Irregular) && (deviceConfig.ChannelShapeConfiguration.ChannelType != ChannelType.IrregularPipe))
                 {
-                    deviceConfig.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.SideLooking;
+                    deviceConfig.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.LeftEdgeOfWater;
 
                     isSL3000RelatedOption = false;
 
@@ -130,13 +130,13 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 }
             }
 
-            if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelSideLooking)
+            if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.None)
             {
                 // A side-looking channel type always forces side-looking orientation and origin,
                 // and this is stored in the configuration. This block runs last, so these values
                 // hold no matter what the earlier blocks set.
-                deviceConfig.ChannelShapeConfiguration.IqOrientation = IqOrientation.OrientationSideLooking;
-                deviceConfig.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.SideLooking;
+                deviceConfig.ChannelShapeConfiguration.IqOrientation = IqOrientation.SideLookingRight;
+                deviceConfig.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.LeftEdgeOfWater;
 
                 isSL3000RelatedOption = false;
                 invertX = false;
@@ -150,7 +150,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 {
                     // Calibration shows only the area-equation curves and returns before any
                     // walls, instrument or beams are drawn.
-                    if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelAdcpCalibration)
+                    if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.Equation)
                     {
                         using (var pen = new Pen(Brushes.Red, 2.5f) { LineJoin = LineJoin.Round })
                         using (var pen2 = new Pen(Brushes.Blue, 3.5f) { LineJoin = LineJoin.Round })
@@ -206,7 +206,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
                         switch (deviceConfig.ChannelShapeConfiguration.ChannelType)
                         {
-                            case ChannelType.ChannelAdcp:
+                            case ChannelType.RoundPipe:
                                 {
                                     wallPath.AddRectangle(outputRect2);
                                     // The pipe is a circle of the given diameter, centred on x = 0
@@ -221,7 +221,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                     goto default;
                                 }
 
-                            case ChannelType.ChannelAdcpNonCircular:
+                            case ChannelType.EllipsePipe:
                                 {
                                     wallPath.AddRectangle(outputRect2);
 
@@ -236,7 +236,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
                             // This is a trapezoid centred on x = 0, punched out of the full-frame
                             // rectangle.
-                            case ChannelType.ChannelOpenChannel:
+                            case ChannelType.TrapezoidClosed:
                                 {
                                     wallPath.AddRectangle(outputRect2);
 
@@ -255,8 +255,8 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                     // top-left corner sits at x = 0. d1 = (top − bottom) / 2. For
                                     // example, with top 4 and bottom 2, d1 is 1, the bottom spans
                                     // 1 to 3 and the top spans 0 to 4.
-                                    if ((deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationSideLooking) ||
-                                        (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationNone))
+                                    if ((deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingRight) ||
+                                        (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft))
                                     {
                                         double d1 = (((double)deviceConfig.ChannelShapeConfiguration.ChannelTopWidth) -
                                             (double)deviceConfig.ChannelShapeConfiguration.ChannelBottomWidth) / 2;
@@ -284,7 +284,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                             // left edge at water-top height, along the channel profile and out to
                             // the right edge, then down around the bottom of the frame. The
                             // polygon itself is the wall region.
-                            case ChannelType.ChannelOpenChannelNonCircular:
+                            case ChannelType.TrapezoidOpen:
                                 {
                                     var bottomLeft2 = DataToPixelCoordinatesWithUnitConversion(invertX,
                                         -((double)deviceConfig.ChannelShapeConfiguration.ChannelBottomWidth) / 2, 0, dataRect, outputRect);
@@ -298,13 +298,13 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                         ((double)deviceConfig.ChannelShapeConfiguration.ChannelTopWidth) / 2,
                                         deviceConfig.ChannelShapeConfiguration.ChannelDepth, dataRect, outputRect);
 
-                                    if ((deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationSideLooking) ||
-                                         (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationNone))
+                                    if ((deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingRight) ||
+                                         (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft))
                                     {
                                         // For this channel type, the blocks above fix the
                                         // mirroring. Side-looking orientation always leaves
                                         // invertX false, and OrientationNone always sets it true.
-                                        if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationSideLooking)
+                                        if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingRight)
                                         {
                                             // yOffset is a horizontal shift, the same d1 as for
                                             // the open channel. For example, with top 6 and bottom
@@ -355,7 +355,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                     goto default;
                                 }
 
-                            case ChannelType.ChannelInstrument:
+                            case ChannelType.Irregular:
                                 {
 
                                     // Points with a NaN Y or Z are skipped. If none are left, the
@@ -406,7 +406,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                     goto default;
                                 }
 
-                            case ChannelType.ChannelCustom:
+                            case ChannelType.IrregularPipe:
                                 {
                                     // The Z points in order and the Z2 points in reverse join into
                                     // one closed ring, which the Alternate fill punches out of the
@@ -448,12 +448,12 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                     // origin, even without a position. Any other type needs both Y
                                     // and Z set.
                                     if ((!double.IsNaN(deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Y)
-                                        && !double.IsNaN(deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Z)) || (deviceConfig.ChannelType == ChannelType.ChannelSideLooking))
+                                        && !double.IsNaN(deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Z)) || (deviceConfig.ChannelType == ChannelType.None))
                                     {
                                         var sensorPoint = DataToPixelCoordinatesWithUnitConversion(invertX, deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Y, deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Z, dataRect, outputRect);
 
                                         //Without a channel shape the output is not flipped
-                                        if (deviceConfig.ChannelType == ChannelType.ChannelSideLooking)
+                                        if (deviceConfig.ChannelType == ChannelType.None)
                                         {
                                             // These resets hold for the rest of the frame,
                                             // including the cells, beams and crosshair drawn
@@ -465,9 +465,9 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                             sensorPoint = DataToPixelCoordinatesWithUnitConversion(invertX, 0, 0, dataRect, outputRect);
                                         }
 
-                                        if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.Orientation5000 || deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.Orientation5025)
+                                        if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.UpLooking || deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.DownLooking)
                                         {
-                                            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.Orientation5000)
+                                            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.UpLooking)
                                             {
                                                 // A pipe option switches to the pipe icon. At half
                                                 // size the icon is shifted left by Width / 4, and at
@@ -505,7 +505,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                             // Side-looking orientation or channel uses the
                                             // right-facing icon. All other orientations use the
                                             // left-facing one.
-                                            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.OrientationSideLooking || deviceConfig.ChannelType == ChannelType.ChannelSideLooking)
+                                            if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingRight || deviceConfig.ChannelType == ChannelType.None)
                                             {
                                                 var devImg = new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconSL3000SideLookingRight.png")).Stream);
 
@@ -571,7 +571,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
 
                                                 // With no channel shape, the band ignores the
                                                 // instrument position and uses only the beam offset.
-                                                if (deviceConfig.ChannelType == ChannelType.ChannelSideLooking)
+                                                if (deviceConfig.ChannelType == ChannelType.None)
                                                 {
                                                     //Without a channel shape the cells are placed relative to the origin
                                                     pt01 = DataToPixelCoordinatesWithUnitConversion(invertX,
@@ -643,7 +643,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                         xOffset + deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Y + (isSL3000RelatedOption ? -temp1 : temp1),
                                                         yOffset + deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Z - plusVal, dataRect, outputRect);
 
-                                                    if (deviceConfig.ChannelType == ChannelType.ChannelSideLooking)
+                                                    if (deviceConfig.ChannelType == ChannelType.None)
                                                     {
                                                         //Without a channel shape the cells are placed relative to the origin
                                                         pt01 = DataToPixelCoordinatesWithUnitConversion(invertX,
@@ -686,7 +686,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                         //plot the beams
                                         var beamInfo = _clonedDataForDrawing.DeviceConfiguration.BeamInfo;
                                         // Beams are drawn only when BeamInfo is present. Both
-                                        // vectors are passed by ref and refilled for every beam.
+                                        // vectors are passed out and refilled for every beam.
                                         if (beamInfo != null)
                                         {
                                             var beamStart = default(Position3D);
@@ -697,19 +697,19 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                             // others.
                                             foreach (var beam in beamInfo.Reverse())
                                             {
-                                                BeamCalculations.CalculateBeamVector(beam, deviceConfig.ChannelShapeConfiguration.IqOrientation, ref beamStart, ref beamEnd);
+                                                BeamCalculations.CalculateBeamVector(beam, deviceConfig.ChannelShapeConfiguration.IqOrientation, out beamStart, out beamEnd);
 
-                                                if (deviceConfig.ChannelType == ChannelType.ChannelSideLooking)
+                                                if (deviceConfig.ChannelType == ChannelType.None)
                                                 {
                                                     invertX = false;
                                                     isSL3000RelatedOption = false;
                                                     // Overwrites the vector just computed. A
                                                     // side-looking channel always uses side-looking beam
                                                     // geometry, whatever orientation is stored.
-                                                    BeamCalculations.CalculateBeamVector(beam, IqOrientation.OrientationSideLooking, ref beamStart, ref beamEnd);
+                                                    BeamCalculations.CalculateBeamVector(beam, IqOrientation.SideLookingRight, out beamStart, out beamEnd);
                                                 }
 
-                                                bool isIqOrientation = deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.Orientation5025 || deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.Orientation5000;
+                                                bool isIqOrientation = deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.DownLooking || deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.UpLooking;
 
                                                 PointF startPoint;
                                                 PointF endPoint;
@@ -724,7 +724,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                     // way. For example, with instrument Y 0 and
                                                     // beamEnd.Y 2, the data x is -2 unmirrored and +2
                                                     // mirrored, and both map to pixel x -2.
-                                                    double orientationSign = (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.Orientation5000) ? 1 : -1;
+                                                    double orientationSign = (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.UpLooking) ? 1 : -1;
 
                                                     startPoint = DataToPixelCoordinatesWithUnitConversion(invertX,
                                                         deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Y + (invertX ? 1 : -1) * beamStart.Y * orientationSign,
@@ -742,7 +742,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                         deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Y + (isSL3000RelatedOption ? -1 : 1) * beamEnd.Y,
                                                         deviceConfig.ChannelShapeConfiguration.ChannelInstrumentPosition.Z + beamEnd.Z, dataRect, outputRect);
 
-                                                    if (deviceConfig.ChannelType == ChannelType.ChannelSideLooking)
+                                                    if (deviceConfig.ChannelType == ChannelType.None)
                                                     {
                                                         startPoint = DataToPixelCoordinatesWithUnitConversion(invertX,
                                                             0 + (isSL3000RelatedOption ? -1 : 1) * beamStart.Y, 0 + beamStart.Z, dataRect, outputRect);
@@ -772,7 +772,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                     // black dot, and custom shapes also show their Z2 points.
                                     if (_isDisplayedInEditor)
                                     {
-                                        if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelInstrument || deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelCustom)
+                                        if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.Irregular || deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.IrregularPipe)
                                         {
                                             foreach (var position in clonedDataForDrawing.DeviceConfiguration.ChannelShapeConfiguration.ChannelCustomShape)
                                             {
@@ -781,7 +781,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                     var drawPoint = DataToPixelCoordinatesWithUnitConversion(invertX, position.Y, position.Z, dataRect, outputRect);
                                                     output.Graphics.FillEllipse(Brushes.Black, drawPoint.X - 3, drawPoint.Y - 3, 6, 6);
                                                 }
-                                                if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelCustom)
+                                                if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.IrregularPipe)
                                                 {
                                                     if (!double.IsNaN(position.Y) && !double.IsNaN(position.Z2))
                                                     {
@@ -804,7 +804,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                             var drawPoint = DataToPixelCoordinatesWithUnitConversion(invertX, selectedPos.Y, selectedPos.Z, dataRect, outputRect);
                                                             output.Graphics.DrawEllipse(pen, drawPoint.X - 6, drawPoint.Y - 6, 12, 12);
                                                         }
-                                                        if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.ChannelCustom)
+                                                        if (deviceConfig.ChannelShapeConfiguration.ChannelType == ChannelType.IrregularPipe)
                                                         {
                                                             if (!double.IsNaN(selectedPos.Z2))
                                                             {
