@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Threading;
 
 using Talrarel.BusinessLogic.Devices;
-using Talrarel.BusinessLogic.Devices.DataTransfer;
 using Talrarel.Framework;
 using Talrarel.Framework.Ioc;
 using Talrarel.Framework.UI;

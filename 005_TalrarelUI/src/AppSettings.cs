@@ -46,6 +46,11 @@ namespace Talrarel.UI
     #region Properties
 
     /// <summary>
+    /// The caption of the application's message boxes.
+    /// </summary>
+    public static string Title { get { return GlobalConstants.ApplicationName; } }
+
+    /// <summary>
     /// Indicates whether or not the application needs to restart in order for the 
     /// current state of AppSettings to be applied.
     /// </summary>
@@ -456,8 +461,8 @@ namespace Talrarel.UI
         ConnectionMaxBaudRate = 9600;
       }
 
-      ScanBaudRatesBelow57600 = settings.GetEnum("ScanBaudRatesBelow57600", ScanBaudRatesBelow57600.Yes);
-      ProfileDataExport = settings.GetEnum("ProfileDataExport", ProfileDataExport.Yes);
+      ScanBaudRatesBelow57600 = settings.GetEnum("ScanBaudRatesBelow57600", ScanBaudRatesBelow57600.Always);
+      ProfileDataExport = settings.GetEnum("ProfileDataExport", ProfileDataExport.GoodCellsOnly);
       IsVerifySystemClockChecked = settings.GetBoolean("IsVerifySystemClockChecked", true);
       // The value is in minutes and defaults to 120. Unlike the baud rate, neither this nor
       // MaximumIdleTime is range-checked.
