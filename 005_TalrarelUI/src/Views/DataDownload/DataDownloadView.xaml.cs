@@ -203,7 +203,7 @@ namespace Talrarel.UI.Views.DataDownload
             {
                 switch (reportType)
                 {
-                    case OperationStatusHandlerReportType.Progress:
+                    case OperationStatusHandlerReportType.ReportProgress:
 
                         if (_downloadingCurrentFileInfo != null)
                         {

@@ -98,10 +98,10 @@ namespace Talrarel.UI.Views.DataManagement
             _colorLeftParameter = CommonColorList.GetColorByIndex(leftParameterColorIndex);
             _colorRightParameter = CommonColorList.GetColorByIndex(rightParameterColorIndex);
 
-            _colorMapMaxColorIndex = 1;
-            _colorMapMinColorIndex = 0;
-            _colorLeftIndex = 22;
-            _colorRightIndex = 22;
+            _colorMapMaxColorIndex = maxColorIndex;
+            _colorMapMinColorIndex = minColorIndex;
+            _colorLeftIndex = leftParameterColorIndex;
+            _colorRightIndex = rightParameterColorIndex;
 
             _beamNumber = beamNumber;
             _lineOnOff = LineOnOff;
@@ -134,8 +134,8 @@ namespace Talrarel.UI.Views.DataManagement
                 NotifyPropertyChanged("IsVisible");
                 //Need to update the fields being plotted, as empty fields can mean we only plot 1 or 2 
                 //fields.  So this will determine if each field must be read from disk or can remain cached.
-                if(LeftGraphConfiguration.DisplayField.FieldType != FieldType.None 
-                    || RightGraphConfiguration.DisplayField.FieldType != FieldType.None)
+                if(LeftGraphConfiguration.DisplayField.FieldType != FieldType.System 
+                    || RightGraphConfiguration.DisplayField.FieldType != FieldType.System)
                     DataManagementViewModel.UpdateFieldCachingRequirements();
             }
         }

@@ -14,7 +14,6 @@ namespace Talrarel.UI.Views.DataManagement
     using Globals.Localization;
     using Microsoft.Research.DynamicDataDisplay;
     using UI.Utilities.D3;
-    using UI.Views.Projects;
 
     /// <summary>
     /// Chart shows sample graph for data management screen.

@@ -327,14 +327,14 @@ namespace Talrarel.UI.Views.DataManagement
 
                 var numFiles = ViewModel.DisplayDataSet.SamplesOrderedByTime.Count;
                 var maxNumCells = 0;
-                // Snr maps to Snr and VelocityObs to VelocityBeams; every other profile field is
+                // Snr maps to Snr and VelocityObs to VelocityObs; every other profile field is
                 // read as VelocityXyz.
                 var derivedType = (profileField == ProfileDisplayFields.Snr)
                                        ? ProfileDerivedData.DerivedDataType.Snr
                                        : ProfileDerivedData.DerivedDataType.VelocityXyz;
                 if (profileField == ProfileDisplayFields.VelocityObs)
                 {
-                    derivedType = ProfileDerivedData.DerivedDataType.VelocityBeams;
+                    derivedType = ProfileDerivedData.DerivedDataType.VelocityObs;
                 }
                 // This first pass only measures. The header's column count depends on the widest
                 // sample, so every sample's profile is read here and read again in the second pass
@@ -563,7 +563,7 @@ namespace Talrarel.UI.Views.DataManagement
 										case ProfileDataPerBeam.EPingMethod.Incoherent:
 											columnHeaders[j++] = Lang.Parameter_IncoherentAbbreviation;
 											break;
-										case ProfileDataPerBeam.EPingMethod.Coherent:
+										case ProfileDataPerBeam.EPingMethod.PulseCoherent:
 											columnHeaders[j++] = Lang.Parameter_PulseCoherentAbbreviation;
 											break;
 										case ProfileDataPerBeam.EPingMethod.Broadband:
@@ -1162,7 +1162,6 @@ namespace Talrarel.UI.Views.DataManagement
                 switch (field.DisplayField.FieldType)
                 {
                     case FieldType.Standard:
-                    case FieldType.Advanced:
                         if (!field.IsSelected)
                             field.IsSelected = true;
                         break;
@@ -1174,7 +1173,7 @@ namespace Talrarel.UI.Views.DataManagement
 
                         break;
 
-                    case FieldType.Service:
+                    case FieldType.ServiceMode:
 
                         if (!field.IsSelected)
                             field.IsSelected = ViewModel.AppContext.IsServiceModeEnabled;
@@ -1287,21 +1286,21 @@ namespace Talrarel.UI.Views.DataManagement
 			try
 			{
 				var fileName = Path.Combine(AppSettings.DownloadedFilesFolder, ViewModel.SelectedFiles[0].FileInfo.RelativePath);
-				bool isIqPro = false;
-				// IqPlus, IqPro and IqProPx2 all count as Pro for the exporter.
-				if (ViewModel.SelectedFiles[0].FileInfo.IqType == IqType.IqPlus || ViewModel.SelectedFiles[0].FileInfo.IqType == IqType.IqPro || ViewModel.SelectedFiles[0].FileInfo.IqType == IqType.IqProPx2)
+				bool isSL = false;
+				// SL3000, SL1500 and SL500 files all count as SL for the exporter.
+				if (ViewModel.SelectedFiles[0].FileInfo.IqType == IqType.SL3000 || ViewModel.SelectedFiles[0].FileInfo.IqType == IqType.SL1500 || ViewModel.SelectedFiles[0].FileInfo.IqType == IqType.SL500)
 				{
-					isIqPro = true;
+					isSL = true;
 				}
                 ViewModel.AppContext.SetBusy(Lang.DataManagement_MatlabExport);
 
 				try
 				{
 					var progressMethod = new OperationStatusHandler(ViewModel.ReportProgressAndCheckAbort);
-					// The last flag is true only when the profile export setting is GoodCells. An
+					// The last flag is true only when the profile export setting is GoodCellsOnly. An
 					// exception from the export passes through the inner finally, so the busy
 					// state is cleared before the outer catch runs.
-					MatlabExporter.Export(fileName, ViewModel.AppContext.IsServiceModeEnabled, isIqPro, progressMethod, PresentationConstants.DisplayUnits, AppSettings.ProfileDataExport == ProfileDataExport.GoodCells ? true : false);
+					MatlabExporter.Export(fileName, ViewModel.AppContext.IsServiceModeEnabled, isSL, progressMethod, AppSettings.ProfileDataExport == ProfileDataExport.GoodCellsOnly ? true : false);
 				}
 				finally
 				{

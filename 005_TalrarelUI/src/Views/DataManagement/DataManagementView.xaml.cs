@@ -15,14 +15,9 @@ using Microsoft.Research.DynamicDataDisplay.Navigation;
 using Microsoft.Research.DynamicDataDisplay.ViewportRestrictions;
 using Talrarel.BusinessLogic.Devices;
 using Talrarel.BusinessLogic.FileStorage;
-using Talrarel.Framework.UI.Utilities;
 using Talrarel.Framework.Units;
 using Talrarel.Globals;
 using Talrarel.Globals.Localization;
-using Talrarel.Globals.Loggers;
-using Talrarel.Globals.Loggers.CaptureDump;
-using Talrarel.SL.Dialogs.CaptureLogging;
-using Talrarel.UI.Dialogs.ConfirmationDialogWithNoSelection;
 using Talrarel.UI.Dialogs.RecordedFileConfigurationViewer;
 using Talrarel.UI.Utilities;
 using Talrarel.UI.Utilities.Converters;
@@ -88,7 +83,7 @@ namespace Talrarel.UI.Views.DataManagement
                                                            // do not need to satisfy two way binding because there is no edit in the grid
                                                            Mode = BindingMode.OneWay,
                                                            Converter =
-                                                                                       gridItem.DisplayField.FieldType == FieldType.None
+                                                                                       gridItem.DisplayField.FieldType == FieldType.System
                                                                                            ? null
                                                                                            : new BaseUnitToDisplayStringConverter(gridItem.DisplayField.Unit),
                                                            StringFormat = gridItem.DisplayField == DisplayFields.SampleTimeField ? @"yyyy-MM-dd HH:mm:ss" : null
@@ -149,15 +144,19 @@ namespace Talrarel.UI.Views.DataManagement
                 return;
             }
 
-            // Only headers are rewritten; bindings and converters stay. Each element of each field
-            // in SortedForDisplayDataGridFieldsAll must map, in order, to one existing column;
-            // ElementAt throws if there are fewer columns.
+            // Only headers are rewritten; bindings and converters stay. The columns are walked as
+            // CreateDataGridFieldsAndGraphs made them, so each header lands on its own column.
             var columnIndex = 0;
             // Update columns
-            foreach (var gridItem in ViewModel.SortedForDisplayDataGridFieldsAll)
+            foreach (var gridItem in ViewModel.SortedForDisplayDataGridFieldsStandardAndElite)
             {
                 for (var i = 0; i < gridItem.DisplayField.ElementCount; i++)
                 {
+                    if (gridItem.DisplayField.DisplayName == Lang.Parameter_Noise && (i == 2 || i == 3))
+                    {
+                        continue;
+                    }
+
                     // When changing display units in settings, the column reused to update header but did not recreate binding.
                     _dataGrid.Columns.ElementAt(columnIndex).Header = gridItem.DisplayField.GetDisplayNameWithUnits(i);
                     columnIndex++;
@@ -237,12 +236,12 @@ namespace Talrarel.UI.Views.DataManagement
             // Save view settings.
             AppSettings.DataManagementIsSampleNumberXAxis = ViewModel.IsSampleNumberXAxis;
             AppSettings.DataManagementDisplayOrganization = ViewModel.DataDisplayOrganization;
-            // Outside service mode, fields at or above FieldType.Extended keep the previously
+            // Outside service mode, fields at or above FieldType.ServiceMode keep the previously
             // saved flag at the same index. The saved list must therefore be at least as long as
             // DataGridFieldsAll, or the indexer throws.
             AppSettings.DataManagementGridFieldsVisibility =
                 new ReadOnlyCollection<bool>(
-                    ViewModel.DataGridFieldsAll.Select((f, index) => ViewModel.AppContext.IsServiceModeEnabled || f.DisplayField.FieldType < FieldType.Extended
+                    ViewModel.DataGridFieldsAll.Select((f, index) => ViewModel.AppContext.IsServiceModeEnabled || f.DisplayField.FieldType < FieldType.ServiceMode
                                     ? f.IsSelected
                                     : AppSettings.DataManagementGridFieldsVisibility[index]).ToArray());
             // Each per-chart list is written in Charts order, so index i in every list describes
@@ -396,14 +395,14 @@ namespace Talrarel.UI.Views.DataManagement
                                             var yMax = PresentationConstants.LengthUnit.ConvertFromBaseUnit(ViewModel.ProfileDataModel.Depth);
 
                                             // Y Axis needs to be inverted. So instead, choose a percentage of the y axis to start from.
-                                            if (ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Down ||
-                                            ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.L)
+                                            if (ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.DownLooking ||
+                                            ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft)
                                             {
-                                                if ((ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.Right &&
-                                                      ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Down) ||
+                                                if ((ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.RightEdgeOfWater &&
+                                                      ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.DownLooking) ||
                                                      (ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.SurveyOrigin
-                                                      == SurveyOrigin.Left && ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.L)
-                                                    && ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.Regular || ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.RectangularAreaVelocity)
+                                                      == SurveyOrigin.LeftEdgeOfWater && ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingLeft)
+                                                    && ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.TrapezoidOpen || ViewModel.ProfileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.TrapezoidClosed)
                                                 {
                                                     yMax = PresentationConstants.LengthUnit.ConvertFromBaseUnit(instrumentPosition);
                                                     // The range runs up from 90% of the gap between the

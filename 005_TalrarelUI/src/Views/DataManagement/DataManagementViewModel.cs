@@ -15,7 +15,6 @@ using Talrarel.Framework.UI.Collections;
 using Talrarel.Framework.Units;
 using Talrarel.Globals;
 using Talrarel.Globals.Localization;
-using Talrarel.UI.Resources.Themes;
 using FileInfo = Talrarel.BusinessLogic.FileStorage.FileInfo;
 
 namespace Talrarel.UI.Views.DataManagement
@@ -110,7 +109,7 @@ namespace Talrarel.UI.Views.DataManagement
             // at or above Service are hidden unless service mode is on.
             DataGridFieldsAll = new NotifyItemsChangedObservableCollection<DataGridFieldModel>(
                 DisplayFields.AllDisplayFields.Select(
-                    (f, index) => new DataGridFieldModel(this, f, AppSettings.DataManagementGridFieldsVisibility[index] && (AppContext.IsServiceModeEnabled || (Int32)f.FieldType < (Int32)FieldType.Service)))
+                    (f, index) => new DataGridFieldModel(this, f, AppSettings.DataManagementGridFieldsVisibility[index] && (AppContext.IsServiceModeEnabled || (Int32)f.FieldType < (Int32)FieldType.ServiceMode)))
                         .ToArray());
             DataGridFieldsAll.ItemChanged += (sender, e) =>
                 {
@@ -161,18 +160,18 @@ namespace Talrarel.UI.Views.DataManagement
             InitizializeBeamAndVelocityElementsVisibility();
             RefreshProfileData();
 
-            // The SL grid reads the same DataManagementGridFieldsVisibility array by position as
-            // the main grid.
+            // The SL grid reads the same DataManagementGridFieldsVisibility array as the main grid,
+            // at each field's position in AllDisplayFields.
             DataGridFieldsAllSl = new NotifyItemsChangedObservableCollection<DataGridFieldModel>(
                 DisplayFields.SlDisplayFields.Select(
-                    (f, index) => new DataGridFieldModel(this, f, AppSettings.DataManagementGridFieldsVisibility[index] && (AppContext.IsServiceModeEnabled || (Int32)f.FieldType < (Int32)FieldType.Service)))
+                    (f, index) => new DataGridFieldModel(this, f, AppSettings.DataManagementGridFieldsVisibility[DisplayFields.AllDisplayFields.IndexOf(f)] && (AppContext.IsServiceModeEnabled || (Int32)f.FieldType < (Int32)FieldType.ServiceMode)))
                         .ToArray());
 
             // Flow-pack fields take no saved visibility; they are hidden only by the service-mode
             // rule.
             DataGridFieldsSlFlowPack = new NotifyItemsChangedObservableCollection<DataGridFieldModel>(
                 DisplayFields.SlDisplayFieldsFlowPack.Select(
-                    (f, index) => new DataGridFieldModel(this, f, AppContext.IsServiceModeEnabled || (Int32)f.FieldType < (Int32)FieldType.Service))
+                    (f, index) => new DataGridFieldModel(this, f, AppContext.IsServiceModeEnabled || (Int32)f.FieldType < (Int32)FieldType.ServiceMode))
                         .ToArray());
         }
 
@@ -1049,9 +1048,7 @@ namespace Talrarel.UI.Views.DataManagement
         {
             switch (reportType)
             {
-                case OperationStatusHandlerReportType.TryAbort:
-                    break;
-                case OperationStatusHandlerReportType.ForceAbort:
+                case OperationStatusHandlerReportType.CheckAbort:
                     break;
 
                 default:
@@ -1182,8 +1179,8 @@ namespace Talrarel.UI.Views.DataManagement
             }
 
             // Mixed selections can set both IsSL and IsIQ. An empty selection clears both.
-            Boolean slFile = SelectedFiles.Any(f => f.FileInfo.IqType == IqType.Sl || f.FileInfo.IqType == IqType.Std || f.FileInfo.IqType == IqType.Elite);
-            Boolean iqFile = SelectedFiles.Any(f => f.FileInfo.IqType == IqType.IQ || f.FileInfo.IqType == IqType.Professional || f.FileInfo.IqType == IqType.FlowPack);
+            Boolean slFile = SelectedFiles.Any(f => f.FileInfo.IqType == IqType.SL3000 || f.FileInfo.IqType == IqType.SL1500 || f.FileInfo.IqType == IqType.SL500);
+            Boolean iqFile = SelectedFiles.Any(f => f.FileInfo.IqType == IqType.OpenChannel || f.FileInfo.IqType == IqType.Pipe);
 
             if (slFile)
             {
@@ -1596,7 +1593,7 @@ namespace Talrarel.UI.Views.DataManagement
                     ProfileDerivedData.DerivedDataType derivedType = ProfileDerivedData.DerivedDataType.Snr;
                     if (ProfileField == ProfileDisplayFields.SignalStrength)
                     {
-                        derivedType = ProfileDerivedData.DerivedDataType.SignalStrength;
+                        derivedType = ProfileDerivedData.DerivedDataType.Amp;
                     }
                     if (ProfileField == ProfileDisplayFields.Snr)
                     {
@@ -1683,7 +1680,7 @@ namespace Talrarel.UI.Views.DataManagement
                         // exists, and the last value found if an exception is thrown.
                         if (DisplayDataSet.FieldMax[dataGridViewFieldModel[i].DisplayField.FieldIndex].HasValue)
                         {
-                            newCE = (Double)valMaxX.ConvertFromBaseUnit((DisplayDataSet.FieldMax[dataGridViewFieldModel[i].DisplayField.FieldIndex]).Value).Value;
+                            newCE = (Double)valMaxX.ConvertFromBaseUnit((DisplayDataSet.FieldMax[dataGridViewFieldModel[i].DisplayField.FieldIndex]).Value);
                         }
                     }
                 }
@@ -1935,7 +1932,7 @@ namespace Talrarel.UI.Views.DataManagement
                 for (var sampleIndex = 0; sampleIndex < DisplayDataSet.SamplesOrderedByTime.Count; sampleIndex++)
                 {
                     var snrData1 = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.Snr, AppContext.IsServiceModeEnabled);
-                    var ampData = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.SignalStrength, AppContext.IsServiceModeEnabled);
+                    var ampData = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.Amp, AppContext.IsServiceModeEnabled);
 
                     if (snrData1.CellEnd > newMaxCellEnd)
                     {
@@ -2062,7 +2059,7 @@ namespace Talrarel.UI.Views.DataManagement
 
                 for (var sampleIndex = 0; sampleIndex < DisplayDataSet.SamplesOrderedByTime.Count; sampleIndex++)
                 {
-                    var ampData1 = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.SignalStrength, AppContext.IsServiceModeEnabled);
+                    var ampData1 = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.Amp, AppContext.IsServiceModeEnabled);
 
                     if (ampData1.CellEnd > newMaxCellEnd)
                     {

@@ -54,10 +54,10 @@ namespace Talrarel.UI.Views.DataManagement
             _viewModel.UpdateProfileChartVerticalLabel();
 
             var isLowCut = false;
-            // Low-cut mode applies to Normal channels surveyed Left with the instrument Down or
-            // Right with it Up, and to every FlowVI channel. In that mode depth is plotted
-            // downward from the origin rather than added to it.
-            if (((((profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.Left) && (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Down)) || ((profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.Right) && (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Up))) && (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.Normal)) || (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.FlowVI))
+            // Low-cut mode applies to open trapezoidal channels surveyed Left with the instrument
+            // Down or Right with it Up, and to every stage/area equation channel. In that mode
+            // depth is plotted downward from the origin rather than added to it.
+            if (((((profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.LeftEdgeOfWater) && (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.DownLooking)) || ((profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.SurveyOrigin == SurveyOrigin.RightEdgeOfWater) && (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.UpLooking))) && (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.TrapezoidOpen)) || (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.Equation))
             {
                 isLowCut = true;
             }
@@ -161,8 +161,8 @@ namespace Talrarel.UI.Views.DataManagement
                                         // GoodCells needs an entry for every drawn element index.
                                         ushort goodDepthCells = profileDataModel.GoodCells[dataModelIndex];
                                         bool isSwappedOrientation = 
-                                            profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Up ||
-                                            profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Down;
+                                            profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.UpLooking ||
+                                            profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.DownLooking;
 
                                         bool hasDrawnLastPointNormally = (i == (goodDepthCells - 1));
 
@@ -251,8 +251,8 @@ namespace Talrarel.UI.Views.DataManagement
                             // still requires Depth to be a number.
                             double depthY = DataToPixelY(PresentationConstants.LengthUnit.ConvertFromBaseUnit(profileDataModel.Depth), dataRect, outputRect);
 
-                            if ((profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Up) ||
-                                (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.Down))
+                            if ((profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.UpLooking) ||
+                                (profileDataModel.DeviceConfiguration.ChannelShapeConfiguration.IqOrientation == IqOrientation.DownLooking))
                             {
                                 depthY = DataToPixelY(PresentationConstants.LengthUnit.ConvertFromBaseUnit(profileDataModel.CellEnd) + origin, dataRect, outputRect);
                             }
