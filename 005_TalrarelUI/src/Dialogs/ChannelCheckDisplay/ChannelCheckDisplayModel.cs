@@ -6,14 +6,10 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
     using System.Windows;
     using System.Windows.Threading;
     using Talrarel.BusinessLogic.Devices;
-    using Talrarel.Framework.Serialization;
     using Talrarel.Framework.UI;
-    using Talrarel.Framework.UI.Dialog;
-    using Talrarel.Framework.UI.Services;
     using Talrarel.Globals;
+    using Localization = Talrarel.Globals.Localization;
     using Talrarel.Globals.Structures;
-    using Talrarel.UI.Dialogs.FileBrowser;
-    using Talrarel.UI.Dialogs.Message;
     using Talrarel.UI.Utilities.Validation;
 
 
@@ -847,7 +843,7 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
             // alignment is off, which is how ApplyIndexVelocitySettings leaves them.
             if ((device.SampleDuration != device.IndexDuration) ||
                 (device.SampleInterval != device.IndexInterval) ||
-                (device.AlignSampleToHour != AlignSampleToHour.Off))
+                (device.AlignSampleToHour != AlignSampleToHour.DoNotAlign))
             {
                 return false;
             }
@@ -907,21 +903,21 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
             // Longer suffixes are tested first so "_CC_CC" is not cut as "_CC". For example,
             // "Site_CC_CC" becomes "Site", "SiteCC_CC" becomes "Site", "Site_CC" becomes "Site"
             // and "SiteCC" becomes "Site".
-            if (currentFilename.Contains("_CC_CC"))
+            if (currentFilename.EndsWith("_CC_CC"))
             {
                 newFilename = currentFilename.Substring(0, currentFilename.Length - 6);
             }
             else
             {
-                if (currentFilename.Contains("CC_CC"))
+                if (currentFilename.EndsWith("CC_CC"))
                 {
                     newFilename = currentFilename.Substring(0, currentFilename.Length - 5);
                 }
-                else if (currentFilename.Contains("_CC"))
+                else if (currentFilename.EndsWith("_CC"))
                 {
                     newFilename = currentFilename.Substring(0, currentFilename.Length - 3);
                 }
-                else if (currentFilename.Contains("CC"))
+                else if (currentFilename.EndsWith("CC"))
                 {
                     newFilename = currentFilename.Substring(0, currentFilename.Length - 2);
                 }
@@ -949,7 +945,7 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
             device.SampleDuration = IndexSampleDuration.Value;
             device.SampleInterval = IndexSampleInterval.Value;
             device.RealTimeOutputType = VelocityIndexingOutputType;
-            device.AlignSampleToHour = AlignSampleToHour.Off;
+            device.AlignSampleToHour = AlignSampleToHour.DoNotAlign;
 
             // The Original* fields hold the settings the instrument had before the check.
             // RestoreOriginalConfiguration and CheckOriginalSettings both read them back from

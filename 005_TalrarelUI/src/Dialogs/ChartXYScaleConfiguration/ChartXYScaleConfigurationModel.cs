@@ -9,13 +9,14 @@ namespace Talrarel.UI.Dialogs.ChartXYScaleConfiguration
 
     /// <summary>
     /// Holds two min/max pairs and their auto-scale flags. In the dialog, the row labelled X axis
-    /// edits the Yaxis values and the row labelled Y axis edits the Zaxis values.
+    /// edits the Yaxis values with the AutoScaleZAxis flag, and the row labelled Y axis edits the
+    /// Zaxis values with the AutoScaleYAxis flag.
     /// </summary>
     public sealed class ChartXYScaleConfigurationModel : ControlModelBase
     {
         #region Constructors
 
-        public ChartXYScaleConfigurationModel(IResolver resolver, double ymin, double ymax, double zmin, double zmax, bool autoScaleZ, bool autoScaleY)
+        public ChartXYScaleConfigurationModel(IResolver resolver, double xAxisMinimum, double xAxisMaximum, double yAxisMinimum, double yAxisMaximum, bool xAutoScale, bool yAutoScale)
             : base(resolver)
         {
             // Both bounds of a pair share one change handler, so the pair is rechecked whichever
@@ -27,14 +28,14 @@ namespace Talrarel.UI.Dialogs.ChartXYScaleConfiguration
 
             // Each pair is set minimum first, so a pair check run before the maximum is assigned
             // sees a half-set pair.
-            this.ZaxisMinimum.Value = zmin;
-            this.ZaxisMaximum.Value = zmax;
-            this.YaxisMinimum.Value = ymin;
-            this.YaxisMaximum.Value = ymax;
+            this.ZaxisMinimum.Value = yAxisMinimum;
+            this.ZaxisMaximum.Value = yAxisMaximum;
+            this.YaxisMinimum.Value = xAxisMinimum;
+            this.YaxisMaximum.Value = xAxisMaximum;
             // The flags are written to their backing fields, so no PropertyChanged is raised
             // during construction.
-            this._autoScaleYAxis = autoScaleY;
-            this._autoScaleZAxis = autoScaleZ;
+            this._autoScaleYAxis = yAutoScale;
+            this._autoScaleZAxis = xAutoScale;
         }
 
         #endregion //Constructors

@@ -6,7 +6,6 @@ using System.Windows.Media.Imaging;
 using System.Windows;
 using System.Drawing;
 using Talrarel.BusinessLogic;
-using Talrarel.UI.Diagnostics;
 using Microsoft.Research.DynamicDataDisplay;
 using Talrarel.Globals;
 using Talrarel.BusinessLogic.Devices;
@@ -195,7 +194,7 @@ namespace Talrarel.UI.Views.BeamCheck
 							float[] array = beam.CellAmplitudes;
 							if (useDefaultAttenuationAndAmpScale)
 							{
-								if (_profileVariable == BeamCheckXAxis.Seconds)
+								if (_profileVariable == BeamCheckXAxis.SNR)
 								{
                                     // Indices below 4 plot every cell. Higher indices plot
                                     // cellwise profiles that may begin after empty leading cells.
@@ -384,7 +383,7 @@ namespace Talrarel.UI.Views.BeamCheck
 									snrPoints[cell] = DataToPixelCoordinates(averageRangeOffset + averageRangeScale * cell, (theoreticalCounts[cell] - averageNoise) * averageDbScale + averageDbOffset, dataRect, outputRect);
 								}
 								Pen theoreticalPen = new Pen(Color.Gray, 3);
-								if (_profileVariable == BeamCheckXAxis.Seconds)
+								if (_profileVariable == BeamCheckXAxis.SNR)
 								{
 									bitmapRenderer.CheckCoordinatesAndDrawPolyline(theoreticalPen, snrPoints);
 								}
@@ -541,7 +540,7 @@ namespace Talrarel.UI.Views.BeamCheck
 			double instrumentX = csc.ChannelInstrumentPosition.Y;
 			switch (csc.ChannelType)
 			{
-				case ChannelType.Pipe:
+				case ChannelType.RoundPipe:
 					{
 						//Pipe Channel is round
 						double radius = csc.ChannelPipeDiameter / 2;
@@ -554,7 +553,7 @@ namespace Talrarel.UI.Views.BeamCheck
 						break;
 					}
 
-				case ChannelType.Triangular:
+				case ChannelType.TrapezoidOpen:
 					{
 						//Channel is assumed to be symmetrical
 						double MidX = csc.ChannelBottomWidth + ((csc.ChannelTopWidth - csc.ChannelBottomWidth) / 2);
@@ -579,7 +578,7 @@ namespace Talrarel.UI.Views.BeamCheck
 						break;
 					}
 
-				case ChannelType.Rectangle:
+				case ChannelType.TrapezoidClosed:
 					{
 						double MidX = csc.ChannelBottomWidth + ((csc.ChannelTopWidth - csc.ChannelBottomWidth) / 2);
 						double TopX = csc.ChannelTopWidth;
@@ -599,7 +598,7 @@ namespace Talrarel.UI.Views.BeamCheck
 						break;
 					}
 
-				case ChannelType.Custom:
+				case ChannelType.Irregular:
 					{
 						// Points with a NaN coordinate are dropped before the scan. If no segment
 						// crosses the instrument depth, both crossings stay 0.
@@ -638,10 +637,10 @@ namespace Talrarel.UI.Views.BeamCheck
 						}
 
 						// The result is the wetted width minus the instrument's distance from the
-						// shadow side (Edge origin with CompassNs) or from the edge side
-						// otherwise. For example, edge 1, shadow 9 and instrumentX 3 give 8 - 2 =
-						// 6 in the second case.
-						if ((csc.SurveyOrigin == SurveyOrigin.Edge) && (csc.IqOrientation == IqOrientation.CompassNs))
+						// shadow side (survey origin and looking direction on the same bank) or
+						// from the edge side otherwise. For example, edge 1, shadow 9 and
+						// instrumentX 3 give 8 - 2 = 6 in the second case.
+						if ((csc.SurveyOrigin == SurveyOrigin.RightEdgeOfWater && csc.IqOrientation == IqOrientation.SideLookingRight) || (csc.SurveyOrigin == SurveyOrigin.LeftEdgeOfWater && csc.IqOrientation == IqOrientation.SideLookingLeft))
 						{
 							result = Math.Abs(chanWidthXShadow - chanWidthXEdge) - (chanWidthXShadow - instrumentX);
 						}
@@ -652,7 +651,7 @@ namespace Talrarel.UI.Views.BeamCheck
 						break;
 					}
 
-				case ChannelType.Sloping:
+				case ChannelType.Equation:
 					{
 						// Sloping channels give no boundary, so none is drawn.
 						result = double.NaN;             // No support for Sloping

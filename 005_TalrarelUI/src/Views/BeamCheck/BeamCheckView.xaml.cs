@@ -207,8 +207,8 @@ namespace Talrarel.UI.Views.BeamCheck
                     var visible = _chart.Visible;
                     visible.XMin = ViewModel.MinRangeSnr;
                     visible.YMin = ViewModel.MinSnr;
-                    visible.Width = ViewModel.MaxRangeSnr;
-                    visible.Height = ViewModel.MaxSnr;
+                    visible.Width = ViewModel.MaxRangeSnr - ViewModel.MinRangeSnr;
+                    visible.Height = ViewModel.MaxSnr - ViewModel.MinSnr;
                     _chart.Visible = visible.ZoomOutFromCenter(1.0);
                 };
 
@@ -329,8 +329,8 @@ namespace Talrarel.UI.Views.BeamCheck
                     var visible = _chart2.Visible;
                     visible.XMin = ViewModel.MinRangeAmp;
                     visible.YMin = ViewModel.MinAmp;
-                    visible.Width = ViewModel.MaxRangeAmp;
-                    visible.Height = ViewModel.MaxAmp;
+                    visible.Width = ViewModel.MaxRangeAmp - ViewModel.MinRangeAmp;
+                    visible.Height = ViewModel.MaxAmp - ViewModel.MinAmp;
                     _chart2.Visible = visible.ZoomOutFromCenter(1.0);
                 };
 

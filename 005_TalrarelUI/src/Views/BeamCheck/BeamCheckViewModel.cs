@@ -14,9 +14,6 @@ using Components3;
 using Taltevan.C3;
 using Talrarel.Globals;
 using Talrarel.Globals.Localization;
-using Talrarel.Globals.Threading.TaskDispatcher;
-using Talrarel.UI.Common.Commands;
-using Talrarel.UI.Common.CommandModels;
 using Talrarel.UI.Utilities.D3;
 using System.Linq;
 
@@ -1480,7 +1477,7 @@ namespace Talrarel.UI.Views.BeamCheck
                  
                 diagnosticSignalStrengthOutputPre175dsp = beamCheckData.Select(
                                 b => b.FieldValues[ProfileFields.SignalStrength.FieldIndex].Select(
-                                            (v, vi) => new System.Windows.Point(ConvertAmp(v), b.GetCellDepth(vi))).ToArray()).
+                                            (v, vi) => new System.Windows.Point(v, b.GetCellDepth(vi))).ToArray()).
                                             ToArray();
 
                 // A NaN maximum or minimum for a beam falls back to 0.

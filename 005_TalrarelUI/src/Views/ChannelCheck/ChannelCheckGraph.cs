@@ -227,7 +227,7 @@ namespace Talrarel.UI.Views.ChannelCheck
 
                     if (isFirst)
                     {
-                        if (_profileVariable == ChannelCheckAxisLabelEnum.SnR)
+                        if (_profileVariable == ChannelCheckAxisLabelEnum.SNR)
                         {
                             if (beamData.BeamNumber < 2)
                             {
@@ -422,7 +422,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                             var penSinkingRate = new Pen(Color.Gray, 3f);
 
                             // The fitted curve is shown only on the amplitude profile.
-                            if (_profileVariable != ChannelCheckAxisLabelEnum.SnR)
+                            if (_profileVariable != ChannelCheckAxisLabelEnum.SNR)
                             {
                                 renderer.CheckCoordinatesAndDrawPolyline(penSinkingRate, fitVectorPixels);
                             }
@@ -591,7 +591,7 @@ namespace Talrarel.UI.Views.ChannelCheck
         #endregion
         /// <summary>
         /// Returns the horizontal distance from the instrument to the opposite channel wall at the
-        /// instrument's height, in display depth units. Irregular, Unknown and any other channel
+        /// instrument's height, in display depth units. Irregular, None and any other channel
         /// type give NaN.
         /// </summary>
         private double GetLocationOfChannelBoundary(ChannelShapeConfiguration csc)
@@ -600,7 +600,7 @@ namespace Talrarel.UI.Views.ChannelCheck
 
             switch (csc.ChannelType)
             {
-                case ChannelType.Pipe:
+                case ChannelType.RoundPipe:
                     {
                         var inst_r = csc.ChannelInstrumentPosition.Z;
                         var inst_x = csc.ChannelInstrumentPosition.Y;
@@ -614,7 +614,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                         Rect_pos = bredd - inst_x;
                     }
                     break;
-                case ChannelType.Trapezoid:
+                case ChannelType.TrapezoidOpen:
                     {
                         var inst_r = csc.ChannelInstrumentPosition.Z;
                         var inst_x = csc.ChannelInstrumentPosition.Y;
@@ -630,7 +630,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                         Rect_pos = m_wid - inst_x + yx;
                     }
                     break;
-                case ChannelType.HalfTrapezoid:
+                case ChannelType.TrapezoidClosed:
                     {
                         // Uses the same formula as the full trapezoid.
                         var inst_r = csc.ChannelInstrumentPosition.Z;
@@ -643,7 +643,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                         Rect_pos = m_wid - inst_x + yx;
                     }
                     break;
-                case ChannelType.ChannelNotInChannel:
+                case ChannelType.IrregularPipe:
                     {
                         // Points with a NaN coordinate are dropped before the outline is scanned
                         // as consecutive segments.
@@ -691,7 +691,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                         // to the wall it is measured from. That is the right wall for this origin
                         // and orientation, the left wall otherwise. Example: walls at 0.5 and 4.5
                         // with Y 1.0 give 4.0 - 0.5 = 3.5 by default.
-                        if (csc.SurveyOrigin == SurveyOrigin.Ch && csc.IqOrientation == IqOrientation.un180)
+                        if ((csc.SurveyOrigin == SurveyOrigin.RightEdgeOfWater && csc.IqOrientation == IqOrientation.SideLookingRight) || (csc.SurveyOrigin == SurveyOrigin.LeftEdgeOfWater && csc.IqOrientation == IqOrientation.SideLookingLeft))
                         {
                             Rect_pos = Math.Abs(rightWallPosition - leftWallPosition) - (rightWallPosition - inst_x);
                         }
@@ -704,7 +704,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                 case ChannelType.Irregular:
                     Rect_pos = double.NaN;
                     break;
-                case ChannelType.Unknown:
+                case ChannelType.None:
                     Rect_pos = double.NaN;
                     break;
             }

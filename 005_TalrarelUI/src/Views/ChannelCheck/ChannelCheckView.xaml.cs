@@ -6,14 +6,11 @@ using System.Windows.Controls;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.Charts;
 using Microsoft.Research.DynamicDataDisplay.Charts.Axes;
-using Microsoft.Research.DynamicDataDisplay.Filters;
 using Microsoft.Research.DynamicDataDisplay.Navigation;
 using Microsoft.Win32;
 using Talrarel.Framework;
 using Talrarel.Globals.Localization;
-using Talrarel.Globals.Resources;
 using System.Drawing;
-using Talrarel.UI.Base;
 using Talrarel.UI.Dialogs.ChartXYScaleConfiguration;
 using Talrarel.UI.Utilities.D3;
 using Talrarel.UI.Utilities.D3.ChartPlotterNavigation;
@@ -227,11 +224,11 @@ namespace Talrarel.UI.Views.ChannelCheck
 				DataRect visible2 = chart.Visible;
 
 				// For example, MinRangeSnr 0 and MaxRangeSnr 20 give a width of 22, and MinSnr 5
-				// with MaxSnr 30 shows y from 5 to 35.
+				// with MaxSnr 30 shows y from 5 to 30.
 				visible2.XMin = ViewModel.MinRangeSnr;
 				visible2.YMin = ViewModel.MinSnr;
-				visible2.Width = ViewModel.MaxRangeSnr * 1.1;
-				visible2.Height = ViewModel.MaxSnr;
+				visible2.Width = (ViewModel.MaxRangeSnr - ViewModel.MinRangeSnr) * 1.1;
+				visible2.Height = ViewModel.MaxSnr - ViewModel.MinSnr;
 
 				chart.Visible = visible2.ZoomOutFromCenter(1);
 			};
@@ -331,8 +328,8 @@ namespace Talrarel.UI.Views.ChannelCheck
 
 				visible2.XMin = ViewModel.MinRangeAmp;
 				visible2.YMin = ViewModel.MinAmp;
-				visible2.Width = ViewModel.MaxRangeAmp;
-				visible2.Height = ViewModel.MaxAmp;
+				visible2.Width = ViewModel.MaxRangeAmp - ViewModel.MinRangeAmp;
+				visible2.Height = ViewModel.MaxAmp - ViewModel.MinAmp;
 
 				chart2.Visible = visible2.ZoomOutFromCenter(1);
 			};

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -1399,17 +1398,17 @@ namespace Talrarel.UI.Views.ChannelCheck
                                 Grid.SetColumn(newFileName, 8);
                                 FileSelectionGrid.Children.Add(newFileName);
 
-                                IqSampleRateMode iqSampleRateMode = IqSampleRateMode.Unknown;
+                                IqSampleRateMode iqSampleRateMode = IqSampleRateMode.Custom;
 
                                 if (Math.Abs(beamData.SystemFrequency - 1500.0) < 1.0)
                                 {
                                     if ((Math.Abs(beamData.PingDelayBeam1 - 22) < .010) && (Math.Abs(beamData.PingDelayBeam2 - 22) < .010))
                                     {
-                                        iqSampleRateMode = IqSampleRateMode.Mode12kHz;
+                                        iqSampleRateMode = IqSampleRateMode.Default;
                                     }
                                     if ((Math.Abs(beamData.PingDelayBeam1 - 40) < .010) && (Math.Abs(beamData.PingDelayBeam2 - 40) < .010))
                                     {
-                                        iqSampleRateMode = IqSampleRateMode.Mode6kHz;
+                                        iqSampleRateMode = IqSampleRateMode.Reduced;
                                     }
                                 }
 
@@ -1417,11 +1416,11 @@ namespace Talrarel.UI.Views.ChannelCheck
                                 {
                                     if ((Math.Abs(beamData.PingDelayBeam1 - 6) < .010) && (Math.Abs(beamData.PingDelayBeam2 - 6) < .010))
                                     {
-                                        iqSampleRateMode = IqSampleRateMode.Mode12kHz;
+                                        iqSampleRateMode = IqSampleRateMode.Default;
                                     }
                                     if ((Math.Abs(beamData.PingDelayBeam1 - 12) < .010) && (Math.Abs(beamData.PingDelayBeam2 - 12) < .010))
                                     {
-                                        iqSampleRateMode = IqSampleRateMode.Mode6kHz;
+                                        iqSampleRateMode = IqSampleRateMode.Reduced;
                                     }
                                 }
 
@@ -1677,7 +1676,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                 SampleTime = sampleTime;
 
                 figures = newData.Select((b, bi) => b.FieldValues[ProfileFields.SignalStrength.FieldIndex].Select(
-                    (v, vi) => new Point(ConvertAmp(v), b.GetCellDepth(vi))).ToArray()).ToArray();
+                    (v, vi) => new Point(v, b.GetCellDepth(vi))).ToArray()).ToArray();
                 
                 // Use this for setting the Axis scale
                 // Doing this before we display anything to self check that we are getting good data for the axis line;
