@@ -12,6 +12,7 @@ namespace Talrarel.UI
     using Talrarel.Globals;
     using Talrarel.Globals.Localization;
     using Talrarel.UI.Dialogs.CalibratePressure;
+    using Talrarel.UI.Dialogs.ChannelCheckDisplay;
     using Talrarel.UI.Dialogs.ChannelShapeCheck;
     using Talrarel.UI.Dialogs.ComportList;
     using Talrarel.UI.Dialogs.ModifySystemConfiguration;
@@ -116,12 +117,15 @@ namespace Talrarel.UI
         }
 
         /// <summary>
-        /// Opens the channel check: live on the connected instrument, or on the files that are
-        /// open.
+        /// Opens the channel check on the files that are open; on the connected instrument, the
+        /// channel check run (settings, start, stop) is shown over it.
         /// </summary>
         public void OpenChannelCheck()
         {
-            OpenView<ChannelCheckViewModel, ChannelCheckView, ChannelCheckRibbonTab>();
+            if (OpenView<ChannelCheckViewModel, ChannelCheckView, ChannelCheckRibbonTab>() && ViewModel.AppContext.IsConnected)
+            {
+                new ChannelCheckDisplay(ViewModel.Resolver) { Owner = this }.ShowDialog();
+            }
         }
 
         /// <summary>
