@@ -1,7 +1,12 @@
 namespace Talrarel.UI.Views.SystemConfiguration.Editors
 {
+    using System;
+    using System.Windows;
+
     using Talrarel.BusinessLogic.Devices;
     using Talrarel.Framework.UI;
+    using Talrarel.Globals;
+    using Talrarel.Globals.Localization;
 
     /// <summary>
     /// Base of the models of the settings editors opened from the system configuration view. An
@@ -43,6 +48,34 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors
             }
 
             SystemConfigurationViewModel.SaveChanges();
+        }
+
+        /// <summary>
+        /// The OK of an editor: with valid values the editor closes before the configuration is
+        /// saved, as the save may take a while.
+        /// </summary>
+        public void CloseEditorAndSave(Window editor)
+        {
+            if (!IsValid)
+            {
+                MessageBox.Show(editor, Lang.Common_FixValidationErrors, App.Caption, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
+
+            var owner = editor.Owner;
+            editor.Close();
+
+            try
+            {
+                Save();
+            }
+            catch (Exception ex)
+            {
+                if (!owner.HandleCommonExceptionTypes(ex))
+                {
+                    throw;
+                }
+            }
         }
 
         protected abstract void TransferEditedValuesToDeviceConfiguration();
