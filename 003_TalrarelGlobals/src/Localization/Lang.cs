@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Text;
+using Talrarel.Globals.Persistence;
 
 namespace Talrarel.Globals.Localization
 {
@@ -54,30 +54,12 @@ namespace Talrarel.Globals.Localization
                     throw new FormatException("Invalid line in language file: " + line);
                 }
 
-                fields.Add(new TranslatedField(line.Substring(0, separatorIndex).Trim(), null, Unescape(line.Substring(separatorIndex + 1))));
+                fields.Add(new TranslatedField(line.Substring(0, separatorIndex).Trim(), null, PropertyBag.Unescape(line.Substring(separatorIndex + 1))));
             }
 
             var languageCodeField = fields.FirstOrDefault(f => f.Id == "LanguageCode");
 
             return new Translation(languageCodeField == null ? null : languageCodeField.TranslatedValue, fields);
-        }
-
-        private static string Unescape(string text)
-        {
-            var result = new StringBuilder(text.Length);
-            for (int i = 0; i < text.Length; i++)
-            {
-                char current = text[i];
-                if (current == '\\' && i + 1 < text.Length)
-                {
-                    current = text[++i];
-                    current = current == 'n' ? '\n' : current == 'r' ? '\r' : current == 't' ? '\t' : current;
-                }
-
-                result.Append(current);
-            }
-
-            return result.ToString();
         }
 
         #endregion

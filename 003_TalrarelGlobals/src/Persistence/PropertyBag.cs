@@ -538,7 +538,10 @@ namespace Talrarel.Globals.Persistence
             return text == "{" || text == "}" || text == "[" || text == "]" ? "\\" + text : text;
         }
 
-        private static string Unescape(string text)
+        /// <summary>
+        /// Undoes the escapes of \\, \n, \r and \t (also read by the language files).
+        /// </summary>
+        internal static string Unescape(string text)
         {
             if (text.IndexOf('\\') < 0)
             {
