@@ -10,6 +10,7 @@ namespace Talrarel.UI.Dialogs.RecordedFileConfigurationViewer
     using Talrarel.Framework.UI;
     using Talrarel.Framework.Units;
     using Talrarel.Globals.Localization;
+    using Talrarel.UI.Views.SystemConfiguration.Editors;
 
     /// <summary>
     /// The system configuration that a recorded file was made with (and its workspace file's
@@ -66,7 +67,7 @@ namespace Talrarel.UI.Dialogs.RecordedFileConfigurationViewer
                     Row(Lang.VelocityConfigurationSection_SideLookingMultiCellBeginDistance, Value(channel.SideLookingMultiCellBeginDistance, units.DepthUnits)),
                     Row(Lang.VelocityConfigurationSection_SideLookingCellSize, Value(channel.SideLookingCellSize, units.DepthUnits))),
                 new Section(Lang.FlowSettingsSection_Title,
-                    Row(Lang.FlowSettingsSection_MeanVelocityEquationType, TranslateMeanVelocityEquationType(flow.MeanVelocityEquationType)),
+                    Row(Lang.FlowSettingsSection_MeanVelocityEquationType, EnumTranslationConverter.Translate(flow.MeanVelocityEquationType)),
                     Row(Lang.FlowSettingsSection_VelocityThreshold, flow.UseVelocityThreshold ? Value(flow.VelocityThreshold, units.VelocityUnits) : Lang.Common_No),
                     Row(Lang.FlowSettingsSection_FlowThreshold, flow.UseFlowThreshold ? Value(flow.FlowThreshold, units.FlowUnits) : Lang.Common_No),
                     Row(Lang.FlowSettingsSection_StageThreshold, flow.UseStageThreshold ? Value(flow.StageThreshold, units.DepthUnits) : Lang.Common_No),
@@ -74,7 +75,7 @@ namespace Talrarel.UI.Dialogs.RecordedFileConfigurationViewer
                     Row(Lang.FlowSettingsSection_UseVelocityFilter, YesNo(flow.UseVelocityFilter)),
                     Row(Lang.FlowSettingsSection_UseSnrFilter, YesNo(flow.UseSnrFilter))),
                 new Section(Lang.RealTimeOutputSection_Title,
-                    Row(Lang.RealTimeOutputSection_Outputtype, TranslateRealTimeOutputType(deviceConfiguration.RealTimeOutputType)),
+                    Row(Lang.RealTimeOutputSection_Outputtype, EnumTranslationConverter.Translate(deviceConfiguration.RealTimeOutputType)),
                     Row(Lang.RealTimeOutputSection_OutputCoordinateSystem, deviceConfiguration.OutputCoordinateSystem.Translate()),
                     Row(Lang.RealTimeOutputSection_Modbusaddress, Number(deviceConfiguration.ModbusAddress)),
                     Row(Lang.RealTimeOutputSection_SDI12address, deviceConfiguration.Sdi12Address))
@@ -129,40 +130,6 @@ namespace Talrarel.UI.Dialogs.RecordedFileConfigurationViewer
                 return "";
             }
             return unit.ConvertFromBaseUnit(value).ToString("0.###", CultureInfo.CurrentCulture) + " " + unit.Abbreviation;
-        }
-
-        private static string TranslateMeanVelocityEquationType(MeanVelocityEquationType value)
-        {
-            switch (value)
-            {
-                case MeanVelocityEquationType.Theoretical:
-                    return Lang.Enum_MeanVelocityEquationType_Theoretical;
-                case MeanVelocityEquationType.Index:
-                    return Lang.Enum_MeanVelocityEquationType_Index;
-                case MeanVelocityEquationType.TheoreticalBeam1:
-                    return Lang.Enum_MeanVelocityEquationType_TheoreticalBeam1;
-                case MeanVelocityEquationType.TheoreticalBeam2:
-                    return Lang.Enum_MeanVelocityEquationType_TheoreticalBeam2;
-            }
-            return value.ToString();
-        }
-
-        private static string TranslateRealTimeOutputType(RealTimeOutputType value)
-        {
-            switch (value)
-            {
-                case RealTimeOutputType.Ycp:
-                    return Lang.Enum_RealTimeOutputType_SonTekbinary;
-                case RealTimeOutputType.Rs232:
-                    return Lang.Enum_RealTimeOutputType_ASCIIoutputRS232;
-                case RealTimeOutputType.Analog:
-                    return Lang.Enum_RealTimeOutputType_Analogoutput420mA;
-                case RealTimeOutputType.Sdi12:
-                    return Lang.Enum_RealTimeOutputType_SDI12output;
-                case RealTimeOutputType.Modbus:
-                    return Lang.Enum_RealTimeOutputType_Modbusoutput;
-            }
-            return value.ToString();
         }
     }
 }

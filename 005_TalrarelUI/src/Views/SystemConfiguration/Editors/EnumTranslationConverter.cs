@@ -15,6 +15,14 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            return Translate(value);
+        }
+
+        /// <summary>
+        /// The translated text of a value of the configuration's enums.
+        /// </summary>
+        public static string Translate(object value)
+        {
             if (value is ChannelType)
             {
                 return ((ChannelType)value).Translate();
