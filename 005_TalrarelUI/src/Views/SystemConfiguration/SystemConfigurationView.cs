@@ -150,6 +150,8 @@ namespace Talrarel.UI.Views.SystemConfiguration
 			ushort portNumber = this.ViewModel.AppContext.Connection.ComPort.PortNumber;
 			this.ViewModel.AppContext.Disconnect();
 			mainWindow.Connect(portNumber, true, false);
+
+			this.RefreshDeviceInfoSnapshot();
 		}
 
 		private void EstimateBatteryLifeClicked(object sender, EventArgs e)
@@ -500,6 +502,8 @@ namespace Talrarel.UI.Views.SystemConfiguration
 			ushort portNumber = this.ViewModel.AppContext.Connection.ComPort.PortNumber;
 			this.ViewModel.AppContext.Disconnect();
 			mainWindow.Connect(portNumber, true, false);
+
+			this.RefreshDeviceInfoSnapshot();
 		}
 
 		private void StopDaqClicked(object sender, EventArgs e)
