@@ -14,7 +14,6 @@ using Talrarel.Globals.Localization;
 using Talrarel.Globals.Utilities;
 using Talrarel.UI.Dialogs.EnableExtendedDiagnosticsRecording;
 using Talrarel.UI.Dialogs.FlowDisplayCalibration;
-using Talrarel.UI.Dialogs.RealTimeIndexDisplay;
 
 #endregion Using Directives
 
@@ -1053,14 +1052,6 @@ namespace Talrarel.UI.Views.SystemConfiguration
             ViewModel.AppContext.Disconnect();
             mainWindow.Connect(selectedPort, true, false);
             RefreshDeviceInfoSnapshot();
-        }
-
-        private void VelocityIndexing(object sender, RoutedEventArgs e)
-        {
-            if (ViewModel.Resolver.Resolve<MainWindow>().CheckConnection())
-            {
-                new RealTimeIndexDisplayDialog(ViewModel.Resolver) { Owner = Window.GetWindow(this) }.ShowDialog();
-            }
         }
 
         private void ChannelCheck(object sender, RoutedEventArgs e)
