@@ -51,14 +51,6 @@ namespace Components3
         }
 
         /// <summary>
-        /// Number of beams that have settings.
-        /// </summary>
-        public int BeamConfigCount
-        {
-            get { return _beams.Count; }
-        }
-
-        /// <summary>
         /// Takes the configuration from a "MiniPingConfig3" structure.
         /// </summary>
         public void ReadFromStructure(YtsFixedValue config)

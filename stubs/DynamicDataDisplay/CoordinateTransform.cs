@@ -1,12 +1,12 @@
-// Stand-in for DynamicDataDisplay, a WPF chart-plotting library: conversion between data
-// coordinates and screen coordinates of a chart's plot area.
+// Stand-in for DynamicDataDisplay, a WPF chart-plotting library: conversion from screen
+// coordinates to data coordinates of a chart's plot area.
 using System.Windows;
 
 namespace Microsoft.Research.DynamicDataDisplay
 {
     /// <summary>
-    /// Maps the visible data rectangle onto the output rectangle of the plot area: data X grows to
-    /// the right and data Y grows upwards, while screen Y grows downwards.
+    /// Maps the output rectangle of the plot area back onto the visible data rectangle: data X grows
+    /// to the right and data Y grows upwards, while screen Y grows downwards.
     /// </summary>
     public sealed class CoordinateTransform
     {
@@ -17,13 +17,6 @@ namespace Microsoft.Research.DynamicDataDisplay
         {
             _visible = visible;
             _output = output;
-        }
-
-        public Point DataToScreen(Point dataPoint)
-        {
-            var x = _output.Left + (dataPoint.X - _visible.XMin) / _visible.Width * _output.Width;
-            var y = _output.Bottom - (dataPoint.Y - _visible.YMin) / _visible.Height * _output.Height;
-            return new Point(x, y);
         }
 
         public Point ScreenToData(Point screenPoint)

@@ -166,14 +166,6 @@ namespace csmatio.types
             }
         }
 
-        /// <summary>
-        /// Field names in order.
-        /// </summary>
-        public IEnumerable<string> FieldNames
-        {
-            get { return _fields.Select(f => f.Key); }
-        }
-
         internal override int ClassType
         {
             get { return mxSTRUCT_CLASS; }

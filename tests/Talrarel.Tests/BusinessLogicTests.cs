@@ -287,7 +287,7 @@ namespace Talrarel.Tests
             Assert.True(double.IsNaN(power.CalculateArea(6)));
             Assert.True(new AreaEquation(quadratic.Serialize()).HasSamePropertiesAs(quadratic));
 
-            IUnitOfMeasurement feet = LengthMeasurementType.Instance.FootUnit;
+            IUnitOfMeasurement feet = FrameworkTests.Unit(LengthMeasurementType.Instance, "ft");
             var linear = new AreaEquation(AreaEquationType.Power, 0, 5, 2, 0, 1);
             double displayA = linear.ConvertNativeToDisplayPowerConstantA(feet);
             Assert.Equal(2 / 0.3048, displayA, 10);

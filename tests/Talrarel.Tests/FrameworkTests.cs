@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Talrarel.Framework.Ioc;
 using Talrarel.Framework.UI;
 using Talrarel.Framework.Units;
@@ -20,22 +21,27 @@ namespace Talrarel.Tests
             }
         }
 
+        internal static IUnitOfMeasurement Unit(MeasurementType measurementType, string unitName)
+        {
+            return measurementType.Units.First(u => u.IqUnitName == unitName);
+        }
+
         [Fact]
         public void ConvertsBaseValuesToTheDisplayUnitsAndBack()
         {
             var cases = new[]
             {
-                Tuple.Create(LengthMeasurementType.Instance.FootUnit, 1.0, 3.280839895),
+                Tuple.Create(Unit(LengthMeasurementType.Instance, "ft"), 1.0, 3.280839895),
                 Tuple.Create(LengthMeasurementType.Instance.MillimeterUnit, 0.25, 250.0),
                 Tuple.Create(VelocityMeasurementType.Instance.MillimetersPerSecondUnit, 0.5, 500.0),
-                Tuple.Create(VelocityMeasurementType.Instance.FeetPerSecondUnit, 1.0, 3.280839895),
-                Tuple.Create(FlowMeasurementType.Instance.CubicFeetPerSecondUnit, 1.0, 35.314666721),
-                Tuple.Create(VolumeMeasurementType.Instance.UsGallonUnit, 1.0, 264.172052358),
-                Tuple.Create(AreaMeasurementType.Instance.SquareFootUnit, 1.0, 10.763910417),
-                Tuple.Create(TemperatureMeasurementType.Instance.FahrenheitUnit, 100.0, 212.0),
-                Tuple.Create(TemperatureMeasurementType.Instance.FahrenheitUnit, -40.0, -40.0),
-                Tuple.Create(PressureMeasurementType.Instance.PoundForcePerSquareInchUnit, 1.0, 1.450377377),
-                Tuple.Create(SoundSpeedMeasurementType.Instance.FeetPerSecondUnit, 1500.0, 4921.259843),
+                Tuple.Create(Unit(VelocityMeasurementType.Instance, "ft/s"), 1.0, 3.280839895),
+                Tuple.Create(Unit(FlowMeasurementType.Instance, "cfs"), 1.0, 35.314666721),
+                Tuple.Create(Unit(VolumeMeasurementType.Instance, "gal"), 1.0, 264.172052358),
+                Tuple.Create(Unit(AreaMeasurementType.Instance, "ft2"), 1.0, 10.763910417),
+                Tuple.Create(Unit(TemperatureMeasurementType.Instance, "F"), 100.0, 212.0),
+                Tuple.Create(Unit(TemperatureMeasurementType.Instance, "F"), -40.0, -40.0),
+                Tuple.Create(Unit(PressureMeasurementType.Instance, "psi"), 1.0, 1.450377377),
+                Tuple.Create(Unit(SoundSpeedMeasurementType.Instance, "ft/s"), 1500.0, 4921.259843),
                 Tuple.Create(BaseUnits.Flow, 2.0, 2.0),
             };
 

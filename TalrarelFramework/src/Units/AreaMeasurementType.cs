@@ -10,13 +10,12 @@ namespace Talrarel.Framework.Units
         private AreaMeasurementType()
         {
             SquareMeterUnit = AddUnit(Lang.Units_Area_SquareMeter_Abbreviation, "m2", 1.0);
-            SquareFootUnit = AddUnit(Lang.Units_Area_SquareFoot_Abbreviation, "ft2", 0.09290304);
+            AddUnit(Lang.Units_Area_SquareFoot_Abbreviation, "ft2", 0.09290304);
             BaseUnit = SquareMeterUnit;
         }
 
         public static AreaMeasurementType Instance { get; } = new AreaMeasurementType();
 
         public IUnitOfMeasurement SquareMeterUnit { get; }
-        public IUnitOfMeasurement SquareFootUnit { get; }
     }
 }

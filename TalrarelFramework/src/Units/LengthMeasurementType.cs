@@ -13,11 +13,11 @@ namespace Talrarel.Framework.Units
             CentimeterUnit = AddUnit(Lang.Units_Length_Centimeter_Abbreviation, "cm", 0.01);
             MillimeterUnit = AddUnit(Lang.Units_Length_Millimeter_Abbreviation, "mm", 0.001);
             KilometerUnit = AddUnit(Lang.Units_Length_Kilometer_Abbreviation, "km", 1000.0);
-            FootUnit = AddUnit(Lang.Units_Length_Foot_Abbreviation, "ft", 0.3048);
-            InchUnit = AddUnit(Lang.Units_Length_Inch_Abbreviation, "in", 0.0254);
-            YardUnit = AddUnit(Lang.Units_Length_Yard_Abbreviation, "yd", 0.9144);
-            FathomUnit = AddUnit(Lang.Units_Length_Fathom_Abbreviation, "fathom", 1.8288);
-            MileUnit = AddUnit(Lang.Units_Length_Mile_Abbreviation, "mi", 1609.344);
+            AddUnit(Lang.Units_Length_Foot_Abbreviation, "ft", 0.3048);
+            AddUnit(Lang.Units_Length_Inch_Abbreviation, "in", 0.0254);
+            AddUnit(Lang.Units_Length_Yard_Abbreviation, "yd", 0.9144);
+            AddUnit(Lang.Units_Length_Fathom_Abbreviation, "fathom", 1.8288);
+            AddUnit(Lang.Units_Length_Mile_Abbreviation, "mi", 1609.344);
             BaseUnit = MeterUnit;
         }
 
@@ -27,10 +27,5 @@ namespace Talrarel.Framework.Units
         public IUnitOfMeasurement CentimeterUnit { get; }
         public IUnitOfMeasurement MillimeterUnit { get; }
         public IUnitOfMeasurement KilometerUnit { get; }
-        public IUnitOfMeasurement FootUnit { get; }
-        public IUnitOfMeasurement InchUnit { get; }
-        public IUnitOfMeasurement YardUnit { get; }
-        public IUnitOfMeasurement FathomUnit { get; }
-        public IUnitOfMeasurement MileUnit { get; }
     }
 }

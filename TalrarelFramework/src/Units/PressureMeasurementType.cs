@@ -10,21 +10,16 @@ namespace Talrarel.Framework.Units
         private PressureMeasurementType()
         {
             DecibarUnit = AddUnit(Lang.Units_Pressure_Decibar_Abbreviation, "dbar", 1.0);
-            BarUnit = AddUnit(Lang.Units_Pressure_Bar_Abbreviation, "bar", 10.0);
-            PoundForcePerSquareInchUnit = AddUnit(Lang.Units_Pressure_PoundForcePerSquareInch_Abbreviation, "psi", 0.6894757293168361);
-            PascalUnit = AddUnit(Lang.Units_Pressure_Pascal_Abbreviation, "Pa", 0.0001);
-            MeterWaterUnit = AddUnit(Lang.Units_Pressure_MeterWater_Abbreviation, "mH2O", 0.980665);
-            FootWaterUnit = AddUnit(Lang.Units_Pressure_FootWater_Abbreviation, "ftH2O", 0.980665 * 0.3048);
+            AddUnit(Lang.Units_Pressure_Bar_Abbreviation, "bar", 10.0);
+            AddUnit(Lang.Units_Pressure_PoundForcePerSquareInch_Abbreviation, "psi", 0.6894757293168361);
+            AddUnit(Lang.Units_Pressure_Pascal_Abbreviation, "Pa", 0.0001);
+            AddUnit(Lang.Units_Pressure_MeterWater_Abbreviation, "mH2O", 0.980665);
+            AddUnit(Lang.Units_Pressure_FootWater_Abbreviation, "ftH2O", 0.980665 * 0.3048);
             BaseUnit = DecibarUnit;
         }
 
         public static PressureMeasurementType Instance { get; } = new PressureMeasurementType();
 
         public IUnitOfMeasurement DecibarUnit { get; }
-        public IUnitOfMeasurement BarUnit { get; }
-        public IUnitOfMeasurement PoundForcePerSquareInchUnit { get; }
-        public IUnitOfMeasurement PascalUnit { get; }
-        public IUnitOfMeasurement MeterWaterUnit { get; }
-        public IUnitOfMeasurement FootWaterUnit { get; }
     }
 }

@@ -10,13 +10,12 @@ namespace Talrarel.Framework.Units
         private SoundSpeedMeasurementType()
         {
             MetersPerSecondUnit = AddUnit(Lang.Units_Velocity_MetersPerSecond_Abbreviation, "m/s", 1.0);
-            FeetPerSecondUnit = AddUnit(Lang.Units_Velocity_FeetPerSecond_Abbreviation, "ft/s", 0.3048);
+            AddUnit(Lang.Units_Velocity_FeetPerSecond_Abbreviation, "ft/s", 0.3048);
             BaseUnit = MetersPerSecondUnit;
         }
 
         public static SoundSpeedMeasurementType Instance { get; } = new SoundSpeedMeasurementType();
 
         public IUnitOfMeasurement MetersPerSecondUnit { get; }
-        public IUnitOfMeasurement FeetPerSecondUnit { get; }
     }
 }

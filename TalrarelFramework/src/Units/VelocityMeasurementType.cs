@@ -9,30 +9,20 @@ namespace Talrarel.Framework.Units
     {
         private VelocityMeasurementType()
         {
-            MetersPerSecondUnit = AddUnit(Lang.Units_Velocity_MetersPerSecond_Abbreviation, "m/s", 1.0);
-            CentimetersPerSecondUnit = AddUnit(Lang.Units_Velocity_CentimetersPerSecond_Abbreviation, "cm/s", 0.01);
+            BaseUnit = AddUnit(Lang.Units_Velocity_MetersPerSecond_Abbreviation, "m/s", 1.0);
+            AddUnit(Lang.Units_Velocity_CentimetersPerSecond_Abbreviation, "cm/s", 0.01);
             MillimetersPerSecondUnit = AddUnit(Lang.Units_Velocity_MillimetersPerSecond_Abbreviation, "mm/s", 0.001);
-            KilometersPerHourUnit = AddUnit(Lang.Units_Velocity_KilometersPerHour_Abbreviation, "km/h", 1000.0 / 3600.0);
-            FeetPerSecondUnit = AddUnit(Lang.Units_Velocity_FeetPerSecond_Abbreviation, "ft/s", 0.3048);
-            InchesPerSecondUnit = AddUnit(Lang.Units_Velocity_InchesPerSecond_Abbreviation, "in/s", 0.0254);
-            YardsPerSecondUnit = AddUnit(Lang.Units_Velocity_YardsPerSecond_Abbreviation, "yd/s", 0.9144);
-            MilesPerHourUnit = AddUnit(Lang.Units_Velocity_MilesPerHour_Abbreviation, "mph", 1609.344 / 3600.0);
-            KnotsUnit = AddUnit(Lang.Units_Velocity_Knots_Abbreviation, "kn", 1852.0 / 3600.0);
-            FurlongsPerFortnightUnit = AddUnit(Lang.Units_Velocity_FurlongsPerFortnight_Abbreviation, "furlong/fortnight", 201.168 / 1209600.0);
-            BaseUnit = MetersPerSecondUnit;
+            AddUnit(Lang.Units_Velocity_KilometersPerHour_Abbreviation, "km/h", 1000.0 / 3600.0);
+            AddUnit(Lang.Units_Velocity_FeetPerSecond_Abbreviation, "ft/s", 0.3048);
+            AddUnit(Lang.Units_Velocity_InchesPerSecond_Abbreviation, "in/s", 0.0254);
+            AddUnit(Lang.Units_Velocity_YardsPerSecond_Abbreviation, "yd/s", 0.9144);
+            AddUnit(Lang.Units_Velocity_MilesPerHour_Abbreviation, "mph", 1609.344 / 3600.0);
+            AddUnit(Lang.Units_Velocity_Knots_Abbreviation, "kn", 1852.0 / 3600.0);
+            AddUnit(Lang.Units_Velocity_FurlongsPerFortnight_Abbreviation, "furlong/fortnight", 201.168 / 1209600.0);
         }
 
         public static VelocityMeasurementType Instance { get; } = new VelocityMeasurementType();
 
-        public IUnitOfMeasurement MetersPerSecondUnit { get; }
-        public IUnitOfMeasurement CentimetersPerSecondUnit { get; }
         public IUnitOfMeasurement MillimetersPerSecondUnit { get; }
-        public IUnitOfMeasurement KilometersPerHourUnit { get; }
-        public IUnitOfMeasurement FeetPerSecondUnit { get; }
-        public IUnitOfMeasurement InchesPerSecondUnit { get; }
-        public IUnitOfMeasurement YardsPerSecondUnit { get; }
-        public IUnitOfMeasurement MilesPerHourUnit { get; }
-        public IUnitOfMeasurement KnotsUnit { get; }
-        public IUnitOfMeasurement FurlongsPerFortnightUnit { get; }
     }
 }

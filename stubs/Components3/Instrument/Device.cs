@@ -57,7 +57,6 @@ namespace Components3.Instrument
         private static readonly Dictionary<string, Device> Devices = new Dictionary<string, Device>(StringComparer.OrdinalIgnoreCase);
 
         private bool _systemAccess;
-        private uint _splitterBaud;
 
         private Device(string folder)
         {
@@ -244,7 +243,7 @@ namespace Components3.Instrument
                     BaudRate = baud;
                     return;
                 case "EnableSplitter":
-                    _splitterBaud = input.ReadDword();
+                    input.ReadDword();
                     break;
                 case "Reset":
                     replies.Add(new DeviceReply());
