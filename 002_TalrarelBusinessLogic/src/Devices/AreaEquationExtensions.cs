@@ -24,14 +24,14 @@ namespace Talrarel.BusinessLogic.Devices
             {
                 return Double.NaN;
             }
-            // Every type other than Parabolic uses the power form (A*(stage-B))^C. Example: A=2,
+            // Every type other than Quadratic uses the power form (A*(stage-B))^C. Example: A=2,
             // B=1, C=1.5, stage=3 gives 4^1.5 = 8. When A*(stage-B) is negative and C is not a
             // whole number, Math.Pow returns NaN.
             if (areaEquation.EquationType != AreaEquationType.Quadratic)
             {
                 return Math.Pow((areaEquation.ConstantA * (stage - areaEquation.ConstantB)), areaEquation.ConstantC);
             }
-            // Parabolic form A*stage^2 + B*stage + C. Example: A=1, B=2, C=3, stage=2 gives 4+4+3
+            // Quadratic form A*stage^2 + B*stage + C. Example: A=1, B=2, C=3, stage=2 gives 4+4+3
             // = 11.
             return (areaEquation.ConstantA * (stage * stage)) + (areaEquation.ConstantB * stage) + areaEquation.ConstantC;
         }

@@ -292,8 +292,8 @@ namespace Talrarel.UI.Views.SystemConfiguration
 			SmartPageStatus smartPageStatus;
 
 			smartPageStatus = this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageChannelShapeStatus;
-			// The cell, range and IVC checks run only when the channel shape page changed. The
-			// first failing check shows its warning and aborts.
+			// The cell, range and IVC checks run only when the channel shape page reports an invalid
+			// channel definition. The first failing check shows its warning and aborts.
 			if (smartPageStatus == SmartPageStatus.ChannelSettingsInvalidChannelDefinition)
 			{
 				if (!DeviceConfigurationHelper.AreCellSettingsOk(this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration))
@@ -356,7 +356,7 @@ namespace Talrarel.UI.Views.SystemConfiguration
 			}
 
 			smartPageStatus = this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.SmartPageDataCollectionScheduleStatus;
-			// The other pages must be exactly EnabledAndValueOk. Any other status is shown through
+			// The other pages must be exactly CommonOk. Any other status is shown through
 			// the translator and aborts the start.
 			if (smartPageStatus != SmartPageStatus.CommonOk)
 			{
@@ -410,8 +410,8 @@ namespace Talrarel.UI.Views.SystemConfiguration
 			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.HasSmartPageStatusChanges)
 				this.ViewModel.SaveChanges();
 
-			// Saved changes stay saved, but collection is not started when there is no real-time
-			// output.
+			// Saved changes stay saved, but collection is not started when the real-time output is
+			// SDI-12.
 			if (this.ViewModel.AppContext.Connection.DeviceInfo.DeviceConfiguration.RealTimeOutputType == RealTimeOutputType.Sdi12)
 			{
 				MessageBox.Show(

@@ -368,7 +368,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelPipeWidth = DeviceConfiguration.InvalidMetersToNaN((double)configuration.GetItemValue("EllipseWidth", double.NaN));
                                     break;
                                 }
-                            // The culvert type maps to Rectangular but still reads depth, top and
+                            // The culvert type maps to TrapezoidClosed but still reads depth, top and
                             // bottom width from the culvert keys.
                             case 4: { //Culvert
                                     deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType.TrapezoidClosed;
@@ -439,8 +439,8 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape {
                     deviceConfiguration.ChannelShapeConfiguration.ChannelType = csvW.IsPipeImport ? ChannelType.IrregularPipe : ChannelType.Irregular;
                     deviceConfiguration.ChannelShapeConfiguration.SurveyOrigin = SurveyOrigin.LeftEdgeOfWater;
                     deviceConfiguration.ChannelShapeConfiguration.ChannelCustomShape = csvW.ResultPositions.ToArray();
-                    // The orientation is set by instrument type: these three types get Downside
-                    // and all others get Upside.
+                    // The orientation is set by instrument type: these three types get DownLooking
+                    // and all others get UpLooking.
                     if (deviceConfiguration.IqType == IqType.VectrinoPlus2 || deviceConfiguration.IqType == IqType.VectrinoNano || deviceConfiguration.IqType == IqType.VectrinoProfilerNano) {
                         deviceConfiguration.ChannelShapeConfiguration.IqOrientation = IqOrientation.DownLooking;
                     } else {

@@ -118,7 +118,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             MeanVelocityEquationStageCoefficient.ValueChanged += CheckMeanVelocityEquation;
 
             // Hidden only when the Elite option is off, service mode is off and the stored type is
-            // MigrationVelocity.
+            // Theoretical.
             IsMeanVelocityGroupBoxVisible = deviceConfig.IsEliteOptionEnabled || AppContext.IsServiceModeEnabled ||
                                             deviceConfig.FlowSettingsConfiguration.MeanVelocityEquationType != MeanVelocityEquationType.Theoretical;
             // Sets the field directly, bypassing the setter, so no notification and no equation
@@ -774,7 +774,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                     SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL3000 ||
                     SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.IqType == IqType.SL500)
                 {
-                    // Fast sampling on these types allows PathAverage only.
+                    // Fast sampling on these types allows None only.
                     if (SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration.SampleDuration < 10)
                     {
                         return new[] { ChannelType.None };
@@ -894,7 +894,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
         public void TransferEditedValuesToDeviceConfiguration(DeviceConfiguration deviceConfiguration, bool assignDefaultsForInvalidValues)
         {
             deviceConfiguration.ChannelShapeConfiguration.ChannelType = ChannelType;
-            // Written for every type. PathAverage overwrites it with (0, 0) further down, so that
+            // Written for every type. None overwrites it with (0, 0) further down, so that
             // case must stay after this line.
             deviceConfiguration.ChannelShapeConfiguration.ChannelInstrumentPosition =
                 new PositionYzz2(
@@ -955,7 +955,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                     IqOrientation = IqOrientation.SideLookingRight;
                     break;
             }
-            // Placed after the switch so that an orientation forced by PathAverage is the one
+            // Placed after the switch so that an orientation forced by None is the one
             // stored.
             deviceConfiguration.ChannelShapeConfiguration.IqOrientation = IqOrientation;
 
@@ -993,7 +993,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             }
 
             // Custom keeps the entered per-beam delays. Medium and Fast overwrite both beams with
-            // fixed values, which are larger for ChannelAndPipe. A delay already within 0.001 of
+            // fixed values, which are larger for the SL1500. A delay already within 0.001 of
             // its target is left untouched.
             deviceConfiguration.SampleRateMode = SampleRateMode;
             if (SampleRateMode == IqSampleRateMode.Custom)
@@ -1168,7 +1168,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
         }
 
         /// <summary>
-        /// Returns true, meaning no error, for PathAverage or when any needed input fails its own
+        /// Returns true, meaning no error, for None or when any needed input fails its own
         /// range. This way the shared message only appears once every input has passed its
         /// individual check.
         /// </summary>
@@ -1221,8 +1221,8 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             }
 
             // Every case in both switches returns at once. The mean-velocity, volume, threshold
-            // and PathAverage checks below are therefore reached only for a non-side-looking
-            // PathAverage, or for a channel type that the applicable switch does not list.
+            // and None checks below are therefore reached only for a non-side-looking
+            // None, or for a channel type that the applicable switch does not list.
             if (IsSideLooking)
             {
                 switch (ChannelType)
@@ -1242,7 +1242,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                         return InstrumentY.IsValid && InstrumentZ.IsValid && PointsErrorMessage == null;
 
                     case ChannelType.Equation:
-                        // Tabulated channels need only InstrumentZ. InstrumentY is not checked.
+                        // Equation channels need only InstrumentZ. InstrumentY is not checked.
                         return InstrumentZ.IsValid && EquationsErrorMessage == null;
 
                     case ChannelType.None:
@@ -1323,7 +1323,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
             DeviceConfiguration deviceConfiguration = SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration;
 
             // Reads the channel type stored in the snapshot, not the edited ChannelType.
-            // PathAverage combined with MigrationVelocity is never accepted.
+            // None combined with Theoretical is never accepted.
             if (deviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.None &&
                 MeanVelocityEquationType == MeanVelocityEquationType.Theoretical)
             {
@@ -1398,7 +1398,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
         private void CheckMeanVelocityEquation(object sender, ValidatedValueChangedEventArgs e)
         {
             string equationParametersErrorText = null;
-            // Applies only to CustomVelocity, and only when both coefficients parsed. For example,
+            // Applies only to Index, and only when both coefficients parsed. For example,
             // an offset of 0.1 with both coefficients at 0 puts the nonzero error on both fields.
             if (MeanVelocityEquationType == MeanVelocityEquationType.Index &&
                   MeanVelocityEquationCoefficient.IsValidStandalone &&
