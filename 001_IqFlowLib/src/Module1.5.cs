@@ -351,7 +351,7 @@ unsafe partial class Module1
         // When a type-2 channel is nearly full (above 95% of its depth), the flow is treated as
         // closed-conduit. The two 1/6-power profiles, from the bed and from the top, are averaged
         // with weight 6/7·½.
-        if (channelType == 2 && stage > fullDepth * 0.95D)
+        if (channelType == 2 && depth > fullDepth * 0.95D)
         {
           double upper = fullDepth * 0.9D;
           if (height > upper)
@@ -621,9 +621,9 @@ unsafe partial class Module1
           // 20, new = (20*old + fit)/21.
           float weightFactor = weight;
           float scale = 1f / (weight + 1);
-          *coefficientA = (float)(weightFactor * *coefficientA + *(double*)((nint)a + 14120)) * scale;
-          *coefficientB = (float)(*coefficientB * weightFactor + *(double*)((nint)a + 14128)) * scale;
-          *coefficientC = (float)(weightFactor * *coefficientC + *(double*)((nint)a + 14136)) * scale;
+          *coefficientA = (float)(weightFactor * previousA + *(double*)((nint)a + 14120)) * scale;
+          *coefficientB = (float)(previousB * weightFactor + *(double*)((nint)a + 14128)) * scale;
+          *coefficientC = (float)(weightFactor * previousC + *(double*)((nint)a + 14136)) * scale;
         }
         *(float*)((nint)iqState + 56) = *coefficientA;
         *(float*)((nint)iqState + 60) = *coefficientB;
