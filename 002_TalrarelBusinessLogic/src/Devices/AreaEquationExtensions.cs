@@ -45,9 +45,10 @@ namespace Talrarel.BusinessLogic.Devices
         /// <returns>True if the area equation has the same properties, false otherwise.</returns>
         public static bool HasSamePropertiesAs(this AreaEquation areaEquation, AreaEquation anotherEquation)
         {
-            // Exact double equality, with no tolerance. EquationType is not compared, so a power
-            // and a parabolic equation with equal constants count as the same.
-            return areaEquation.MinStage == anotherEquation.MinStage &&
+            // Exact double equality, with no tolerance. EquationType is compared as well, so a power
+            // and a parabolic equation with equal constants count as different.
+            return areaEquation.EquationType == anotherEquation.EquationType &&
+                 areaEquation.MinStage == anotherEquation.MinStage &&
                  areaEquation.MaxStage == anotherEquation.MaxStage &&
                  areaEquation.ConstantA == anotherEquation.ConstantA &&
                  areaEquation.ConstantB == anotherEquation.ConstantB &&
