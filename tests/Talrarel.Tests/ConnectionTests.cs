@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using Talrarel.BusinessLogic.Devices;
 using Talrarel.Globals;
+using Talrarel.Globals.Structures;
 using Xunit;
 
 namespace Talrarel.Tests
@@ -78,10 +79,15 @@ namespace Talrarel.Tests
         {
             Connection connection = Connect();
             connection.DeviceInfo.DeviceConfiguration.SiteName = "Mill Creek";
+            ChannelShapeConfiguration shape = connection.DeviceInfo.DeviceConfiguration.ChannelShapeConfiguration;
+            shape.ChannelType = ChannelType.IrregularPipe;
+            shape.ChannelCustomShape = new[] { new PositionYzz2(0, 1, 0.2), new PositionYzz2(1, 0, 1.5), new PositionYzz2(2, 1, 0.3) };
             connection.UpdateDeviceConfiguration();
 
             connection = Connect();
             Assert.Equal("Mill Creek", connection.DeviceInfo.DeviceConfiguration.SiteName);
+            // An irregular pipe's second Z values are kept in the slots after the first hundred.
+            Assert.Equal(new[] { 0.2, 1.5, 0.3 }, connection.DeviceInfo.DeviceConfiguration.ChannelShapeConfiguration.ChannelCustomShape.Select(p => p.Z2));
 
             DeviceConfiguration imported = connection.DeviceInfo.DeviceConfiguration.Clone();
             imported.SampleInterval = 600;

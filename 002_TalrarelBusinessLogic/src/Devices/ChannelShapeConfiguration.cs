@@ -453,9 +453,9 @@ namespace Talrarel.BusinessLogic.Devices
                 throw new IOException(Lang.Exceptions_IrregularPipePoints);
 
             iqSetup.Set("flowSetup.surveyPointCount", "", ChannelCustomShape.Length);
-            // All 100 slots are always written, so stale points from a previous configuration are
+            // All 200 slots are always written, so stale points from a previous configuration are
             // overwritten.
-            for (int iPoint = 0; iPoint < 100; ++iPoint)
+            for (int iPoint = 0; iPoint < 200; ++iPoint)
             {
                 if (iPoint < ChannelCustomShape.Length)
                 {

@@ -166,12 +166,9 @@ namespace Components3.Instrument
             s.Set("flowSetup.instrument_Y", "m", 0.0);
             s.Set("flowSetup.instrument_Z", "m", 0.1);
             s.Set("flowSetup.surveyPointCount", "", (byte)0);
-            for (int i = 0; i < 100; i++)
-            {
-                s.Set(Indexed("flowSetup.channel_Y", i), "m", 0.0);
-            }
             for (int i = 0; i < 200; i++)
             {
+                s.Set(Indexed("flowSetup.channel_Y", i), "m", 0.0);
                 s.Set(Indexed("flowSetup.channel_Z", i), "m", 0.0);
             }
             s.Set("flowSetup.topWidth", "m", 4.0);
