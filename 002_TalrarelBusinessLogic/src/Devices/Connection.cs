@@ -351,7 +351,7 @@ namespace Talrarel.BusinessLogic.Devices
                             }
                             // After the retries, any error other than 514 is passed to the status
                             // handler and then thrown. Code 514 is treated as a successful start.
-                            if(RealTimeSession.ycp.LastError.Code != 514)
+                            if(RealTimeSession.ycp.LastError.IsError && RealTimeSession.ycp.LastError.Code != 0 && RealTimeSession.ycp.LastError.Code != 514)
                             {
                                 statusHandler.Error(RealTimeSession.ycp.LastError.Code, RealTimeSession.ycp.LastError.Message);
                                 throw new NonfatalApplicationException(RealTimeSession.ycp.LastError.Message);
@@ -2861,11 +2861,16 @@ namespace Talrarel.BusinessLogic.Devices
 
             _disposed = true;
 
-            // Dispose only closes a connected session. The _disposed flag makes repeated calls do
-            // nothing.
+            // Dispose closes a connected session and the COM port. The _disposed flag makes
+            // repeated calls do nothing.
             if (RealTimeSession != null && RealTimeSession.IsConnected)
             {
                 RealTimeSession.Close();
+            }
+
+            if (_comPort != null)
+            {
+                _comPort.Close();
             }
         }
 
