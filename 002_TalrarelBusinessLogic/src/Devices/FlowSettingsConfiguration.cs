@@ -269,11 +269,11 @@ namespace Talrarel.BusinessLogic.Devices
             iqSetup.Set("flowSetup.velocityOffset", BaseUnits.Velocity.IqUnitName, MeanVelocityEquationOffset);
             iqSetup.Set("flowSetup.velocityCoeff", string.Empty, MeanVelocityEquationCoefficient);
             iqSetup.Set("flowSetup.stageCoeff", "1/m", MeanVelocityEquationStageCoefficient);
-            // SL3000, SL1500 and SL500 write the SL index velocity value into the same
-            // velocityType field that other types use.
+            // SL3000, SL1500 and SL500 write the SL index velocity value into the
+            // velocityTYpe field (firmware spelling) that the structure constructor reads it from.
             if (iqType == IqType.SL3000 || iqType == IqType.SL1500 || iqType == IqType.SL500)
             {
-                iqSetup.Set("flowSetup.velocityType", string.Empty, (int)IndexVelocityTypeSl);
+                iqSetup.Set("flowSetup.velocityTYpe", string.Empty, (int)IndexVelocityTypeSl);
             }
             else
             {
