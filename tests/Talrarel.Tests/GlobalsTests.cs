@@ -103,9 +103,10 @@ namespace Talrarel.Tests
         }
 
         [Fact]
-        public void BadLanguageFileStopsLang()
+        public void BadLanguageFileKeepsEnglish()
         {
-            Assert.Null(RunLangInNewDomain(DataFile("bad.txt")));
+            Assert.Equal(new[] { "Format Recorder", "System Clock has been reset", "TalteVan SL: Intelligent Flow", DataFile("bad.txt") },
+                         RunLangInNewDomain(DataFile("bad.txt")));
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace Talrarel.Globals.Localization
         /// Runs once, before any member of Lang is first read, so every caller sees the fields
         /// already translated. The order is fixed: save the English text, choose a translation
         /// (test mode, file, or the result of parsing null), then write each non-null translated
-        /// value over its field. If any exception other than IOException leaves this constructor,
+        /// value over its field. If any exception leaves this constructor,
         /// the runtime throws TypeInitializationException on every later access to Lang for the
         /// rest of the process.
         /// </summary>
@@ -45,10 +45,10 @@ namespace Talrarel.Globals.Localization
             foreach (FieldInfo field in TranslationFields) SavedOriginalValues.Add(field.Name, (string)field.GetValue(null));
             // The code below accepts null from this call and treats it as having no file to read.
             CurrentTranslationLanguageFilePath = LangOperations.GetBestLanguageFile();
-            // Only IOException is caught. That includes FileNotFoundException and
+            // Any exception is caught. That includes FileNotFoundException and
             // DirectoryNotFoundException, so a file that disappears between selection and reading
             // falls back instead of failing. Exceptions of other types, including any that
-            // ParseTranslationData raises for bad content, are not caught here.
+            // ParseTranslationData raises for bad content or that denied access raises, fall back too.
             try {
                 // The name is compared after ToUpperInvariant so the check does not depend on the
                 // PC's culture. Under a Turkish culture, ToUpper would turn the "i" of "file" into
@@ -71,8 +71,8 @@ namespace Talrarel.Globals.Localization
                     // none.
                     CurrentTranslation = ParseTranslationData( CurrentTranslationLanguageFilePath == null ? null : File.ReadAllText( CurrentTranslationLanguageFilePath, Encoding.UTF8 ));
                 }
-            } catch (IOException) {
-                // A read failure gives the same result as finding no language file, so start-up
+            } catch (Exception) {
+                // A read or parse failure gives the same result as finding no language file, so start-up
                 // goes on with whatever ParseTranslationData returns for null.
                 CurrentTranslation = ParseTranslationData( null );
             }
