@@ -312,19 +312,19 @@ namespace Talrarel.UI
           .Take(MaxNumberOfGraphs)
           .ToArray());
 
-      // This gives [1, 1, 0, 0, 0, 0].
+      // This gives [89, 89, 0, 0, 0, 0].
       AppSettings.DataManagementColorMapMaxColorIndex =
         new ReadOnlyCollection<int>(
-          Enumerable.Repeat(1, 2).Concat(
+          Enumerable.Repeat(89, 2).Concat(
           Enumerable.Repeat(0, MaxNumberOfGraphs))
           .ToArray()
           .Take(MaxNumberOfGraphs)
           .ToArray());
 
-      // This gives six zeros.
+      // This gives [8, 8, 0, 0, 0, 0].
       AppSettings.DataManagementColorMapMinColorIndex =
         new ReadOnlyCollection<int>(
-          Enumerable.Repeat(0, 2).Concat(
+          Enumerable.Repeat(8, 2).Concat(
           Enumerable.Repeat(0, MaxNumberOfGraphs))
           .ToArray()
           .Take(MaxNumberOfGraphs)
