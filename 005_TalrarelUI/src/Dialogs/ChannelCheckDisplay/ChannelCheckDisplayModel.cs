@@ -705,6 +705,9 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
                 return;
             }
 
+            RestoreOriginalConfiguration();
+            CheckOriginalSettingsWithMessages();
+
             // Restart the sampling
             if (AutoRestart && MainWindow.AppContext.Connection.DeviceInfo.DeviceConfiguration.RealTimeOutputType != RealTimeOutputType.Sdi12)
             {
@@ -741,6 +744,7 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
                             {
                                 InstrumentStatus.Insert(0, statusHandler.FirstReportedError);
                             }
+                            this.MainWindow.AppContext.Connection.RefreshDeviceInfoSnapshot();
                         }
                     }
                 }
