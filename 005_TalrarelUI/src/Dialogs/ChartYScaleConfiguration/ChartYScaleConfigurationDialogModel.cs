@@ -294,7 +294,7 @@ namespace Talrarel.UI.Dialogs.ChartYScaleConfiguration
         #region Methods
 
         /// <summary>
-        /// Checks the left and right Y bounds and stops at the first one that is invalid.
+        /// Checks the left and right Y and Z bounds and stops at the first one that is invalid.
         /// </summary>
         public bool CheckIsValid()
         {
@@ -312,6 +312,14 @@ namespace Talrarel.UI.Dialogs.ChartYScaleConfiguration
                 return false;
             }
             if (!this.RightYMax.IsValid)
+            {
+                return false;
+            }
+            if (!this.LeftZMin.IsValid || !this.LeftZMax.IsValid)
+            {
+                return false;
+            }
+            if (!this.RightZMin.IsValid || !this.RightZMax.IsValid)
             {
                 return false;
             }
