@@ -64,8 +64,8 @@ namespace Talrarel.UI.Dialogs.RealTimeDisplay
             VelocityBeam4 = new ValidatedDouble("F2", false); 
             Speed = new ValidatedDouble("F2", false);
             Direction = new ValidatedDouble("F1", false);
-            // This flag is set only here. The timer re-reads IsRunning on each tick without
-            // updating it.
+            // This flag is set here first. The timer re-reads IsRunning on each tick and
+            // updates it.
             _isRealTime = MainWindow.AppContext.Connection.DeviceInfo.IsRunning;
             _isSideLooking = MainWindow.AppContext.Connection.DeviceInfo.DeviceConfiguration.IsSideLooking;
 
@@ -277,6 +277,7 @@ namespace Talrarel.UI.Dialogs.RealTimeDisplay
         {
             //Update results every time the timer ticks
             bool isRealTime = MainWindow.AppContext.Connection.DeviceInfo.IsRunning;
+            IsRealTime = isRealTime;
             if (isRealTime)
                 UpdateRealTimeResults();
             else
