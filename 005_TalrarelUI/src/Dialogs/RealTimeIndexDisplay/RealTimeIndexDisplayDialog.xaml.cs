@@ -182,11 +182,11 @@ namespace Talrarel.UI.Dialogs.RealTimeIndexDisplay
                 // A lost connection closes the dialog whichever button the user picks.
                 if (!ViewModel.CheckConnection())
                 {
+                   _dispatcherTimer.Stop();
                    MessageBox.Show(GetWindow(this), Lang.VelocityIndxingDisplay_LostConnection, "TalteVan SL: Intelligent Flow", MessageBoxButton.OKCancel, MessageBoxImage.Question);
                         _closeButton.IsEnabled = true;
                         _startButton.IsEnabled = false;
                         _stopButton.IsEnabled = false;
-                        _dispatcherTimer.Stop();
                         Close();
                 }
             }
