@@ -98,7 +98,7 @@ namespace Talrarel.UI.Views.BeamCheck
 			{
 				// On the other axis settings the axes are swapped: values run along x and range
 				// runs along y from 0.
-				SetValue(Viewport2D.ContentBoundsProperty, new DataRect((double)(amplitudeMinSnr), 0d, (double)(amplitudeMaxSnr), amplitudeMaximumDefault));
+				SetValue(Viewport2D.ContentBoundsProperty, new DataRect((double)(amplitudeMinSnr), 0d, (double)(amplitudeMaxSnr - amplitudeMinSnr), amplitudeMaximumDefault));
 			}
 		}
 
@@ -621,7 +621,7 @@ namespace Talrarel.UI.Views.BeamCheck
 								double z2 = CustomPoints[i].Z;
 								double slope = (z2 - z1) / (x2 - x1); //(y2-y1)/(x2-x1)
 								double zIntercept = z1 - (slope * x1); // y=mx + b, so we need to find b
-								chanWidthXEdge = (instrumentDepth - zIntercept) / slope; //x-intercept
+								chanWidthXEdge = (x2 == x1) ? x1 : (instrumentDepth - zIntercept) / slope; //x-intercept
 							}
 
 							if (CustomPoints[i - 1].Z <= instrumentDepth && CustomPoints[i].Z >= instrumentDepth)
@@ -632,7 +632,7 @@ namespace Talrarel.UI.Views.BeamCheck
 								double z2 = CustomPoints[i].Z;
 								double slope = (z2 - z1) / (x2 - x1); //(y2-y1)/(x2-x1)
 								double zIntercept = z1 - (slope * x1); // y=mx + b, so we need to find b
-								chanWidthXShadow = (instrumentDepth - zIntercept) / slope; //x-intercept
+								chanWidthXShadow = (x2 == x1) ? x1 : (instrumentDepth - zIntercept) / slope; //x-intercept
 							}
 						}
 
