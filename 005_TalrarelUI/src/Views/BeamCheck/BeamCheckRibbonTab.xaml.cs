@@ -198,7 +198,7 @@ namespace Talrarel.UI.Views.BeamCheck
             else
             {
                 SL_Beam_Controller.Visibility = Visibility.Collapsed;
-                IQ_Beam_Controller.Visibility = Visibility.Hidden;
+                IQ_Beam_Controller.Visibility = Visibility.Visible;
             }
         }
     }
