@@ -120,7 +120,7 @@ namespace Talrarel.UI.Views.ChannelCheck
         private void UpdateBeamSelector(object sender, RoutedEventArgs e)
         {
             var isSideLooking = ViewModel.IsSideLooking;
-            SL_Beam_Controller.Visibility = Visibility.Visible;
+            SL_Beam_Controller.Visibility = isSideLooking ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void OpenChannelCheckFile(object sender, RoutedEventArgs e)
