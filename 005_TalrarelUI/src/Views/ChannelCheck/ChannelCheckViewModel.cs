@@ -1144,6 +1144,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                     else
                     {
                         AppContext.OpenFileOrConnectionDescription = Lang.ChannelCheck_Title; // reserve for opening directions
+                        continue;
                     }
 
 
@@ -1308,7 +1309,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                         CheckBox fileSelectionCheckbox = new CheckBox();
                         Grid.SetRow(fileSelectionCheckbox, i+1);
                         Grid.SetColumn(fileSelectionCheckbox, 0);
-                        fileSelectionCheckbox.Name = LoadedFilesDictionary.ElementAt(i).Key;
+                        fileSelectionCheckbox.Tag = LoadedFilesDictionary.ElementAt(i).Key;
                         fileSelectionCheckbox.IsChecked = LoadedFilesDictionary.ElementAt(i).Value;
                         fileSelectionCheckbox.Unchecked += HandleCheck;
                         fileSelectionCheckbox.Checked += HandleUnchecked;
@@ -1472,10 +1473,10 @@ namespace Talrarel.UI.Views.ChannelCheck
         void HandleCheck(object sender, RoutedEventArgs e)
         {
             CheckBox fileCheckBox = (CheckBox)sender;
-            LoadedFilesDictionary[fileCheckBox.Name] = false;
+            LoadedFilesDictionary[(string)fileCheckBox.Tag] = false;
             if (!LoadedFilesDictionary.ContainsValue(true))
             {
-                LoadedFilesDictionary[fileCheckBox.Name] = true;
+                LoadedFilesDictionary[(string)fileCheckBox.Tag] = true;
                 fileCheckBox.IsChecked = true;
             }
             UpdateChartsAndData();
@@ -1487,7 +1488,7 @@ namespace Talrarel.UI.Views.ChannelCheck
         void HandleUnchecked(object sender, RoutedEventArgs e)
         {
             CheckBox fileCheckBox = (CheckBox)sender;
-            LoadedFilesDictionary[fileCheckBox.Name] = true;
+            LoadedFilesDictionary[(string)fileCheckBox.Tag] = true;
             UpdateChartsAndData();
         }
 
@@ -1833,8 +1834,8 @@ namespace Talrarel.UI.Views.ChannelCheck
                         convertedRangeOffset = PresentationConstants.DisplayUnits.DepthUnits.ConvertFromBaseUnit(newData[i].BlankingDistance + newData[i].CellSize);
                         convertedRangeScale = PresentationConstants.DisplayUnits.DepthUnits.ConvertFromBaseUnit(newData[i].CellSize);
                         convertedPulseWidth = PresentationConstants.DisplayUnits.DepthUnits.ConvertFromBaseUnit(newData[i].PulseLength);
-                        convertedSnrScale = (float)SNR_SCALE_SL3G[i];
-                        convertedSnrOffset = (float)SNR_OFFSET_SL3G[i];
+                        convertedSnrScale = (float)SNR_SCALE_SL3G[i == 2 ? 4 : i];
+                        convertedSnrOffset = (float)SNR_OFFSET_SL3G[i == 2 ? 4 : i];
                         if (i == 0)
                         {
                             convertedNoiseLevel = NoiseBeam1;
@@ -1843,7 +1844,7 @@ namespace Talrarel.UI.Views.ChannelCheck
                         {
                             convertedNoiseLevel = NoiseBeam2;
                         }
-                        if (i == 4)
+                        if (i == 2)
                         {
                             convertedNoiseLevel = NoiseVb;
                         }
