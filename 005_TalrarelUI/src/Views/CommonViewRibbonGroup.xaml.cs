@@ -39,6 +39,10 @@ namespace Talrarel.UI.Views
                         _dataManagementButton.IsChecked = controlModel is DataManagementViewModel;
                         // Hidden by default; it is shown only for the beam check view.
                         _returnToDataViewButton.Visibility = Visibility.Collapsed;
+                        _statusCodesButton.Visibility = Visibility.Visible;
+                        _dataManagementButton.Visibility = Visibility.Visible;
+                        _systemConfigurationButton.Visibility = Visibility.Visible;
+                        _dataDownloadButton.Visibility = Visibility.Visible;
 
                         if (controlModel is BeamCheckViewModel)
                         {
