@@ -73,6 +73,7 @@ namespace Talrarel.UI.Views.DataDownload
 
             var operationStatusHandler = new OperationStatusHandler(ReportProgressAndCheckAbort);
 
+            this.ViewModel.IsCanceling = false;
             this.ViewModel.AppContext.IsRibbonDisabled = true;
 
             try
