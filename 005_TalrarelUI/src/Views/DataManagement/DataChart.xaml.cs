@@ -368,7 +368,6 @@ namespace Talrarel.UI.Views.DataManagement
           {
             _leftLegendMin.Visibility = Visibility.Collapsed;
             _leftLegendMax.Visibility = Visibility.Collapsed;
-            ClickBoxHide();
           }
           else
           {
@@ -549,8 +548,8 @@ namespace Talrarel.UI.Views.DataManagement
                 ViewModel.LeftZMin = colorMapMin;
 
               } else {
-                colorMapMin = (double) ViewModel.LeftZMin;
-                colorMapMax = (double) ViewModel.LeftZMax;
+                colorMapMin = ViewModel.LeftZMin ?? colorMapMin;
+                colorMapMax = ViewModel.LeftZMax ?? colorMapMax;
 
                 colorMapMinText = colorMapMin.ToString("N1");
                 colorMapMaxText = colorMapMax.ToString("N1");
@@ -581,8 +580,8 @@ namespace Talrarel.UI.Views.DataManagement
                 ViewModel.RightZMin = colorMapMin;
 
               } else {
-                colorMapMin = (double) ViewModel.RightZMin;
-                colorMapMax = (double) ViewModel.RightZMax;
+                colorMapMin = ViewModel.RightZMin ?? colorMapMin;
+                colorMapMax = ViewModel.RightZMax ?? colorMapMax;
           
                 colorMapMinText = colorMapMin.ToString("N1");
                 colorMapMaxText = colorMapMax.ToString("N1");
