@@ -814,11 +814,6 @@ namespace Talrarel.UI.Views.DataManagement
 
                                                 // Scale colormap so that the min color of the beam amplitude colormap represents minZ and max color represents maxZ.
                                                 double ratio = ((u - zMinCurr) / (zMaxCurr - zMinCurr));
-                                                // Convert.ToInt32 throws OverflowException for a NaN
-                                                // or out-of-range quotient, as when both limits are
-                                                // equal. The handler around the drawing loop catches
-                                                // it, and drawing stops.
-                                                int value = Convert.ToInt32(255 * ((u - zMinCurr) / (zMaxCurr - zMinCurr)));
                                                 // Each channel is interpolated linearly between the
                                                 // minimum and maximum colours and truncated to a
                                                 // byte. For example, minimum (0, 0, 255), maximum
