@@ -384,10 +384,10 @@ namespace Talrarel.UI.Views.DataManagement
 									{
 										for (var beamIndex = 0; beamIndex < data.Length; beamIndex++)
 										{
-											// Only non-side-looking files stop at beam 2 here;
-											// side-looking files measure every beam in the array.
+											// Side-looking files stop at beam 2 here; other
+											// files stop at beam 4.
 											if ((beamIndex == 4 && !isSideLooking ) ||
-									        	(beamIndex == 2 && !isSideLooking ))
+									        	(beamIndex == 2 && isSideLooking != false))
 											{
 												break;
 											}
@@ -435,6 +435,7 @@ namespace Talrarel.UI.Views.DataManagement
                 var columnHeaders = new string[(maxNumCells * elementsPerBeam) + columnHeaderCount];
 
                 var allLines = new List<string>();
+                var fileStarted = false;
 
                 var j = 0;
                 columnHeaders[j++] = Lang.Parameter_SampleNumber;
@@ -681,12 +682,13 @@ namespace Talrarel.UI.Views.DataManagement
 										}
 									}
 									allLines.Add(string.Join(",", columnHeaders));
-									// Only sample index 0 creates or truncates the file, and every
-									// later written row is appended. Buffered lines go out
+									// Only the first written row creates or truncates the file, and
+									// every later written row is appended. Buffered lines go out
 									// together, so the header stays in the buffer until the first
 									// row is written.
-									if (i == 0)
+									if (!fileStarted)
 									{
+										fileStarted = true;
 										// Encoding is chosen per write batch: ASCII when every
 										// line in the batch encodes to it, otherwise UTF-8.
 										File.WriteAllLines(fileName, allLines, allLines.All(GlobalUtilities.CanEncodeToAscii) ? Encoding.ASCII : Encoding.UTF8);
