@@ -1707,7 +1707,6 @@ namespace Talrarel.UI.Views.DataManagement
             }
             try
             {
-                var cellIndex = 0;
                 var velocityColorMapDataX = new Collection<Double[][]>();
                 var collectionOfSampleNumber = new Collection<Int32>();
                 var collectionOfSampleTime = new Collection<DateTime>();
@@ -1758,10 +1757,10 @@ namespace Talrarel.UI.Views.DataManagement
 
                 for (var sampleIndex = 0; sampleIndex < DisplayDataSet.SamplesOrderedByTime.Count; sampleIndex++)
                 {
-                        // Each column is read from the sample's file at position cellIndex, not at
-                        // sampleIndex. sampleIndex counts across all selected files, while
-                        // cellIndex restarts for every file.
-                        var profileData = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.VelocityXyz, AppContext.IsServiceModeEnabled);
+                        // Each column is read from the sample's file at the sample's own index in
+                        // that file, not at sampleIndex. sampleIndex counts across all selected
+                        // files.
+                        var profileData = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, DisplayDataSet.SamplesOrderedByTime[sampleIndex].SampleIndex, ProfileDerivedData.DerivedDataType.VelocityXyz, AppContext.IsServiceModeEnabled);
 
                         if (profileData.CellEnd > newMaxCellEnd)
                         {
@@ -1853,20 +1852,6 @@ namespace Talrarel.UI.Views.DataManagement
                             count++;
                         }
 
-                    // cellIndex is the sample position inside the current file that is passed to
-                    // ProfileDerivedData, despite its name. It moves forward by nthProfile in step
-                    // with sampleIndex. It goes back to 0 after a file's last sample, or when the
-                    // sample number falls below it, so the next file in SamplesOrderedByTime is
-                    // read from its start.
-                    if (DisplayDataSet.SamplesOrderedByTime[sampleIndex].IsLastSampleInFile || (DisplayDataSet.SamplesOrderedByTime[sampleIndex].SampleNumber < cellIndex))
-                    {
-                        cellIndex = 0;
-                    }
-                    else
-                    {
-                        cellIndex = cellIndex + nthProfile;
-                    }
-
                     velocityColorMapDataX.Add(velocityData);
                     collectionOfSampleNumber.Add(profileData.SampleNumber);
                     collectionOfSampleTime.Add(profileData.SampleTime);
@@ -1901,7 +1886,6 @@ namespace Talrarel.UI.Views.DataManagement
             }
             try
             {
-                var cellIndex = 0;
                 var snrColorMapDataX = new Collection<Double[][]>();
                 var ampColorMapDataX = new Collection<Double[][]>();
                 var cellLocationColorMapDataX = new Collection<Double[][]>();
@@ -1931,8 +1915,8 @@ namespace Talrarel.UI.Views.DataManagement
 
                 for (var sampleIndex = 0; sampleIndex < DisplayDataSet.SamplesOrderedByTime.Count; sampleIndex++)
                 {
-                    var snrData1 = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.Snr, AppContext.IsServiceModeEnabled);
-                    var ampData = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.Amp, AppContext.IsServiceModeEnabled);
+                    var snrData1 = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, DisplayDataSet.SamplesOrderedByTime[sampleIndex].SampleIndex, ProfileDerivedData.DerivedDataType.Snr, AppContext.IsServiceModeEnabled);
+                    var ampData = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, DisplayDataSet.SamplesOrderedByTime[sampleIndex].SampleIndex, ProfileDerivedData.DerivedDataType.Amp, AppContext.IsServiceModeEnabled);
 
                     if (snrData1.CellEnd > newMaxCellEnd)
                     {
@@ -1996,15 +1980,6 @@ namespace Talrarel.UI.Views.DataManagement
                         }
                     }
 
-                    if (DisplayDataSet.SamplesOrderedByTime[sampleIndex].IsLastSampleInFile || (DisplayDataSet.SamplesOrderedByTime[sampleIndex].SampleNumber < cellIndex))
-                    {
-                        cellIndex = 0;
-                    }
-                    else
-                    {
-                        cellIndex = cellIndex + nthProfile;
-                    }
-
                     snrColorMapDataX.Add(snrBeamData);
                     ampColorMapDataX.Add(ampBeamData);
                     cellLocationColorMapDataX.Add(cellLocationBeamData);
@@ -2033,7 +2008,6 @@ namespace Talrarel.UI.Views.DataManagement
             }
             try
             {
-                var cellIndex = 0;
                 var ampColorMapDataX = new Collection<Double[][]>();
                 var newMaxCellEnd = ColorMapDataMaxRange;
                 // The seeds -1/999 are stored as the amplitude range if no cell passes the depth
@@ -2059,7 +2033,7 @@ namespace Talrarel.UI.Views.DataManagement
 
                 for (var sampleIndex = 0; sampleIndex < DisplayDataSet.SamplesOrderedByTime.Count; sampleIndex++)
                 {
-                    var ampData1 = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, cellIndex, ProfileDerivedData.DerivedDataType.Amp, AppContext.IsServiceModeEnabled);
+                    var ampData1 = new ProfileDerivedData(DisplayDataSet.SamplesOrderedByTime[sampleIndex].DeviceFileData, DisplayDataSet.SamplesOrderedByTime[sampleIndex].SampleIndex, ProfileDerivedData.DerivedDataType.Amp, AppContext.IsServiceModeEnabled);
 
                     if (ampData1.CellEnd > newMaxCellEnd)
                     {
@@ -2102,15 +2076,6 @@ namespace Talrarel.UI.Views.DataManagement
                                 count++;
                             }
                         }
-                    }
-
-                    if (DisplayDataSet.SamplesOrderedByTime[sampleIndex].IsLastSampleInFile || (DisplayDataSet.SamplesOrderedByTime[sampleIndex].SampleNumber < cellIndex))
-                    {
-                        cellIndex = 0;
-                    }
-                    else
-                    {
-                        cellIndex = cellIndex + nthProfile;
                     }
 
                     ampColorMapDataX.Add(ampBeamData);
