@@ -171,10 +171,14 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                     var area = equation.CalculateArea(y);
                                     var yy = DataToPixelY(PresentationConstants.AreaUnit.ConvertFromBaseUnit(area), dataRect, outputRect);
 
-                                    // A NaN or infinite sample ends the current run. A run of one
-                                    // point is drawn as a 2-pixel dot, a longer run as a polyline.
+                                    // A NaN or infinite sample ends the current run, as does the
+                                    // last sample of the equation. A run of one point is drawn as
+                                    // a 2-pixel dot, a longer run as a polyline.
                                     // The selected equation is drawn thicker and in blue.
-                                    if (double.IsNaN(yy) || double.IsInfinity(yy))
+                                    var invalidSample = double.IsNaN(yy) || double.IsInfinity(yy);
+                                    if (!invalidSample)
+                                        linePoints.Add(new System.Drawing.PointF((float)x, (float)yy));
+                                    if (invalidSample || x + 1 >= outputRect.Right + 2)
                                     {
                                         // The selected equation is matched by its properties, not
                                         // by reference.
@@ -184,10 +188,6 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                         else if (linePoints.Count > 1)
                                             output.CheckCoordinatesAndDrawPolyline((selected) ? pen2 : pen, linePoints.ToArray());
                                         linePoints.Clear();
-                                    }
-                                    else
-                                    {
-                                        linePoints.Add(new System.Drawing.PointF((float)x, (float)yy));
                                     }
                                 }
                             }
@@ -474,30 +474,32 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                 // full size by Width / 2. Both keep it horizontally
                                                 // centred on the sensor, with its top edge at the
                                                 // sensor.
-                                                var devImg = deviceConfig.IsPipeOptionEnabled ?
+                                                using (var devImg = deviceConfig.IsPipeOptionEnabled ?
                                                         new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeIqPipeDeviceIcon.png")).Stream) :
-                                                        new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIcon.png")).Stream);
-
-                                                //Resize image to half size if the output width or height is less than 200
-                                                if (outputRect.Width < 200 || outputRect.Height < 200)
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y, devImg.Width / 2f, devImg.Height / 2f);
-                                                else
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y, devImg.Width, devImg.Height);
+                                                        new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIcon.png")).Stream))
+                                                {
+                                                    //Resize image to half size if the output width or height is less than 200
+                                                    if (outputRect.Width < 200 || outputRect.Height < 200)
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y, devImg.Width / 2f, devImg.Height / 2f);
+                                                    else
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y, devImg.Width, devImg.Height);
+                                                }
                                             }
                                             else
                                             {
                                                 // The inverted icon is lifted by its own drawn
                                                 // height, so its bottom edge rests on the sensor
                                                 // point.
-                                                var devImg = deviceConfig.IsPipeOptionEnabled ?
+                                                using (var devImg = deviceConfig.IsPipeOptionEnabled ?
                                                         new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeIqPipeDeviceIconInverted.png")).Stream) :
-                                                        new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconInverted.png")).Stream);
-
-                                                //Resize image to half size if the output width or height is less than 200
-                                                if (outputRect.Width < 200 || outputRect.Height < 200)
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y - devImg.Height / 2f, devImg.Width / 2f, devImg.Height / 2f);
-                                                else
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y - devImg.Height, devImg.Width, devImg.Height);
+                                                        new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconInverted.png")).Stream))
+                                                {
+                                                    //Resize image to half size if the output width or height is less than 200
+                                                    if (outputRect.Width < 200 || outputRect.Height < 200)
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y - devImg.Height / 2f, devImg.Width / 2f, devImg.Height / 2f);
+                                                    else
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y - devImg.Height, devImg.Width, devImg.Height);
+                                                }
                                             }
                                         }
                                         else
@@ -507,23 +509,25 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                             // left-facing one.
                                             if (deviceConfig.ChannelShapeConfiguration.IqOrientation == IqOrientation.SideLookingRight || deviceConfig.ChannelType == ChannelType.None)
                                             {
-                                                var devImg = new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconSL3000SideLookingRight.png")).Stream);
-
-                                                //Resize image to half size if the output width or height is less than 200
-                                                if (outputRect.Width < 200 || outputRect.Height < 200)
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y, devImg.Width / 2f, devImg.Height / 2f);
-                                                else
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y, devImg.Width, devImg.Height);
+                                                using (var devImg = new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconSL3000SideLookingRight.png")).Stream))
+                                                {
+                                                    //Resize image to half size if the output width or height is less than 200
+                                                    if (outputRect.Width < 200 || outputRect.Height < 200)
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y, devImg.Width / 2f, devImg.Height / 2f);
+                                                    else
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y, devImg.Width, devImg.Height);
+                                                }
                                             }
                                             else
                                             {
-                                                var devImg = new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconSL3000SideLookingLeft.png")).Stream);
-
-                                                //Resize image to half size if the output width or height is less than 200
-                                                if (outputRect.Width < 200 || outputRect.Height < 200)
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y, devImg.Width / 2f, devImg.Height / 2f);
-                                                else
-                                                    output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y, devImg.Width, devImg.Height);
+                                                using (var devImg = new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconSL3000SideLookingLeft.png")).Stream))
+                                                {
+                                                    //Resize image to half size if the output width or height is less than 200
+                                                    if (outputRect.Width < 200 || outputRect.Height < 200)
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 4f, sensorPoint.Y, devImg.Width / 2f, devImg.Height / 2f);
+                                                    else
+                                                        output.Graphics.DrawImage(devImg, sensorPoint.X - devImg.Width / 2f, sensorPoint.Y, devImg.Width, devImg.Height);
+                                                }
                                             }
 
                                             //Display the SL cGroups planes and Beam cells
@@ -538,6 +542,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                 var tempImg = new Bitmap(Application.GetResourceStream(new Uri("pack://application:,,,/" + Assembly.GetEntryAssembly().FullName + ";component/Images/ChannelShapeDeviceIconSL3000SideLookingLeft.png")).Stream);
 
                                                 double plusVal = 0.0015 * tempImg.Height;
+                                                tempImg.Dispose();
 
                                                 // This assumes BeamInfo holds at least one beam. The
                                                 // beam offset shifts the cell group away from the
@@ -608,6 +613,7 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                                                 // This band is thinner than the cell group band:
                                                 // 0.0005 per icon pixel instead of 0.0015.
                                                 double plusVal = 0.0005 * tempImg.Height;
+                                                tempImg.Dispose();
 
                                                 double xOffset = _clonedDataForDrawing.DeviceConfiguration.BeamInfo[0].BeamOffsetY;
                                                 double yOffset = _clonedDataForDrawing.DeviceConfiguration.BeamInfo[0].BeamOffsetZ;
