@@ -368,6 +368,12 @@ namespace Talrarel.UI.Views.SystemConfiguration
                 }
                 catch (Exception ex)
                 {
+                    ViewModel.AppContext.IsRibbonDisabled = false;
+                    if (ViewModel.AppContext.Connection.ChangeBaudRateTo9600())
+                    {
+                        ViewModel.AppContext.ChangeConnectionDescription();
+                    }
+
                     if (!GlobalUtilities.HandleCommonExceptionTypes(Window.GetWindow(this), ex))
                     {
                         throw;
