@@ -31,15 +31,15 @@ namespace Talrarel.UI.Views.SystemConfiguration
 		}
 
 		/// <summary>
-		/// Returns true when the caller may go on. A lost connection also returns true, so the
-		/// caller runs without a stop prompt; false comes only from a cancelled prompt or a
-		/// connection lost while it was open.
+		/// Returns true when the caller may go on. A lost connection returns false while the
+		/// device is edited; while a file is edited the caller goes on without a stop prompt.
+		/// False comes also from a cancelled prompt and a connection lost while it was open.
 		/// </summary>
 		private bool StopDaqIfRunning()
 		{
 			MainWindow mainWindow = this.ViewModel.Resolver.Resolve<MainWindow>();
 			if (!mainWindow.CheckConnection())
-				return true;
+				return this.ViewModel.AppContext.FilePath != null;
 
 			if (this.ViewModel.DeviceInfoSnapshot.IsRunning)
 			{
