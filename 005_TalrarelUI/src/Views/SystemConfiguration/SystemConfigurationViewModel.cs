@@ -301,13 +301,18 @@ namespace Talrarel.UI.Views.SystemConfiguration
                         AppContext.ChangeConnectionDescription();
                     }
 
-                    // Runs between the two baud changes, so a throw here skips the switch back to
-                    // 9600; only the busy indicator is restored by the finally.
-                    AppContext.Connection.UpdateDeviceConfiguration();
-
-                    if (AppContext.Connection.ChangeBaudRateTo9600())
+                    // Runs between the two baud changes; the inner finally switches back to
+                    // 9600 even when this throws.
+                    try
                     {
-                        AppContext.ChangeConnectionDescription();
+                        AppContext.Connection.UpdateDeviceConfiguration();
+                    }
+                    finally
+                    {
+                        if (AppContext.Connection.ChangeBaudRateTo9600())
+                        {
+                            AppContext.ChangeConnectionDescription();
+                        }
                     }
                 }
                 finally
