@@ -162,12 +162,13 @@ namespace Talrarel.UI.Dialogs.ChannelCheckDisplay
 
                 if (!ViewModel.CheckConnection())
                 {
-                    // The window closes whichever button the user chooses.
+                    // The window closes whichever button the user chooses. The timer stops
+                    // first, so no further tick opens another box while this one is open.
+                    _dispatcherTimer.Stop();
                     MessageBox.Show(Window.GetWindow(this), Lang.ChannelCheck_LostConnection ,  ApplicationTitle, MessageBoxButton.OKCancel, MessageBoxImage.Question);
                     _closeButton.IsEnabled = true;
                     _startButton.IsEnabled = false;
                     _stopButton.IsEnabled = false;
-                    _dispatcherTimer.Stop();
                     Close();
                 }
             }
