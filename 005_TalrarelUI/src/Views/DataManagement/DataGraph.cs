@@ -108,11 +108,10 @@ namespace Talrarel.UI.Views.DataManagement
                     }
                     else
                     {
-                        // When automatic colour scaling is off, the manual limits must be set.
-                        // Reading Value of an empty nullable throws InvalidOperationException, and
-                        // this method does not catch it.
-                        zMax = graphConfiguration.DataChartModel.LeftZMax.Value;
-                        zMin = graphConfiguration.DataChartModel.LeftZMin.Value;
+                        // When automatic colour scaling is off, a manual limit left empty falls
+                        // back to the automatic one.
+                        zMax = graphConfiguration.DataChartModel.LeftZMax ?? graphConfiguration.DataChartModel.LeftZAutoMax;
+                        zMin = graphConfiguration.DataChartModel.LeftZMin ?? graphConfiguration.DataChartModel.LeftZAutoMin;
                     } 
             }
             else
@@ -124,9 +123,9 @@ namespace Talrarel.UI.Views.DataManagement
                     }
                     else
                     {
-                        // The same precondition applies to the right side's manual colour limits.
-                        zMax = graphConfiguration.DataChartModel.RightZMax.Value;
-                        zMin = graphConfiguration.DataChartModel.RightZMin.Value;
+                        // The same fallback applies to the right side's manual colour limits.
+                        zMax = graphConfiguration.DataChartModel.RightZMax ?? graphConfiguration.DataChartModel.RightZAutoMax;
+                        zMin = graphConfiguration.DataChartModel.RightZMin ?? graphConfiguration.DataChartModel.RightZAutoMin;
                     }
             }
 
