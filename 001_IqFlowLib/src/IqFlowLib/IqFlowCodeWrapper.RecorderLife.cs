@@ -11,7 +11,7 @@ namespace IqFlowLib
         private const int ProfileCellBytes = 7;
 
         // A beam's profile block is 914 = 18 + 128 * 7 bytes: an 18-byte header and up to 128 cells
-        // (SubSampleField.Stride in Module1.4.cs, cells 7 bytes apart in Module1.6.cs).
+        // (SubSampleField.Stride in Module1.FlowCalculation.cs, cells 7 bytes apart in Module1.Discharge.cs).
         private const int ProfileHeaderBytes = 18;
         private const int MaxProfileCells = 128;
 
