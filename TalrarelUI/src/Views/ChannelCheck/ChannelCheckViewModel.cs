@@ -1311,8 +1311,8 @@ namespace Talrarel.UI.Views.ChannelCheck
                         Grid.SetColumn(fileSelectionCheckbox, 0);
                         fileSelectionCheckbox.Tag = LoadedFilesDictionary.ElementAt(i).Key;
                         fileSelectionCheckbox.IsChecked = LoadedFilesDictionary.ElementAt(i).Value;
-                        fileSelectionCheckbox.Unchecked += HandleCheck;
-                        fileSelectionCheckbox.Checked += HandleUnchecked;
+                        fileSelectionCheckbox.Unchecked += HandleUnchecked;
+                        fileSelectionCheckbox.Checked += HandleCheck;
                         fileSelectionCheckbox.Margin = new Thickness(3); //random # but matching margin in resource file (poc)
      
                         TextBlock newFileName = new TextBlock();
@@ -1470,7 +1470,7 @@ namespace Talrarel.UI.Views.ChannelCheck
         /// <summary>
         /// handles file selection from file list
         /// </summary>
-        void HandleCheck(object sender, RoutedEventArgs e)
+        void HandleUnchecked(object sender, RoutedEventArgs e)
         {
             CheckBox fileCheckBox = (CheckBox)sender;
             LoadedFilesDictionary[(string)fileCheckBox.Tag] = false;
@@ -1485,7 +1485,7 @@ namespace Talrarel.UI.Views.ChannelCheck
         /// <summary>
         /// handles file selection from file list
         /// </summary>
-        void HandleUnchecked(object sender, RoutedEventArgs e)
+        void HandleCheck(object sender, RoutedEventArgs e)
         {
             CheckBox fileCheckBox = (CheckBox)sender;
             LoadedFilesDictionary[(string)fileCheckBox.Tag] = true;
