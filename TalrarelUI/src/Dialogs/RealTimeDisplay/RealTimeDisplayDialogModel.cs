@@ -276,9 +276,8 @@ namespace Talrarel.UI.Dialogs.RealTimeDisplay
         private void DispatcherTimerTick(object sender, EventArgs e)
         {
             //Update results every time the timer ticks
-            bool isRealTime = MainWindow.AppContext.Connection.DeviceInfo.IsRunning;
-            IsRealTime = isRealTime;
-            if (isRealTime)
+            IsRealTime = MainWindow.AppContext.Connection.DeviceInfo.IsRunning;
+            if (IsRealTime)
                 UpdateRealTimeResults();
             else
                 UpdateResults();
