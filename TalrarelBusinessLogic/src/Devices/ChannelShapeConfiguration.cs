@@ -40,7 +40,7 @@ namespace Talrarel.BusinessLogic.Devices
 
             // Both branches give 100, so the survey is capped at 100 points whatever the channel
             // type; a larger count from the device is clamped, not rejected.
-            int pointsToSurvey = Math.Min(ChannelType == ChannelType.IrregularPipe ? 100 : 100,
+            int pointsToSurvey = Math.Min(ChannelType == ChannelType.IrregularPipe ? DeviceConfiguration.MaxNumberOfIrregularPipePoints : DeviceConfiguration.MaxNumberOfIrregularPoints,
                                           (int)iqSetup.Get("flowSetup.surveyPointCount", "", (byte)YtsFixedValue_Type.BYTE));
 
             List<PositionYzz2> customShape = new List<PositionYzz2>();
@@ -445,11 +445,11 @@ namespace Talrarel.BusinessLogic.Devices
             iqSetup.Set("flowSetup.instrument_Z", BaseUnits.Length.IqUnitName, DeviceConfiguration.NaNToInvalidMeters(ChannelInstrumentPosition.Z));
 
             // Make sure the number of survey points does not exceed the maximum allowed
-            if (ChannelCustomShape.Length > 100)
+            if (ChannelCustomShape.Length > DeviceConfiguration.MaxNumberOfIrregularPoints)
                 throw new IOException(Lang.Exceptions_IrregularPoints);
 
             // With the same limit of 100 this check can never be reached past the one above.
-            if (ChannelType == ChannelType.IrregularPipe && ChannelCustomShape.Length > 100)
+            if (ChannelType == ChannelType.IrregularPipe && ChannelCustomShape.Length > DeviceConfiguration.MaxNumberOfIrregularPipePoints)
                 throw new IOException(Lang.Exceptions_IrregularPipePoints);
 
             iqSetup.Set("flowSetup.surveyPointCount", "", ChannelCustomShape.Length);
