@@ -394,7 +394,7 @@ internal partial class Module1
         ReallocateMemory(memory, 0u);
     }
 
-    internal unsafe static void ApplyAdvancedDefaults(UswRecalculateFlow* flowCalc, AdvancedSetup* advancedSetup)
+    internal unsafe static void ApplyAdvancedDefaults(UswRecalculateFlow* recalc, AdvancedSetup* advancedSetup)
     {
         if (*(byte*)((nint)(advancedSetup) + 89) == 0)
         {
@@ -434,7 +434,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void ApplyFlowSetupDefaults(UswRecalculateFlow* flowCalc, FlowSetup* flowSetup)
+    internal unsafe static void ApplyFlowSetupDefaults(UswRecalculateFlow* recalc, FlowSetup* flowSetup)
     {
         if (*(byte*)((nint)(flowSetup) + 1943) == 0)
         {
@@ -451,7 +451,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void ComputeFlowSubSample(UswRecalculateFlow* flowCalc, FlowSubSample* flowSubSample, FlowSample* flow, IQState* iqState, FlowSetup* flowSetup)
+    internal unsafe static void ComputeFlowSubSample(UswRecalculateFlow* recalc, FlowSubSample* flowSubSample, FlowSample* flow, IQState* iqState, FlowSetup* flowSetup)
     {
         float* ratioField = (float*)((nint)flowSubSample + 2668);
         double ratio = *(float*)((nint)iqState + 48);
@@ -464,7 +464,7 @@ internal partial class Module1
             *ratioField = *(float*)((nint)iqState + 48);
         }
         *(float*)((nint)flow + 166) = *ratioField;
-        double* direction = (double*)((nint)flowCalc + 24);
+        double* direction = (double*)((nint)recalc + 24);
         byte setupType = *(byte*)flowSetup;
         // Direction is +1 only when the setup type is neither 1 nor 2 and the flag at offset 2 is
         // set; every other case mirrors Y with -1.
@@ -479,13 +479,13 @@ internal partial class Module1
         // Raw setup integers are in 1/10000 units, so a stored 25000 with direction -1 gives an
         // offset of -2.5; the upper bound is offset + 1 and the lower bound is offset - 1.
         double offset = *(int*)((nint)flowSetup + 4) * (*direction * 0.0001);
-        *(double*)((nint)(flowCalc) + 0) = offset;
-        *(double*)((nint)(flowCalc) + 8) = offset + 1.0;
-        double lowerBound = *(double*)((nint)(flowCalc) + 0) - 1.0;
-        *(double*)((nint)(flowCalc) + 0x10) = lowerBound;
+        *(double*)((nint)(recalc) + 0) = offset;
+        *(double*)((nint)(recalc) + 8) = offset + 1.0;
+        double lowerBound = *(double*)((nint)(recalc) + 0) - 1.0;
+        *(double*)((nint)(recalc) + 0x10) = lowerBound;
         // When wi returns zero, the stored vector falls back to (0, 0, 1) in place of the state's
         // three components.
-        if (wi(flowCalc, *(float*)((nint)iqState + 56), *(float*)((nint)iqState + 60), *(float*)((nint)iqState + 64), *(double*)((nint)(flowCalc) + 0), *(double*)((nint)(flowCalc) + 8), lowerBound) == 0)
+        if (wi(recalc, *(float*)((nint)iqState + 56), *(float*)((nint)iqState + 60), *(float*)((nint)iqState + 64), *(double*)((nint)(recalc) + 0), *(double*)((nint)(recalc) + 8), lowerBound) == 0)
         {
             *(float*)((nint)flowSubSample + 2688) = 0f;
             *(float*)((nint)flowSubSample + 2692) = 0f;
@@ -513,7 +513,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void SelectFlowSampleSource(UswRecalculateFlow* flowCalc, FlowSample* flowSample, FlowSetup* flowSetup, IQState* iqState)
+    internal unsafe static void SelectFlowSampleSource(UswRecalculateFlow* recalc, FlowSample* flowSample, FlowSetup* flowSetup, IQState* iqState)
     {
         switch (*(byte*)((nint)flowSetup + 1924))
         {
@@ -540,7 +540,7 @@ internal partial class Module1
     /// toggles the result, so an odd count means inside. The polygon is closed by pairing the first
     /// point with the last.
     /// </summary>
-    internal unsafe static int IsPointInPolygon(UswRecalculateFlow* flowCalc, double x, double y, double* px, double* py, int points)
+    internal unsafe static int IsPointInPolygon(UswRecalculateFlow* recalc, double x, double y, double* px, double* py, int points)
     {
         int inside = 0;
         int previous = points - 1;
@@ -570,12 +570,12 @@ internal partial class Module1
         return inside;
     }
 
-    internal unsafe static int IsWithinCircle(UswRecalculateFlow* flowCalc, double Radius, double Y, double Z)
+    internal unsafe static int IsWithinCircle(UswRecalculateFlow* recalc, double Radius, double Y, double Z)
     {
         // The circle is centred at (0, Radius), so the pipe bottom is at Z = 0; the computed
-        // distance is stored in flowCalc for later use.
+        // distance is stored in recalc for later use.
         double distance = System.Math.Sqrt((Radius - Z) * (Radius - Z) + Y * Y);
-        *(double*)((nint)(flowCalc) + 128) = distance;
+        *(double*)((nint)(recalc) + 128) = distance;
         if (distance > Radius)
         {
             return 0;
@@ -588,7 +588,7 @@ internal partial class Module1
     /// than the major axis. The foci lie on Z when A &gt; B and on Y otherwise, and the centre is
     /// at (0, A).
     /// </summary>
-    internal unsafe static int CheckPipeSectionBounds(UswRecalculateFlow* flowCalc, double A, double B, double Y, double Z)
+    internal unsafe static int CheckPipeSectionBounds(UswRecalculateFlow* recalc, double A, double B, double Y, double Z)
     {
         double focusY;
         double focusOffsetZ;
@@ -605,24 +605,24 @@ internal partial class Module1
             focusOffsetZ = 0.0;
             majorAxis = B * 2.0;
         }
-        *(double*)((nint)(flowCalc) + 136) = focusY;
-        *(double*)((nint)(flowCalc) + 144) = focusOffsetZ;
-        *(double*)((nint)(flowCalc) + 152) = majorAxis;
+        *(double*)((nint)(recalc) + 136) = focusY;
+        *(double*)((nint)(recalc) + 144) = focusOffsetZ;
+        *(double*)((nint)(recalc) + 152) = majorAxis;
         double firstFocusY = -focusY;
-        *(double*)((nint)(flowCalc) + 168) = firstFocusY;
-        *(double*)((nint)(flowCalc) + 176) = focusY;
+        *(double*)((nint)(recalc) + 168) = firstFocusY;
+        *(double*)((nint)(recalc) + 176) = focusY;
         // For A = 5 and B = 3 the focus offset is 4, so the foci sit at Z = 1 and Z = 9, the major
         // axis is 10, and the point (0, 5) gives a sum of 8, which is inside.
         double firstFocusZ = A - focusOffsetZ;
-        *(double*)((nint)(flowCalc) + 184) = firstFocusZ;
+        *(double*)((nint)(recalc) + 184) = firstFocusZ;
         double secondFocusZ = focusOffsetZ + A;
-        *(double*)((nint)(flowCalc) + 192) = secondFocusZ;
+        *(double*)((nint)(recalc) + 192) = secondFocusZ;
         double secondDeltaZ = Z - secondFocusZ;
         double secondDeltaY = Y - focusY;
         double firstDeltaZ = Z - firstFocusZ;
         double firstDeltaY = Y - firstFocusY;
         double distanceSum = System.Math.Sqrt(firstDeltaY * firstDeltaY + firstDeltaZ * firstDeltaZ) + System.Math.Sqrt(secondDeltaY * secondDeltaY + secondDeltaZ * secondDeltaZ);
-        *(double*)((nint)(flowCalc) + 160) = distanceSum;
+        *(double*)((nint)(recalc) + 160) = distanceSum;
         if (distanceSum > majorAxis)
         {
             return 0;
@@ -634,7 +634,7 @@ internal partial class Module1
     /// Returns the Z of the upper boundary above the centre A for a given Y. If Y falls outside the
     /// section, so that depthSquared is negative, the result is clamped to the centre A.
     /// </summary>
-    internal unsafe static double ComputeSectionDepth(UswRecalculateFlow* flowCalc, double A, double B, double Y)
+    internal unsafe static double ComputeSectionDepth(UswRecalculateFlow* recalc, double A, double B, double Y)
     {
         double depthSquared;
         if (A > B)
@@ -660,7 +660,7 @@ internal partial class Module1
         return System.Math.Sqrt(depthSquared) + A;
     }
 
-    internal unsafe static void CountValidSamples(UswRecalculateFlow* flowCalc, FlowSetup* flowSetup)
+    internal unsafe static void CountValidSamples(UswRecalculateFlow* recalc, FlowSetup* flowSetup)
     {
         int validCount = 0;
         byte* countField = (byte*)((nint)flowSetup + 3);
@@ -713,7 +713,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static double ComputeCellDistance(UswRecalculateFlow* flowCalc, int numberOfCells, double blankingDistance, double cellSize, double InstrumentY)
+    internal unsafe static double ComputeCellDistance(UswRecalculateFlow* recalc, int numberOfCells, double blankingDistance, double cellSize, double InstrumentY)
     {
         return blankingDistance + InstrumentY + cellSize + (double)numberOfCells * cellSize;
     }
@@ -723,10 +723,10 @@ internal partial class Module1
     /// must each hold as many doubles as the stored count. Out-of-range instrument values become
     /// NaN.
     /// </summary>
-    internal unsafe static ushort ComputeChannelCoordinates(UswRecalculateFlow* flowCalc, FlowSetup* flowSetup, double* ChannelY, double* ChannelZ, double* InstrumentY, double* InstrumentZ)
+    internal unsafe static ushort ComputeChannelCoordinates(UswRecalculateFlow* recalc, FlowSetup* flowSetup, double* ChannelY, double* ChannelZ, double* InstrumentY, double* InstrumentZ)
     {
         double zero = 0.0;
-        CountValidSamples(flowCalc, flowSetup);
+        CountValidSamples(recalc, flowSetup);
         if (*(byte*)((nint)flowSetup + 3) < 3u)
         {
             return 0;
@@ -782,10 +782,10 @@ internal partial class Module1
     /// Same as the channel variant, but each point also carries a top Z stored 400 bytes after its
     /// bottom Z.
     /// </summary>
-    internal unsafe static ushort ComputePipeCoordinates(UswRecalculateFlow* flowCalc, FlowSetup* flowSetup, double* ChannelY, double* PipeBottomZ, double* PipeTopZ, double* InstrumentY, double* InstrumentZ)
+    internal unsafe static ushort ComputePipeCoordinates(UswRecalculateFlow* recalc, FlowSetup* flowSetup, double* ChannelY, double* PipeBottomZ, double* PipeTopZ, double* InstrumentY, double* InstrumentZ)
     {
         double zero = 0.0;
-        CountValidSamples(flowCalc, flowSetup);
+        CountValidSamples(recalc, flowSetup);
         if (*(byte*)((nint)flowSetup + 3) < 3u)
         {
             return 0;
@@ -840,7 +840,7 @@ internal partial class Module1
     /// zero, then clamped to 3..20; for example 120 s at a 5 s interval gives 24, which is clamped
     /// to 20.
     /// </summary>
-    internal unsafe static int ComputeFilterWindow(UswRecalculateFlow* flowCalc, IQSetup* iqSetup, int FilterConstantInSeconds)
+    internal unsafe static int ComputeFilterWindow(UswRecalculateFlow* recalc, IQSetup* iqSetup, int FilterConstantInSeconds)
     {
         int result;
         ushort interval = *(ushort*)((nint)(iqSetup) + 202);
@@ -872,7 +872,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int IsSupportedSetupType(UswRecalculateFlow* flowCalc, FlowSetup* flowSetup)
+    internal unsafe static int IsSupportedSetupType(UswRecalculateFlow* recalc, FlowSetup* flowSetup)
     {
         int result;
         switch (*(byte*)flowSetup)
@@ -890,7 +890,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static void ResolveFlowVelocity(UswRecalculateFlow* flowCalc, FlowSample* flow, FlowSetup* flowSetup, AdvancedSetup* advancedSetup)
+    internal unsafe static void ResolveFlowVelocity(UswRecalculateFlow* recalc, FlowSample* flow, FlowSetup* flowSetup, AdvancedSetup* advancedSetup)
     {
         double zero = 0.0;
         double* depthUsed = (double*)((nint)flow + 12);
@@ -949,7 +949,7 @@ internal partial class Module1
         if (~_isnan(*level) != 0 && *(byte*)((nint)flowSetup + 1940) == 1 && (uint)(*(byte*)flowSetup - 2) <= 3u)
         {
             double limit = (double)((int)(*(int*)((nint)(flowSetup) + 1960))) * 0.0001;
-            *(double*)((nint)flowCalc + 5152) = limit;
+            *(double*)((nint)recalc + 5152) = limit;
             double currentLevel = *level;
             if (currentLevel > limit && currentLevel < limit + 0.05)
             {
@@ -962,7 +962,7 @@ internal partial class Module1
     /// Returns 0 only when the limit flag is set and a numeric level is above the limit; a NaN
     /// level always passes.
     /// </summary>
-    internal unsafe static int ValidateFlowLimit(UswRecalculateFlow* flowCalc, FlowSample* flow, FlowSetup* flowSetup)
+    internal unsafe static int ValidateFlowLimit(UswRecalculateFlow* recalc, FlowSample* flow, FlowSetup* flowSetup)
     {
         if (_isnan(*(double*)((nint)flow + 20)) == 0 && *(byte*)((nint)flowSetup + 1940) != 0)
         {
@@ -980,7 +980,7 @@ internal partial class Module1
     /// uses beam 2 only. Any beam used with a magnitude above 10 (in 0.001 units, so above 10000)
     /// gives 0.
     /// </summary>
-    internal unsafe static short ComputeCenterVelocity(UswRecalculateFlow* flowCalc, short centerBeam1vel, short centerBeam2vel, int xy)
+    internal unsafe static short ComputeCenterVelocity(UswRecalculateFlow* recalc, short centerBeam1vel, short centerBeam2vel, int xy)
     {
         if ((xy < 2) && ((System.Math.Abs((int)centerBeam1vel) * 0.001 > 10.0) || System.Math.Abs((int)centerBeam2vel) * 0.001 > 10.0))
         {
@@ -997,15 +997,15 @@ internal partial class Module1
         }
         else if (xy == 0)
         {
-            return (short)(int)round((*(double*)((nint)(flowCalc) + 14608) * (double)((int)centerBeam1vel) + *(double*)((nint)(flowCalc) + 14616) * (double)((int)centerBeam2vel)) * 0.5);
+            return (short)(int)round((*(double*)((nint)(recalc) + 14608) * (double)((int)centerBeam1vel) + *(double*)((nint)(recalc) + 14616) * (double)((int)centerBeam2vel)) * 0.5);
         }
         else if (xy == 1)
         {
-            return (short)(int)round((*(double*)((nint)(flowCalc) + 14672) * (double)((int)centerBeam1vel) + *(double*)((nint)(flowCalc) + 14680) * (double)((int)centerBeam2vel)) * 0.5);
+            return (short)(int)round((*(double*)((nint)(recalc) + 14672) * (double)((int)centerBeam1vel) + *(double*)((nint)(recalc) + 14680) * (double)((int)centerBeam2vel)) * 0.5);
         }
         else if (xy == 2)
         {
-            return (short)(int)round(*(double*)((nint)(flowCalc) + 14608) * (double)((int)centerBeam1vel));
+            return (short)(int)round(*(double*)((nint)(recalc) + 14608) * (double)((int)centerBeam1vel));
         }
         else if (xy == 3)
         {
@@ -1013,7 +1013,7 @@ internal partial class Module1
         }
         else if (xy == 4)
         {
-            return (short)(int)round(*(double*)((nint)(flowCalc) + 14616) * (double)((int)centerBeam2vel));
+            return (short)(int)round(*(double*)((nint)(recalc) + 14616) * (double)((int)centerBeam2vel));
         }
         else
         {
