@@ -78,6 +78,17 @@ namespace Talrarel.Tests
             Assert.Equal(2.5, configuration.ChannelShapeConfiguration.SideLookingCellEnd);
             Assert.Equal(0.15, configuration.BeamInfo[1].SnrScale);
             Assert.Equal(1250.5, configuration.IqState.VolumeTotal);
+
+            // A file without the site memory (iqState) still has its settings read.
+            string text = File.ReadAllText(RecordedFile);
+            int iqState = text.IndexOf("structure iqState\n", StringComparison.Ordinal);
+            int end = text.IndexOf("endstructure\n", iqState, StringComparison.Ordinal) + "endstructure\n".Length;
+            string withoutIqState = Path.Combine(_folder, "SITE0003.sl");
+            File.WriteAllText(withoutIqState, text.Remove(iqState, end - iqState));
+            configuration = new RecordedFileInfo(withoutIqState).DeviceConfiguration;
+            Assert.Equal("Test Creek", configuration.SiteName);
+            Assert.Equal(4, configuration.ChannelShapeConfiguration.ChannelCustomShape.Length);
+            Assert.Null(configuration.IqState);
         }
 
         [Fact]

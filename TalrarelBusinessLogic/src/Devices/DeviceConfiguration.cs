@@ -574,9 +574,9 @@ namespace Talrarel.BusinessLogic.Devices
 
         public DeviceConfiguration(Components3.YdfDataSession dataSession)
         {
-            // A data file without an iqState structure returns at once. Nothing is read in that
-            // case, so every property stays at its default and ChannelShapeConfiguration stays
-            // null.
+            ReadConfigurationFromSensorInfo(dataSession.SensorInfo);
+
+            // A data file without an iqState structure keeps the IqBox fields at their defaults.
             var iqState = dataSession.SensorInfo.get_Structures("iqState");
             if (iqState == null)
             {
@@ -584,7 +584,6 @@ namespace Talrarel.BusinessLogic.Devices
             }
             var uFirmwareVersion = dataSession.SensorInfo.SystemInfo.InstrumentVersion;
 
-            ReadConfigurationFromSensorInfo(dataSession.SensorInfo);
             var ycpIqState = new IqState(iqState, uFirmwareVersion);
             ReadIqBoxConfiguration(ycpIqState, uFirmwareVersion);
         }
