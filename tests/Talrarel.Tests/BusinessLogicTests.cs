@@ -154,6 +154,7 @@ namespace Talrarel.Tests
             Assert.Equal("Test Creek", loaded.SiteName);
             Assert.Equal(new DateTime(2021, 6, 1, 10, 0, 0), loaded.DeployStartingDateTime);
             Assert.Equal(0.15, loaded.BeamInfo[1].SnrScale);
+            Assert.True(loaded.IsIndexingEnabled);
 
             DeviceConfiguration clone = loaded.Clone();
             Assert.True(clone.IsEqual(loaded));

@@ -1497,6 +1497,7 @@ namespace Talrarel.BusinessLogic.Devices
             serializationInfo.AddValue("MaxMinutesContinuosVolumeIsSaved", MaxMinutesContinuosVolumeIsSaved);
 
             // Added on version 2.200
+            serializationInfo.AddValue("IsIndexingEnabled", IsIndexingEnabled);
             serializationInfo.AddValue("IsIndexing", IsIndexing);
             serializationInfo.AddValue("OriginalRealTimeOutputType", OriginalRealTimeOutputType);
             serializationInfo.AddValue("OriginalAlignSampleToHour", OriginalAlignSampleToHour);
