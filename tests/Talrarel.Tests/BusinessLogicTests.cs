@@ -379,6 +379,8 @@ namespace Talrarel.Tests
         public void MatlabExporter_WritesFlowAndProfileData()
         {
             string path = RecordingWithoutProfileOfFirstSample();
+            // Beam 1 of the first profile lacks its last cell.
+            File.WriteAllText(path, File.ReadAllText(path).Replace("  -0.17 0.014 88 130\n", ""));
 
             MatlabExporter.Export(path, false, true, new OperationStatusHandler((handler, reportType) => false), false);
 
@@ -390,6 +392,13 @@ namespace Talrarel.Tests
             // One row for each of the two profiles, three cells each, in mm/s, column by column.
             Assert.Equal(new double[] { 210, 215, 220, 225, 230, 235 }, ReadDoubles(mat, "Profile_0_Vel").Select(v => Math.Round(v, 6)));
             Assert.Equal(new double[] { 3, 3, 3, 3, 0, 0, 0, 0 }, ReadDoubles(mat, "FlowSubData_NumberOfGoodCells"));
+            // The cell that beam 1 lacks is NaN there, and beam 0's own values are kept.
+            Assert.True(double.IsNaN(ReadDoubles(mat, "Profile_1_Vel")[4]));
+            double[] beamZero = ReadDoubles(mat, "Profile_0_Vel"), x1 = ReadDoubles(mat, "Profile_X1_Vel");
+            Assert.Equal(Math.Round(x1[0] / beamZero[0], 6), Math.Round(x1[4] / beamZero[4], 6));
+            // The setup's texts are exported whole, periods included.
+            byte[] operatorName = Encoding.Unicode.GetBytes("J. Doe");
+            Assert.Contains(Enumerable.Range(0, mat.Length - operatorName.Length), i => mat.Skip(i).Take(operatorName.Length).SequenceEqual(operatorName));
         }
 
         /// <summary>

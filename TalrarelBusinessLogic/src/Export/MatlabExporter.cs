@@ -631,8 +631,8 @@ namespace Talrarel.BusinessLogic.Export
                     new ProfileDataPerBeam(subSampleTable, i, 2, new[] { true, true, true, true });
                     new ProfileDataPerBeam(subSampleTable, i, 3, new[] { true, true, true, true });
 
-                    // Rows are sized to the longer beam, so a shorter beam runs past its data. The
-                    // per-cell try block then catches the out-of-range read.
+                    // Rows are sized to the longer beam, so a shorter beam runs past its data; its
+                    // cells there are exported as NaN.
                     int cellCount = Math.Max(beamZero.CellCount, beamOne.CellCount);
                     // In good-cells mode, every sample gets the same width: the file-wide maximum
                     // good-cell count, not the per-sample cell count.
@@ -658,18 +658,19 @@ namespace Talrarel.BusinessLogic.Export
 
                     for (int j = 0; j < cellCount; j++)
                     {
-                        // If a cell read throws, only the X and Y velocities are forced to NaN.
-                        // The other arrays keep whatever was already written for that cell, or 0.
+                        // A cell past a beam's own cell count is NaN for that beam. If a cell read
+                        // throws, only the X and Y velocities are forced to NaN; the other arrays
+                        // keep whatever was already written for that cell, or 0.
                         try
                         {
-                            beamZeroVel[i][j] = VelocityUnits.ConvertFromBaseUnit(beamZero.FieldValues[0][j]);
-                            beamZeroVelStd[i][j] = VelocityUnits.ConvertFromBaseUnit(beamZero.FieldValues[1][j]);
-                            beamZeroCorrelation[i][j] = beamZero.FieldValues[2][j];
-                            beamZeroAmp[i][j] = beamZero.FieldValues[3][j];
-                            beamOneVel[i][j] = VelocityUnits.ConvertFromBaseUnit(beamOne.FieldValues[0][j]);
-                            beamOneVelStd[i][j] = VelocityUnits.ConvertFromBaseUnit(beamOne.FieldValues[1][j]);
-                            beamOneCorrelation[i][j] = beamOne.FieldValues[2][j];
-                            beamOneAmp[i][j] = beamOne.FieldValues[3][j];
+                            beamZeroVel[i][j] = VelocityUnits.ConvertFromBaseUnit(j < beamZero.CellCount ? beamZero.FieldValues[0][j] : double.NaN);
+                            beamZeroVelStd[i][j] = VelocityUnits.ConvertFromBaseUnit(j < beamZero.CellCount ? beamZero.FieldValues[1][j] : double.NaN);
+                            beamZeroCorrelation[i][j] = j < beamZero.CellCount ? beamZero.FieldValues[2][j] : double.NaN;
+                            beamZeroAmp[i][j] = j < beamZero.CellCount ? beamZero.FieldValues[3][j] : double.NaN;
+                            beamOneVel[i][j] = VelocityUnits.ConvertFromBaseUnit(j < beamOne.CellCount ? beamOne.FieldValues[0][j] : double.NaN);
+                            beamOneVelStd[i][j] = VelocityUnits.ConvertFromBaseUnit(j < beamOne.CellCount ? beamOne.FieldValues[1][j] : double.NaN);
+                            beamOneCorrelation[i][j] = j < beamOne.CellCount ? beamOne.FieldValues[2][j] : double.NaN;
+                            beamOneAmp[i][j] = j < beamOne.CellCount ? beamOne.FieldValues[3][j] : double.NaN;
 
                             // ADCP processing software (such as DL Velocity) uses the depth range in the data file to compute the velocity.  We need to convert
                             // Pulse Coherent data to Incoherent.  We can leave Incoherent and BroadBand the same.  
@@ -1048,12 +1049,12 @@ namespace Talrarel.BusinessLogic.Export
         internal static MLStructure GetBasicSetupMatlabStructure(DeviceConfiguration DeviceConfiguration, double beamCheckInt, double flowResetSamp)
         {
             var basicsStructure = new MLStructure("basicSetup", new[] { 1, 1 });
-            // Each text field goes through GetFileNameWithoutExtension, so any text after a final
-            // '.' or before a path separator is removed.
+            // The file name goes through GetFileNameWithoutExtension, so any text after a final
+            // '.' or before a path separator is removed. The other texts are exported whole.
             basicsStructure["fileName"] = new MLChar("", Path.GetFileNameWithoutExtension(DeviceConfiguration.FileName));
-            basicsStructure["siteName"] = new MLChar("", Path.GetFileNameWithoutExtension(DeviceConfiguration.SiteName));
-            basicsStructure["userComments"] = new MLChar("", Path.GetFileNameWithoutExtension(DeviceConfiguration.Comments));
-            basicsStructure["operatorName"] = new MLChar("", Path.GetFileNameWithoutExtension(DeviceConfiguration.OperatorName));
+            basicsStructure["siteName"] = new MLChar("", DeviceConfiguration.SiteName);
+            basicsStructure["userComments"] = new MLChar("", DeviceConfiguration.Comments);
+            basicsStructure["operatorName"] = new MLChar("", DeviceConfiguration.OperatorName);
             basicsStructure["flowSampleDuration"] = new MLDouble("", new double[] { DeviceConfiguration.SampleDuration }, 1);
             basicsStructure["flowSampleInterval"] = new MLDouble("", new double[] { DeviceConfiguration.SampleInterval }, 1);
             basicsStructure["userSalinity"] = new MLDouble("", new double[] { DeviceConfiguration.WaterSalinity }, 1);
