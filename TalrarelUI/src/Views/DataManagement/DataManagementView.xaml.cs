@@ -52,9 +52,11 @@ namespace Talrarel.UI.Views.DataManagement
         /// </summary>
         private void CreateDataGridFieldsAndGraphs()
         {
-            // The grid is rebuilt on each data-context change, so old columns are cleared first to
-            // avoid duplicates.
+            // The grid is rebuilt on each data-context change, so old columns, chart rows and
+            // charts are cleared first to avoid duplicates.
             _dataGrid.Columns.Clear();
+            _chartsGrid.RowDefinitions.Clear();
+            _chartsGrid.Children.Clear();
 
             if (ViewModel == null)
             {
