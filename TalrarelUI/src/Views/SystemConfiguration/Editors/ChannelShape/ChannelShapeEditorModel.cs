@@ -1220,30 +1220,35 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 return false;
             }
 
-            // Every case in both switches returns at once. The mean-velocity, volume, threshold
-            // and None checks below are therefore reached only for a non-side-looking
-            // None, or for a channel type that the applicable switch does not list.
+            // The shape is checked first; the mean-velocity, volume, threshold and None checks
+            // below apply to every channel type but a side-looking None.
+            bool isChannelValid = true;
             if (IsSideLooking)
             {
                 switch (ChannelType)
                 {
                     case ChannelType.TrapezoidClosed:
                     case ChannelType.TrapezoidOpen:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelDepth.IsValid && ChannelTopWidth.IsValid && ChannelBottomWidth.IsValid;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && ChannelDepth.IsValid && ChannelTopWidth.IsValid && ChannelBottomWidth.IsValid;
+                        break;
 
                     case ChannelType.RoundPipe:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeDiameter.IsValid;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeDiameter.IsValid;
+                        break;
 
                     case ChannelType.EllipsePipe:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeHeight.IsValid && ChannelPipeWidth.IsValid;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeHeight.IsValid && ChannelPipeWidth.IsValid;
+                        break;
                     
                     case ChannelType.Irregular:
                     case ChannelType.IrregularPipe:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && PointsErrorMessage == null;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && PointsErrorMessage == null;
+                        break;
 
                     case ChannelType.Equation:
                         // Equation channels need only InstrumentZ. InstrumentY is not checked.
-                        return InstrumentZ.IsValid && EquationsErrorMessage == null;
+                        isChannelValid = InstrumentZ.IsValid && EquationsErrorMessage == null;
+                        break;
 
                     case ChannelType.None:
                         return true;
@@ -1255,21 +1260,31 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 {
                     case ChannelType.TrapezoidClosed:
                     case ChannelType.TrapezoidOpen:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelDepth.IsValid && ChannelTopWidth.IsValid && ChannelBottomWidth.IsValid;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && ChannelDepth.IsValid && ChannelTopWidth.IsValid && ChannelBottomWidth.IsValid;
+                        break;
 
                     case ChannelType.RoundPipe:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeDiameter.IsValid;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeDiameter.IsValid;
+                        break;
 
                     case ChannelType.EllipsePipe:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeHeight.IsValid && ChannelPipeWidth.IsValid;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && ChannelPipeHeight.IsValid && ChannelPipeWidth.IsValid;
+                        break;
 
                     case ChannelType.Irregular:
                     case ChannelType.IrregularPipe:
-                        return InstrumentY.IsValid && InstrumentZ.IsValid && PointsErrorMessage == null;
+                        isChannelValid = InstrumentY.IsValid && InstrumentZ.IsValid && PointsErrorMessage == null;
+                        break;
 
                     case ChannelType.Equation:
-                        return InstrumentZ.IsValid && EquationsErrorMessage == null;
+                        isChannelValid = InstrumentZ.IsValid && EquationsErrorMessage == null;
+                        break;
                 }
+            }
+
+            if (!isChannelValid)
+            {
+                return false;
             }
 
             if (MeanVelocityEquationType == MeanVelocityEquationType.Index)
@@ -1320,11 +1335,8 @@ namespace Talrarel.UI.Views.SystemConfiguration.Editors.ChannelShape
                 }
             }
 
-            DeviceConfiguration deviceConfiguration = SystemConfigurationEditorViewModel.DeviceInfoSnapshot.DeviceConfiguration;
-
-            // Reads the channel type stored in the snapshot, not the edited ChannelType.
             // None combined with Theoretical is never accepted.
-            if (deviceConfiguration.ChannelShapeConfiguration.ChannelType == ChannelType.None &&
+            if (ChannelType == ChannelType.None &&
                 MeanVelocityEquationType == MeanVelocityEquationType.Theoretical)
             {
                 return false;
