@@ -793,7 +793,8 @@ partial class Module1
 
         if (measuredArea > 0.0)
         {
-            *(double*)((byte*)flow + 36) = sumFlow / sumArea * measuredArea * direction;
+            // A level below the first slice integrates nothing, so no flow passes the measured area.
+            *(double*)((byte*)flow + 36) = sumArea > 0.0 ? sumFlow / sumArea * measuredArea * direction : 0.0;
             *(double*)((byte*)flow + 28) = measuredArea;
             return;
         }
